@@ -703,7 +703,7 @@ public partial class LoginWindow : HandyControl.Controls.Window
         BtnGetLatest.Content = "检查中…";
         try
         {
-            var result = await ClientUpdater.CheckAndPromptAsync(this, silentLatest: true);
+            var result = await ClientUpdater.CheckAndPromptAsync(this, preferToast: true);
             AppLog.Write("login-update", "登录窗点「下载最新版本」→ " + result);
             // When an update was found, the updater handled it. Otherwise the result is silent
             // unless the check failed.

@@ -3,6 +3,8 @@ namespace ObneTec.Client.Services;
 public enum AssistantEditKind
 {
     Chat,
+    // Plain chat is no edit; IsEdit compares against this name.
+    None = Chat,
     Text,
     Copy,
     Image,

@@ -560,7 +560,7 @@ namespace ObneTec.Client.Services
         }
 
         private static Image Resize(Image source, int width, int height, CancellationToken ct)
-            => new(Array.ConvertAll(NativeImageMath.Resize(Array.ConvertAll(source.Rgb, b => (float)b), source.Width, source.Height, width, height, 3, bicubic: false, ct), f => NativeImageMath.Byte(MathF.Round(f))), width, height);
+            => new(Array.ConvertAll(NativeImageMath.Resize(Array.ConvertAll(source.Rgb, b => (float)b), source.Width, source.Height, width, height, 3, lanczos: true, ct), f => NativeImageMath.Byte(MathF.Round(f))), width, height);
 
         private static void SavePng(byte[] rgb, int width, int height, string destination, CancellationToken ct)
         {

@@ -369,7 +369,7 @@ public static class NativeWhiteBackground
         float[] floatRgb = Array.ConvertAll(image.Rgb, b => (float)b);
         float[] resized = NativeImageMath.Resize(
             floatRgb, image.Width, image.Height, resizedWidth, resizedHeight, channels: 3,
-            bicubic: true, ct: ct);
+            lanczos: false, ct: ct);
         // Contain without repetition: only real image pixels are sampled into
         // the 1024 square, and the remaining pixels are flat border colour.
         var tensor = new DenseTensor<float>(new[] { 1, 3, Size, Size });
@@ -429,7 +429,7 @@ public static class NativeWhiteBackground
         log?.Invoke($"模型输出 [{string.Join(",", dims)}]，裁去padding后 Bicubic 还原至 {image.Width}x{image.Height}");
         float[] final = NativeImageMath.Resize(
             alpha, resizedWidth, resizedHeight, image.Width, image.Height,
-            channels: 1, bicubic: false, ct: ct);
+            channels: 1, lanczos: true, ct: ct);
         for (int i = 0; i < final.Length; i++) final[i] /= 255;
         return final;
     }

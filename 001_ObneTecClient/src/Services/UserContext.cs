@@ -321,7 +321,7 @@ namespace ObneTec.Client.Services
         }
 
         /// <summary>读取登录偏好；<c>null</c> 表示没有已保存账号。</summary>
-        public static (string Username, string Password, bool AutoLogin)? LoadLoginPref()
+        public static (string Phone, string Password, bool Auto)? LoadLoginPref()
         {
             try
             {
@@ -353,7 +353,7 @@ namespace ObneTec.Client.Services
         }
 
         /// <summary>读取「已保存账号」列表：(用户名, 密码, 自动登录)，顺序与存储一致。</summary>
-        public static System.Collections.Generic.List<(string Username, string Password, bool AutoLogin)> LoadSavedAccounts()
+        public static System.Collections.Generic.List<(string user, string pwd, bool auto)> LoadSavedAccounts()
         {
             var list = new System.Collections.Generic.List<(string, string, bool)>();
             try

@@ -1,0 +1,100 @@
+using System.Windows;
+using System.Windows.Controls;
+using ObneTec.Client.Services;
+
+namespace ObneTec.Client;
+
+/// <summary>The shell: the page list on the left, the chosen page on the right, balance and menu on top.</summary>
+public partial class MainWindow : Window
+{
+    // The home entry sits above the task pages; its Kind matches no page of Pages.All.
+    private static readonly PageDef Home = new() { Title = "首页", Icon = "\uE80F", Kind = "_home" };
+
+    private readonly KernelClient _kernel = new(EndpointInfo.Load() ?? new EndpointInfo { Base = "http://127.0.0.1/" });
+    private readonly Dictionary<string, FrameworkElement> _views = new();
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        NavList.ItemsSource = new[] { Home }.Concat(Pages.All).ToList();
+        ShowPoints();
+        App.PointsChanged += OnPointsChanged;
+        ClientUpdater.OnSidebarCard = ShowUpdateCard;
+        App.ServerUpdateNotify = version => Dispatcher.BeginInvoke(() =>
+        {
+            TxtUpdateCard.Text = "发现新版本 " + version;
+            UpdateCard.Visibility = Visibility.Visible;
+        });
+        Closed += (_, _) =>
+        {
+            App.PointsChanged -= OnPointsChanged;
+            ClientUpdater.OnSidebarCard = null;
+            App.ServerUpdateNotify = null;
+            _kernel.Dispose();
+        };
+        NavList.SelectedIndex = 0;
+    }
+
+    private void OnPointsChanged(long _) => ShowPoints();
+
+    private void ShowPoints()
+    {
+        var user = App.CurrentUser;
+        TxtUser.Text = user?.Username ?? "";
+        TxtPoints.Text = user is null || user.Points < 0 ? "积分 —" : "积分 " + user.Points.ToString("N0");
+    }
+
+    private void ShowUpdateCard(UpdateManifest manifest, string local, List<string> changed)
+    {
+        Dispatcher.BeginInvoke(() =>
+        {
+            TxtUpdateCard.Text = $"新版本 {manifest.Version}（当前 {local}，{changed.Count} 个文件）";
+            UpdateCard.Visibility = Visibility.Visible;
+        });
+    }
+
+    private void NavList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (NavList.SelectedItem is not PageDef def) return;
+        // Views are kept per page, so switching away and back keeps each page's form and results.
+        if (!_views.TryGetValue(def.Kind, out var view))
+            _views[def.Kind] = view = CreateView(def);
+        PageHost.Content = view;
+    }
+
+    /// <summary>The view for a page; a page whose view is not in this build says so.</summary>
+    private FrameworkElement CreateView(PageDef def) => def.Kind switch
+    {
+        _ => new TextBlock
+        {
+            Text = def.Title + "：此页面暂未接入",
+            Margin = new Thickness(24),
+            FontSize = 16,
+            Foreground = (System.Windows.Media.Brush)FindResource("TechSubText"),
+        },
+    };
+
+    private void BtnRecharge_Click(object sender, RoutedEventArgs e) => OpenRechargeDialog();
+
+    /// <summary>The signed-in recharge: the server's point tiers, then the pay window.</summary>
+    public async void OpenRechargeDialog()
+    {
+        try
+        {
+            using var doc = await OnlineApi.GetCardTypesAsync();
+            if (doc is null)
+            {
+                BottomToastWindow.Show(this, "获取充值档位失败，请检查网络后重试", 3);
+                return;
+            }
+            var tiers = OnlineApi.ParseRechargeTiers(doc.RootElement);
+            new RechargeWindow(tiers) { Owner = this }.ShowDialog();
+            ShowPoints();
+        }
+        catch (Exception ex)
+        {
+            AppLog.Exception("OpenRechargeDialog", ex);
+            BottomToastWindow.Show(this, AppLog.UserMessage(ex), 3);
+        }
+    }
+}
