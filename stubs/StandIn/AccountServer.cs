@@ -1,0 +1,9 @@
+namespace StandIn;
+
+/// <summary>The account server's endpoints (sign-in, points, news, billing), under /account.</summary>
+public static partial class AccountServer
+{
+    public static void Map(RouteGroupBuilder group, Store store)
+    {
+    }
+}

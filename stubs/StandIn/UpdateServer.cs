@@ -1,0 +1,9 @@
+namespace StandIn;
+
+/// <summary>The update server (manifest, files, model download), under /update.</summary>
+public static class UpdateServer
+{
+    public static void Map(RouteGroupBuilder group)
+    {
+    }
+}
