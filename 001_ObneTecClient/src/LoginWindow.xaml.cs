@@ -728,7 +728,8 @@ public partial class LoginWindow : HandyControl.Controls.Window
         }
     }
 
-    private const string DownloadPageUrl = "https://updates.example/update/index.html";
+    private static readonly string DownloadPageUrl = Environment.GetEnvironmentVariable("OBNETEC_UPDATE_BASE") is { Length: > 0 } updateBase
+        ? updateBase.TrimEnd('/') + "/index.html" : "https://updates.example/update/index.html";
 
     private void OpenDownloadPage()
     {

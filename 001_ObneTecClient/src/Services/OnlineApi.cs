@@ -953,11 +953,13 @@ public static class OnlineApi
     }
 
     /// <summary>更新文件托管地址与下载页</summary>
-    public const string UpdateBaseUrl = "https://updates.toolsvc.example/update";
-    public const string DownloadPageUrl = "https://updates.toolsvc.example/update/index.html";
+    // OBNETEC_UPDATE_BASE points the updater at another update server (a stand-in, say).
+    private static readonly string? UpdateBaseSetting = Environment.GetEnvironmentVariable("OBNETEC_UPDATE_BASE")?.TrimEnd('/');
+    public static readonly string UpdateBaseUrl = UpdateBaseSetting ?? "https://updates.toolsvc.example/update";
+    public static readonly string DownloadPageUrl = UpdateBaseUrl + "/index.html";
 
     /// <summary>版本信息 JSON：主入口 + 备份线</summary>
-    private static readonly string[] UpdateJsonUrls =
+    private static readonly string[] UpdateJsonUrls = UpdateBaseSetting is not null ? new[] { UpdateBaseSetting + "/version.json" } : new[]
     {
         "https://updates.toolsvc.example/update/version.json",   // 主入口
         "https://mirror.toolsvc.example/releases/download/latest/version.json",   // 备份线
