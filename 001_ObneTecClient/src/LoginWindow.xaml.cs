@@ -32,7 +32,23 @@ public partial class LoginWindow : HandyControl.Controls.Window
             LoadLoginPref();
             RefreshCaptchaAsync();
             TryAutoLogin();
+            _ = ShowAnnouncementAsync();
         };
+    }
+
+    /// <summary>登录页公告横幅：服务端有公告文字才显示。</summary>
+    private async Task ShowAnnouncementAsync()
+    {
+        try
+        {
+            using var doc = await OnlineApi.GetAnnouncementAsync();
+            var text = doc is not null && doc.RootElement.TryGetProperty("text", out var t) && t.ValueKind == System.Text.Json.JsonValueKind.String
+                ? t.GetString() : null;
+            if (string.IsNullOrWhiteSpace(text)) return;
+            TxtAnnouncement.Text = text;
+            TxtAnnouncement.Visibility = Visibility.Visible;
+        }
+        catch (Exception ex) { AppLog.Exception("announcement", ex); }
     }
 
     private void SetSubmissionBusy(bool busy)
@@ -216,6 +232,20 @@ public partial class LoginWindow : HandyControl.Controls.Window
         BtnGo.Content = "自动登录中…";
         try
         {
+            // 本机保存的会话仍被服务端认可时沿用它（退出登录会清掉它）；否则照常用账号密码登录。
+            if (UserContext.Load() is { SessionToken.Length: > 0 } saved && (saved.Phone == user || saved.Username == user))
+            {
+                using var profile = await OnlineApi.GetProfileAsync(saved.SessionToken);
+                if (profile is not null && IsOk(profile))
+                {
+                    App.CurrentUser = saved;
+                    App.ApplyServerPoints(profile.RootElement);
+                    AppLog.Write("login", "saved session restored, user=" + saved.Username);
+                    OnlineApi.PrefetchConfigAsync();
+                    DialogResult = true;
+                    return;
+                }
+            }
             var doc = await OnlineApi.LoginAsync(user, pwd);
             if (doc is not null && !IsOk(doc) && CodeOf(doc) == "ip_verify_required")
             {

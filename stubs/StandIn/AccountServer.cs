@@ -5,5 +5,7 @@ public static partial class AccountServer
 {
     public static void Map(RouteGroupBuilder group, Store store)
     {
+        MapAuth(group, store);
+        MapBilling(group, store);
     }
 }

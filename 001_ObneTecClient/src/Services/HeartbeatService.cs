@@ -159,7 +159,7 @@ public static class HeartbeatService
     }
 
     // 服务器表示该 token 已非有效登录态（本机换登录/他机接管/被删/退登）。
-    private static bool IsSessionLost(string? err) =>
+    internal static bool IsSessionLost(string? err) =>
         err != null && (err.Contains("登录已失效", StringComparison.Ordinal)
                         || err.Contains("unauthorized", StringComparison.OrdinalIgnoreCase));
 

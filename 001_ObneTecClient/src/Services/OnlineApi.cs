@@ -20,8 +20,13 @@ public static class OnlineApi
     private const string DirectChannelBase = "https://api.toolsvc.example/hkapi";
     private const string DirectChannelHost = "api.toolsvc.example";
 
+    // OBNETEC_ONLINE_BASE points the client at another account server (a stand-in, say): it is then
+    // the only channel, and the direct route is not tried.
+    private static readonly string? OnlineBaseSetting = Environment.GetEnvironmentVariable("OBNETEC_ONLINE_BASE") is { } b
+        && !string.IsNullOrWhiteSpace(b) ? b.Trim().TrimEnd('/') : null;
+
     // 通道顺序：主通道在前，备用通道兜底
-    private static readonly string[] Channels = new[]
+    private static readonly string[] Channels = OnlineBaseSetting is not null ? new[] { OnlineBaseSetting } : new[]
     {
         "https://www.toolsvc.example/api",    // 主通道
         "https://api.toolsvc.example/hkapi",  // 备用通道
@@ -127,9 +132,14 @@ public static class OnlineApi
         var fsBuf = new StringBuilder(64);
         // A false result, for example for a missing drive, maps to 0. Callers treat 0 as "no
         // serial".
-        if (!GetVolumeInformationW(root, volBuf, 64, out uint serial, out _, out _, fsBuf, 64))
-            return 0;
-        return serial;
+        try
+        {
+            if (!GetVolumeInformationW(root, volBuf, 64, out uint serial, out _, out _, fsBuf, 64))
+                return 0;
+            return serial;
+        }
+        // Without kernel32 (Linux) the call throws; that is a failure like any other.
+        catch (Exception ex) { AppLog.Exception("volume-serial", ex); return 0; }
     }
 
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
@@ -319,7 +329,7 @@ public static class OnlineApi
         }
 
         // ── 所有域名通道失败 → 直连兜底（仅在允许兜底时）──
-        if (allowFallback)
+        if (allowFallback && OnlineBaseSetting is null)
         {
             ct.ThrowIfCancellationRequested();
             try
@@ -461,6 +471,7 @@ public static class OnlineApi
         }
         // 多通道失败后：直连兜底
         ct.ThrowIfCancellationRequested();
+        if (OnlineBaseSetting is null)
         try
         {
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
