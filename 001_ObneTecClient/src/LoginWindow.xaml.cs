@@ -238,6 +238,8 @@ public partial class LoginWindow : HandyControl.Controls.Window
                 using var profile = await OnlineApi.GetProfileAsync(saved.SessionToken);
                 if (profile is not null && IsOk(profile))
                 {
+                    // The licence is taken from the server's reply only, never from the local file.
+                    saved.License = profile.RootElement.TryGetProperty("license", out var lic) && lic.ValueKind == System.Text.Json.JsonValueKind.Object ? lic.Clone() : default;
                     App.CurrentUser = saved;
                     App.ApplyServerPoints(profile.RootElement);
                     AppLog.Write("login", "saved session restored, user=" + saved.Username);
