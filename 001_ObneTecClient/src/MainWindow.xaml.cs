@@ -12,6 +12,8 @@ public partial class MainWindow : Window
 
     private readonly KernelClient _kernel = new(EndpointInfo.Load() ?? new EndpointInfo { Base = "http://127.0.0.1/" });
     private readonly Dictionary<string, FrameworkElement> _views = new();
+    // The release the update card offers; null when only the heartbeat named a version.
+    private UpdateManifest? _update;
 
     public MainWindow()
     {
@@ -22,9 +24,11 @@ public partial class MainWindow : Window
         ClientUpdater.OnSidebarCard = ShowUpdateCard;
         App.ServerUpdateNotify = version => Dispatcher.BeginInvoke(() =>
         {
+            if (_update is not null) return;
             TxtUpdateCard.Text = "发现新版本 " + version;
             UpdateCard.Visibility = Visibility.Visible;
         });
+        _ = ShowStartupUpdateAsync();
         Closed += (_, _) =>
         {
             App.PointsChanged -= OnPointsChanged;
@@ -44,14 +48,40 @@ public partial class MainWindow : Window
         TxtPoints.Text = user is null || user.Points < 0 ? "积分 —" : "积分 " + user.Points.ToString("N0");
     }
 
-    private void ShowUpdateCard(UpdateManifest manifest, string local, List<string> changed)
+    private void ShowUpdateCard(UpdateManifest manifest, string local, List<string>? changed)
     {
         Dispatcher.BeginInvoke(() =>
         {
-            TxtUpdateCard.Text = $"新版本 {manifest.Version}（当前 {local}，{changed.Count} 个文件）";
+            _update = manifest;
+            TxtUpdateCard.Text = changed is { Count: > 0 }
+                ? $"有可用更新（{changed.Count} 个文件）"
+                : $"发现新版本 v{manifest.Version}（当前 v{local}）";
             UpdateCard.Visibility = Visibility.Visible;
         });
     }
+
+    /// <summary>The silent check started with the app: a newer, not skipped release shows the card.</summary>
+    private async Task ShowStartupUpdateAsync()
+    {
+        var check = await ClientUpdater.EnsureStartupCheck();
+        if (check.Manifest is not { } manifest
+            || UpdatePref.IsSkipped(manifest.Version, IncrementalUpdate.Fingerprint(manifest))
+            || await ClientUpdater.CountContentChangesAsync(check.Local, manifest) == 0) return;
+        ShowUpdateCard(manifest, check.Local, null);
+    }
+
+    private async void UpdateCard_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    {
+        if (_update is { } manifest)
+            new UpdateWindow(manifest, ClientUpdater.LocalVersion,
+                manifest.Files.Count == 0 ? UpdateWindowState.Legacy : UpdateWindowState.Ready, this).ShowDialog();
+        else
+            await ClientUpdater.CheckAndPromptAsync(this, preferToast: true);
+    }
+
+    private async void MenuCheckUpdate_Click(object sender, RoutedEventArgs e) => await ClientUpdater.CheckAndPromptAsync(this);
+
+    private async void MenuCheckBeta_Click(object sender, RoutedEventArgs e) => await ClientUpdater.CheckBetaAsync(this);
 
     private void NavList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {

@@ -43,7 +43,7 @@ public sealed class UpdateToastWindow : Window
         var now = new Button { Content = "立即更新", Style = (Style)Application.Current.FindResource("TechBtnGrad") };
         later.Click += (_, _) =>
         {
-            UpdatePref.Skip(manifest.Version);
+            UpdatePref.Skip(manifest.Version, IncrementalUpdate.Fingerprint(manifest));
             Close();
         };
         now.Click += (_, _) =>

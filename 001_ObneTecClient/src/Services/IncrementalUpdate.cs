@@ -47,11 +47,12 @@ public static class IncrementalUpdate
 
     /// <summary>
     /// Downloads the changed files into a staging folder, checks each one's size and SHA-256, and
-    /// writes the plan that Launch applies. Returns the plan's path.
+    /// writes the plan that Launch applies. Returns the plan's path, or null when nothing differs.
     /// </summary>
     public static async Task<string> PrepareAsync(UpdateManifest manifest, IProgress<UpdateProgress> progress, CancellationToken ct)
     {
         var changed = await DiffAsync(manifest).ConfigureAwait(false);
+        if (changed.Count == 0) return null!;
         var staging = Path.Combine(Path.GetTempPath(), "obnetec-update-" + manifest.Version);
         if (Directory.Exists(staging)) Directory.Delete(staging, true);
         Directory.CreateDirectory(staging);
@@ -84,12 +85,23 @@ public static class IncrementalUpdate
 
     /// <summary>
     /// Starts a helper script that waits for this process to exit, copies the staged files over the
-    /// installed ones and starts the client again. The caller then shuts the client down.
+    /// installed ones and starts the client again. A release that ships a full installer
+    /// ("*setup.exe") is handed to the installer launcher instead. The caller then shuts the client down.
     /// </summary>
     public static void Launch(string planPath)
     {
         var plan = JsonSerializer.Deserialize<UpdatePlan>(File.ReadAllText(planPath))
                    ?? throw new InvalidDataException("更新计划无效。");
+        if (plan.Files.FirstOrDefault(f => f.EndsWith("setup.exe", StringComparison.OrdinalIgnoreCase)) is { } installer)
+        {
+            var launcher = Path.Combine(plan.AppDirectory, "InstallerLauncher.exe");
+            AppLog.Write("update", $"apply v{plan.Version}: full installer {installer} via {launcher}");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(launcher, $"--payload=\"{LocalPath(plan.Staging, installer)}\"")
+            {
+                UseShellExecute = false,
+            });
+            return;
+        }
         var script = Path.Combine(plan.Staging, "apply_update.cmd");
         var lines = new List<string> { "@echo off", "chcp 65001 >nul", $":wait", $"tasklist /FI \"PID eq {plan.ProcessId}\" | find \"{plan.ProcessId}\" >nul && (timeout /t 1 >nul & goto wait)" };
         foreach (var path in plan.Files)
@@ -107,6 +119,10 @@ public static class IncrementalUpdate
             CreateNoWindow = true,
         });
     }
+
+    /// <summary>The package behind a version: "skip this version" holds only while the package stays the same.</summary>
+    public static string Fingerprint(UpdateManifest manifest) =>
+        Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(string.Join("|", manifest.Files.Select(f => f.Path + ":" + f.Sha256.ToLowerInvariant())))))[..16];
 
     private sealed record UpdatePlan(string Version, string Staging, string AppDirectory, List<string> Files, string Executable, int ProcessId);
 
