@@ -1,27 +1,11 @@
-using System.Text.Json;
 using System.Windows;
 using ObneTec.Client.Services;
 
 namespace ObneTec.Client;
 
-public partial class App : Application
+/// <summary>The WPF application: the worker child, then login, then the main window; back to login on logout.</summary>
+public partial class ClientApplication : Application
 {
-    /// <summary>The signed-in user; null while the login window is up.</summary>
-    public static UserContext? CurrentUser { get; set; }
-
-    // Set by AccountWindow before it closes the main window; they send the loop back to login.
-    public static bool LogoutRequested { get; set; }
-    public static bool SwitchAccountRequested { get; set; }
-    public static bool SuppressAutoLoginOnce { get; set; }
-
-    /// <summary>The heartbeat hands a newer server version here; MainWindow shows it.</summary>
-    public static Action<string>? ServerUpdateNotify { get; set; }
-
-    /// <summary>Raised on the UI thread after the balance changed.</summary>
-    public static event Action<long>? PointsChanged;
-
-    private static readonly SemaphoreSlim RecoverGate = new(1, 1);
-
     protected override void OnStartup(StartupEventArgs e)
     {
         // The worker child runs the white-background model and exits before any window exists.
@@ -30,7 +14,7 @@ public partial class App : Application
         if (AppLog.PreviousUncleanStep() is { } step) AppLog.Write("app", "previous run ended unclean at: " + step);
         AppLog.EnableLocalDumps();
         AppLog.Step("startup");
-        BusinessApi.SessionRecovery = TryRecoverSessionAsync;
+        BusinessApi.SessionRecovery = App.TryRecoverSessionAsync;
         _ = ClientUpdater.EnsureStartupCheck();
         ShowLogin();
     }
@@ -47,13 +31,13 @@ public partial class App : Application
     {
         AppLog.Step("login");
         var login = new LoginWindow();
-        if (login.ShowDialog() != true || CurrentUser is null)
+        if (login.ShowDialog() != true || App.CurrentUser is null)
         {
             Shutdown();
             return;
         }
-        LogoutRequested = false;
-        SwitchAccountRequested = false;
+        App.LogoutRequested = false;
+        App.SwitchAccountRequested = false;
         HeartbeatService.Start();
         AppLog.Step("main");
         var main = new MainWindow();
@@ -61,56 +45,11 @@ public partial class App : Application
         main.Closed += (_, _) =>
         {
             HeartbeatService.Stop();
-            if (LogoutRequested)
+            if (App.LogoutRequested)
                 Dispatcher.BeginInvoke(ShowLogin);
             else
                 Shutdown();
         };
         main.Show();
-    }
-
-    /// <summary>Takes the balance from a server reply that carries "points".</summary>
-    public static void ApplyServerPoints(JsonElement reply)
-    {
-        if (reply.ValueKind != JsonValueKind.Object
-            || !reply.TryGetProperty("points", out var p)
-            || p.ValueKind != JsonValueKind.Number
-            || !p.TryGetInt64(out var points)
-            || CurrentUser is not { } user) return;
-        user.Points = points;
-        if (Current?.Dispatcher is { } dispatcher)
-            dispatcher.BeginInvoke(() => PointsChanged?.Invoke(points));
-    }
-
-    /// <summary>
-    /// Signs in again silently with the saved login preference, after the server dropped the session.
-    /// </summary>
-    public static async Task<bool> TryRecoverSessionAsync(CancellationToken ct)
-    {
-        await RecoverGate.WaitAsync(ct).ConfigureAwait(false);
-        try
-        {
-            if (CurrentUser is not { } user || UserContext.LoadLoginPref() is not { } pref) return false;
-            if (pref.Password.Length == 0 || !string.Equals(pref.Phone, user.Username, StringComparison.Ordinal)
-                && !string.Equals(pref.Phone, user.Phone, StringComparison.Ordinal)) return false;
-            using var doc = await OnlineApi.LoginAsync(pref.Phone, pref.Password, ct).ConfigureAwait(false);
-            var r = doc?.RootElement ?? default;
-            if (r.ValueKind != JsonValueKind.Object || !r.TryGetProperty("ok", out var ok) || ok.ValueKind != JsonValueKind.True
-                || !r.TryGetProperty("session_token", out var tok) || tok.GetString() is not { Length: > 0 } token) return false;
-            user.SessionToken = token;
-            ApplyServerPoints(r);
-            user.Save();
-            AppLog.Write("session", "recovered by silent re-login");
-            return true;
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            AppLog.Exception("TryRecoverSession", ex);
-            return false;
-        }
-        finally
-        {
-            RecoverGate.Release();
-        }
     }
 }

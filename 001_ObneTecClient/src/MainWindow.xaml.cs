@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         NavList.SelectedIndex = 0;
     }
 
-    private void OnPointsChanged(long _) => ShowPoints();
+    private void OnPointsChanged(long _) => Dispatcher.BeginInvoke(ShowPoints);
 
     private void ShowPoints()
     {
