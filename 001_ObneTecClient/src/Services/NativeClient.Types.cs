@@ -6,12 +6,17 @@ public sealed record NativeTaskResult(
     IReadOnlyList<string> ReviewFiles,
     string OutDir,
     bool Failed,
-    bool Cancelled,
-    bool OutcomeUnknown,
-    IReadOnlyList<string> Candidates,
+    bool Cancelled = false,
+    bool OutcomeUnknown = false,
+    IReadOnlyList<string>? Candidates = null,
     string? ErrorCode = null,
     string? TaskId = null)
 {
+    public IReadOnlyList<string> Candidates { get; init; } = Candidates ?? Array.Empty<string>();
+    /// <summary>Executed unless the application boundary kept the kind from running.</summary>
+    public NativeTaskOutcome Outcome { get; set; }
+    /// <summary>Why the kind did not run; empty when it ran.</summary>
+    public string BlockingReason { get; set; } = "";
     /// <summary>
     /// Left at the default enum value unless set.
     /// </summary>
@@ -29,4 +34,10 @@ public sealed record NativeTaskResult(
     /// </summary>
     public static NativeTaskResult Failure(string text, string outDir, bool cancelled = false, bool unknown = false, string? code = null, string? taskId = null)
         => new(text, Array.Empty<string>(), Array.Empty<string>(), outDir, true, cancelled, unknown, Array.Empty<string>(), code, taskId);
+}
+
+public enum NativeTaskOutcome
+{
+    Executed = 0,
+    BlockedByApplicationBoundary = 1,
 }

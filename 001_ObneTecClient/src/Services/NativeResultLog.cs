@@ -241,3 +241,6 @@ public sealed record ResultLogEntry(
 {
     public bool HasResults => Items.Count > 0;
 }
+
+/// <summary>One result of a run: <c>image</c> with a file path, or <c>text</c> with the text itself.</summary>
+public sealed record ResultLogItem(string Kind, string Value);

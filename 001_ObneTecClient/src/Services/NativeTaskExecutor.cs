@@ -77,6 +77,27 @@ public sealed class NativeTaskExecutor
                 return blocked;
             }
         }
+        DateTimeOffset started = DateTimeOffset.Now;
+        NativeTaskResult result;
+        // A paid image request carries this run's task_ref, so a resent request is billed once.
+        using (BillingScope.Begin(kind))
+        {
+            result = await DispatchAsync(kind, fields, outDir, log, progress, ct, backfill, onFile).ConfigureAwait(false);
+        }
+        RecordRun(kind, action, fields, result, started);
+        return result;
+    }
+
+    private async Task<NativeTaskResult> DispatchAsync(
+        string kind,
+        IReadOnlyDictionary<string, string> fields,
+        string outDir,
+        Action<string>? log,
+        Action<double>? progress,
+        CancellationToken ct,
+        Action<string, string>? backfill,
+        Action<string>? onFile)
+    {
         switch (kind)
         {
             case "prompt_gen":
@@ -107,7 +128,7 @@ public sealed class NativeTaskExecutor
                 var shared = await _share.ResolveAndDownloadAsync(fields, outDir, Field(fields, "视频分享文本", "分享文本", "文本"), 1, log, p => progress?.Invoke(p / 100), ct).ConfigureAwait(false);
                 return FromShare(shared, outDir);
             case "label_design":
-                return await LabelAsync(fields, outDir, log, progress, ct).ConfigureAwait(false);
+                return await LabelAsync(fields, outDir, log, progress, ct, backfill).ConfigureAwait(false);
             case "_analysis":
             {
                 string final = "";
@@ -195,7 +216,7 @@ public sealed class NativeTaskExecutor
             BusinessChatMessage.Text("system", system),
             BusinessChatMessage.Text("user", "请优化以下原始提示词：\n\n```text\n" + raw + "\n```")
         };
-        BusinessChatResult result = await api.ChatAsync(messages, "text", "optimizer", progress: log == null ? null : new Progress<string>(log), ct: ct).ConfigureAwait(false);
+        BusinessChatResult result = await api.ChatAsync(messages, "text", "optimizer", progress: log == null ? null : new Progress<string>(log), cancellationToken: ct).ConfigureAwait(false);
         progress?.Invoke(1);
         return new NativeTaskResult(result.Content.Trim(), Array.Empty<string>(), Array.Empty<string>(), outDir, false, false) { Semantics = NativeTaskSemantics.Text };
     }
@@ -269,7 +290,7 @@ public sealed class NativeTaskExecutor
         return new NativeTaskResult(summary, files, Array.Empty<string>(), output, incomplete, false) { Semantics = NativeTaskSemantics.Image, FinalFiles = files };
     }
 
-    private async Task<NativeTaskResult> LabelAsync(IReadOnlyDictionary<string, string> fields, string outDir, Action<string>? log, Action<double>? progress, CancellationToken ct)
+    private async Task<NativeTaskResult> LabelAsync(IReadOnlyDictionary<string, string> fields, string outDir, Action<string>? log, Action<double>? progress, CancellationToken ct, Action<string, string>? backfill)
     {
         string mode = Field(fields, "处理模式");
         string action = Field(fields, "动作");
@@ -285,6 +306,11 @@ public sealed class NativeTaskExecutor
             string text = action == "自动提取素材"
                 ? await _label.ExtractMaterialsAsync(fields, Api(), ct).ConfigureAwait(false)
                 : await _label.ResearchSellingAsync(fields, Api(), ct).ConfigureAwait(false);
+            // Researched selling points go into the page's 卖点多行 box, which the page fills only while empty.
+            if (action == "调研品类卖点" && text.Trim().Length > 0)
+            {
+                backfill?.Invoke("卖点多行", text.Trim());
+            }
             progress?.Invoke(1);
             return new NativeTaskResult(text, Array.Empty<string>(), Array.Empty<string>(), outDir, false) { Semantics = NativeTaskSemantics.Text };
         }
@@ -316,11 +342,79 @@ public sealed class NativeTaskExecutor
         IReadOnlyList<string> outputFiles = r.Files.Concat(r.TextFiles).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         return new NativeTaskResult(r.Text, outputFiles, r.ReviewFiles, r.OutputDirectory, !reviewed, r.Cancelled, unknown, finals, failure?.Code, failure?.TaskId)
         {
-            Semantics = labels ? NativeTaskSemantics.Labels : NativeTaskSemantics.Image,
+            Semantics = labels ? NativeTaskSemantics.Candidates : NativeTaskSemantics.Image,
             FinalFiles = labels
                 ? finals
                 : r.Stage is "Bottle" or "Texture" or "Transparent" ? r.Files : Array.Empty<string>()
         };
+    }
+
+    /// <summary>
+    /// The records of a finished run: the run journal and the retry snapshot that "redo unfinished"
+    /// reads, the result log, and the usage ledger with its report to the server.
+    /// </summary>
+    private void RecordRun(string kind, string action, IReadOnlyDictionary<string, string> fields, NativeTaskResult result, DateTimeOffset started)
+    {
+        // Items left undone; a run that failed before producing anything (a missing input, say)
+        // leaves nothing to redo with the same fields.
+        int pending = result.FailureItemCount > 0 ? result.FailureItemCount : result.Failed && result.Files.Count > 0 ? 1 : 0;
+        string outcome = result.OutcomeUnknown ? NativeRunJournal.UnknownOutcome
+            : result.Cancelled ? NativeRunJournal.CancelledOutcome
+            : result.Failed || pending > 0 ? NativeRunJournal.FailedOutcome
+            : NativeRunJournal.CompletedOutcome;
+        string summary = result.FailureSummary.Length > 0 ? result.FailureSummary
+            : result.Failed ? result.Text.Trim().Split('\n')[0] : "";
+        NativeRunJournal.Record(kind, fields, result.OutDir, result.FinalFiles.Count, pending, summary, outcome, started);
+        // An unknown outcome may already be billed and a cancelled run is the user's choice, so
+        // neither changes what is waiting to be redone.
+        if (!result.Cancelled && !result.OutcomeUnknown)
+        {
+            if (pending > 0)
+            {
+                NativeRetryStore.Remember(kind, fields, pending, summary);
+            }
+            else if (!result.Failed)
+            {
+                NativeRetryStore.Clear(kind);
+            }
+        }
+        string title = OutputFolderNames.TryGetValue(kind, out string? name) ? name : kind;
+        NativeResultLog.Record(kind, title, result.Failed, result.Cancelled, result.OutcomeUnknown, result.FailureItemCount, summary, result.Files, result.Text, DateTimeOffset.Now);
+        if (result.Cancelled || (result.Failed && result.FinalFiles.Count == 0))
+        {
+            return;
+        }
+        string usageKind = kind switch
+        {
+            "main_image" => "img_design",
+            "label_design" => action switch
+            {
+                "自动提取素材" => "label_materials",
+                "调研品类卖点" => "label_research",
+                _ => result.Semantics == NativeTaskSemantics.Candidates ? "label_candidates" : kind
+            },
+            _ => kind
+        };
+        DateTimeOffset completed = DateTimeOffset.UtcNow;
+        try
+        {
+            _usage.RecordCompletedTask(DashboardPreferences.CurrentIdentity(), usageKind, result.FinalFiles, completed);
+            (long images, long texts) = NativeUsageStore.CountForReport(usageKind, result.FinalFiles);
+            string session = App.CurrentUser?.SessionToken ?? "";
+            if (images > 0)
+            {
+                UsageReporter.Report(session, "image", images, 0, completed);
+            }
+            if (texts > 0)
+            {
+                UsageReporter.Report(session, "text", 0, texts, completed);
+            }
+        }
+        catch (Exception ex) when (ex is ArgumentException or IOException)
+        {
+            // Kinds the ledger does not count (analysis, the shop mover) and a busy ledger end here.
+            AppLog.Exception("usage-ledger", ex);
+        }
     }
 
     private BusinessApi Api()

@@ -1,6 +1,5 @@
 using ObneTec.Client.Models;
 using ObneTec.Client.Services;
-using ObneTec.Client.Windows;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 namespace ObneTec.Client.Views;
 
 using ObneTec.Client.Services;
-using HandyControl.Data;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

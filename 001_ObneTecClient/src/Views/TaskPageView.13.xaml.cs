@@ -78,11 +78,11 @@ namespace ObneTec.Client.Views
             {
                 var livePath = ExtractSavedImagePath(message);
                 if (livePath is not null)
-                    AddLiveResultImage(livePath);
+                    PushLiveResultFile(livePath);
                 else if (_uiKind == "detail_replace")
                 {
                     var deliveredPath = ResolveDetailDeliveredPath(message);
-                    if (deliveredPath is not null) AddLiveResultImage(deliveredPath);
+                    if (deliveredPath is not null) PushLiveResultFile(deliveredPath);
                     else SweepDetailOutputForNewDelivery(message);
                 }
             }
@@ -261,7 +261,7 @@ namespace ObneTec.Client.Views
                     _ => "生成候选",
                 }
                 : null;
-            await RunTaskAsync(labelAction);
+            await SubmitAsync(labelAction);
         }
 
         private bool ValidateRequired(IReadOnlyDictionary<string, string> fields)

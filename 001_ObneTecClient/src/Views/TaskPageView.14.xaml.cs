@@ -12,6 +12,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
+using ObneTec.Client.Models;
 using ObneTec.Client.Services;
 using Microsoft.Win32;
 

@@ -14,7 +14,6 @@ using System.Windows.Shapes;
 using System.Windows.Media.Imaging;
 using System.Text.RegularExpressions;
 using ObneTec.Client.Services;
-using ObneTec.Client.ViewModels;
 using WpfPath = System.Windows.Shapes.Path;
 using Window = System.Windows.Window;
 using MessageBox = System.Windows.MessageBox;

@@ -121,7 +121,7 @@ namespace ObneTec.Client.Views
             _logAutoScroll = true;
             _logScrollTimer.Start();
             _cts = new CancellationTokenSource();
-            _runningTask = ExecuteWithGuardAsync(fields, _cts.Token);
+            _runningTask = RunAsync(fields, _cts.Token);
             await _runningTask;
         }
 

@@ -1,12 +1,10 @@
 using System.Collections.Concurrent;
-using ObneTec.Client.FakeImage;
 using ObneTec.Client.Services;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using ObneTec.Client.ViewModels;
 using Microsoft.Win32;
 using Panel = System.Windows.Controls.Panel;
 using TextBox = System.Windows.Controls.TextBox;

@@ -24,7 +24,6 @@ using StackPanel = System.Windows.Controls.StackPanel;
 using ComboBox = System.Windows.Controls.ComboBox;
 using UserControl = System.Windows.Controls.UserControl;
 using WrapPanel = System.Windows.Controls.WrapPanel;
-using ObneTec.Client.ViewModels;
 using MessageBox = System.Windows.MessageBox;
 
 namespace ObneTec.Client.Views

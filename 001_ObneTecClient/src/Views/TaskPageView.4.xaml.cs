@@ -200,7 +200,7 @@ public partial class TaskPageView : UserControl
                 };
                 // Each iteration of the foreach gets its own `action`, so each button runs its own
                 // task name.
-                button.Click += async (_, _) => await RunTaskAsync(action);
+                button.Click += async (_, _) => await SubmitAsync(action);
                 actions.Children.Add(button);
                 _labelActionButtons.Add(button);
             }
@@ -233,7 +233,7 @@ public partial class TaskPageView : UserControl
                 MinWidth = 92,
                 Margin = new Thickness(10, 0, 0, 0)
             };
-            _labelPasteButton.Click += async (_, _) => await RunTaskAsync(PasteStepAction);
+            _labelPasteButton.Click += async (_, _) => await SubmitAsync(PasteStepAction);
         }
 
         // 结果卡：标题改成「生成结果列表」（选择务必点结果卡里的稿子，防混淆）+ 右栏空状态引导

@@ -120,12 +120,12 @@ public partial class TaskPageView : UserControl
             return;
         }
         // These two fields hold the redo state only while this call runs. The finally block clears
-        // them even if RunTaskAsync throws, so a later normal run does not pick up the old fields.
+        // them even if SubmitAsync throws, so a later normal run does not pick up the old fields.
         _redoSource = pending;
         _pendingFieldsOverride = pending.Fields;
         try
         {
-            await RunTaskAsync(null);
+            await SubmitAsync(null);
         }
         finally
         {
@@ -325,7 +325,7 @@ public partial class TaskPageView : UserControl
 
         // ToDictionary throws if two editors share a label, so labels must be unique within a
         // form.
-        var blocksByLabel = _editors.ToDictionary(e => e.Definition.Label, e => FieldElements(e));
+        var blocksByLabel = _editors.ToDictionary(e => e.Definition.Label, e => bai(e));
         var listedLabels = new HashSet<string>(groups.SelectMany(g => g.Item2));
 
         TextBlock GroupHeader(string text) => new TextBlock
@@ -454,15 +454,15 @@ public partial class TaskPageView : UserControl
         {
             return;
         }
-        foreach (var label in spec.Hidden)
+        foreach (var label in spec.HiddenLabels)
         {
             HideField(label);
         }
-        foreach (var (leftLabel, rightLabel) in spec.Pairs)
+        foreach (var (leftLabel, rightLabel) in spec.OptionPairs)
         {
             PairFields(leftLabel, rightLabel);
         }
-        foreach (var (label, width, height, option) in spec.Compacts)
+        foreach (var (label, width, height, option) in spec.ListPreviews)
         {
             CompactUpload(_editors.FirstOrDefault(e => e.Definition.Label == label), width, height, option, false);
         }

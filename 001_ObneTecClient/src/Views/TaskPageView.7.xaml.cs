@@ -20,8 +20,8 @@ public partial class TaskPageView : UserControl
         var sectionTitle = FormPanel.Children.OfType<TextBlock>().FirstOrDefault(t => t.Text == "任务参数");
         if (sectionTitle != null) sectionTitle.Visibility = Visibility.Collapsed;
 
-        CompactUpload(_editors.FirstOrDefault(e => e.Definition.Label == "产品图路径"), 120, 120, uniformHeightWithSibling: true, narrowLeftColumn: true);
-        CompactUpload(_editors.FirstOrDefault(e => e.Definition.Label == "场景图路径"), 300, 120, uniformHeightWithSibling: true, narrowLeftColumn: true);
+        CompactUpload(_editors.FirstOrDefault(e => e.Definition.Label == "产品图路径"), 120, 120, buttonsRight: true, pushRight: true);
+        CompactUpload(_editors.FirstOrDefault(e => e.Definition.Label == "场景图路径"), 300, 120, buttonsRight: true, pushRight: true);
 
         // The scene drop zone's scroll viewers keep a minimum height that would push the compacted
         // 120-high zone taller; zeroing it lets the zone match the product-image zone beside it.

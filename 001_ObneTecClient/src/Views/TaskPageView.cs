@@ -25,7 +25,6 @@ using DataObject = System.Windows.DataObject;
 using DragDropEffects = System.Windows.DragDropEffects;
 using DragEventArgs = System.Windows.DragEventArgs;
 using HandyControl.Controls;
-using HandyControl.Data;
 using Clipboard = System.Windows.Clipboard;
 using Image = System.Windows.Controls.Image;
 using MessageBox = System.Windows.MessageBox;
@@ -47,7 +46,6 @@ namespace ObneTec.Client.Views
     {
         private readonly PageDef _def;
         private readonly string _uiKind;
-        private readonly ObservableCollection<string> _logs;
         private KernelClient? _kernel;
         private CancellationTokenSource? _cts;
         private Task? _runningTask;
@@ -225,59 +223,8 @@ namespace ObneTec.Client.Views
         private bool HasDynamicOptions => _def.Fields.Any(f => IsRemoteOptionsKey(f.OptionsKey) || f.OptionsKey == "template_styles");
 
         /// <summary>
-        /// Passing null as the UI kind makes the page fall back to the kind declared on the page
-        /// definition.
+        /// MainWindow's form; a null mode builds the page itself, with its sub-pages where the kind has them.
         /// </summary>
         public TaskPageView(KernelClient kernel, PageDef def) : this(kernel, def, null) { }
-        public TaskPageView(KernelClient kernel, PageDef def, string? uiKind)
-        {
-            InitializeComponent();
-            _kernel = kernel;
-            _def = def;
-            _uiKind = uiKind ?? def.UiKind;
-            // When the registry entry for this UI kind has a single main area, the sub-menu panel
-            // is hidden for the whole life of the page.
-            if (UiRegistry.TryGet(_uiKind, out var re) && re.Main == HeroPolicy.Single) SubMenuPanel.Visibility = Visibility.Collapsed;
-            TxtTitle.Text = def.Name;
-            TxtDesc.Text = def.Description;
-            // This runs before the page logs are attached, so it cannot rely on _logs being set.
-            CacheNativeTemplateLibrary();
-            // The log collection belongs to the process-wide service and is keyed by page id, so a
-            // newly created view for the same page shows the log lines already collected.
-            _logs = KernelProcessService.Instance.GetPageLogs(def.Id);
-            LogList.ItemsSource = _logs;
-            ((INotifyCollectionChanged)_logs).CollectionChanged += (_, _) => ScheduleLogAutoScroll();
-            // This assigns the same value as the assignment above, so _uiKind does not change
-            // here.
-            _uiKind = uiKind ?? def.UiKind;
-            // When the UI kind is not registered, _prodProfile stays null, and the log mode,
-            // result tab and left-log flags below all turn off.
-            UiRegistry.TryGet(_uiKind, out _prodProfile);
-            // The log is fixed for any registered log mode other than Standard, so a LeftOpen
-            // profile is fixed as well.
-            _logFixed = _prodProfile is not null && _prodProfile.Log != LogMode.Standard;
-            _useResultTabs = _prodProfile is not null && _prodProfile.Bottom != BottomArea.Standard;
-            _useCandidateSidebar = SecondaryUi.IsSidebarPage(_uiKind);
-            _logOnLeft = _prodProfile?.Log == LogMode.LeftOpen;
-            // The form column layout is worked out again on every size change of the content host.
-            _content.SizeChanged += (_, _) => ApplyFormColumns();
-            // The square-preview handler is only stored here and is not attached to any event in
-            // this constructor.
-            _squarePreviewHandler = (_, _) => ApplySquarePreviewSizing();
-            // The form is built while the two timers are still unassigned, so any path inside it
-            // that touches _progressTimer or _logScrollTimer would find null.
-            ApplyUiForm(-1, false);
-            // Indeterminate progress is redrawn ten times a second while this timer runs.
-            _progressTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
-            _progressTimer.Tick += (_, _) => UpdateIndeterminateProgress();
-            // Background priority lets the scroll wait until input and rendering work have been
-            // handled, so a burst of new log lines leads to one scroll and not one scroll per
-            // line.
-            _logScrollTimer = new DispatcherTimer(DispatcherPriority.Background)
-            {
-                Interval = TimeSpan.FromMilliseconds(120)
-            };
-            _logScrollTimer.Tick += LogScrollTimerTick;
-        }
     }
 }
