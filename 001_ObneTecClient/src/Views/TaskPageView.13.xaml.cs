@@ -381,7 +381,7 @@ namespace ObneTec.Client.Views
             var count = 1;
             // The first key that parses as a positive integer sets the count. Keys later in the
             // list are ignored, and the count defaults to 1.
-            foreach (var key in new[] { "稿数", "张数", "图片数量", "生成张数", "套数", "数量", "图片数", "瓶数" })
+            foreach (var key in new[] { "稿数", "张数", "图片数量", "生成张数", "套数", "数量", "图片数", "瓶数", "生成数量", "规格数量" })
                 if (fields.TryGetValue(key, out var raw) && int.TryParse(raw.Trim(), out var n) && n > 0)
                 { count = n; break; }
             if (kind == "_analysis" || kind == "product_analysis") return an;
