@@ -7,5 +7,6 @@ public static partial class AccountServer
     {
         MapAuth(group, store);
         MapBilling(group, store);
+        MapPdd(group, store);
     }
 }

@@ -35,6 +35,7 @@ public static partial class UpdateServer
                 : Results.NotFound();
         });
         MapModels(group);
+        MapPddRuntime(group);
     }
 
     static partial void MapModels(RouteGroupBuilder group);

@@ -2,6 +2,10 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using Xunit;
+
+// The API classes share one signed-in user (App.CurrentUser), so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ObneTecClient.Tests;
 
@@ -22,8 +26,9 @@ public static class StandInHost
         DataRoot = Path.Combine(Path.GetTempPath(), "obnetec-tests-" + Environment.ProcessId);
         Directory.CreateDirectory(DataRoot);
         // The client keeps its files under the user's folders: these point them into the test's own folder.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(DataRoot, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(DataRoot, "data"));
+        // (GetFolderPath answers "" for a folder that doesn't exist, so they are made first.)
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(DataRoot, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(DataRoot, "data")).FullName);
         Environment.SetEnvironmentVariable("OBNETEC_LOG_DIR", Path.Combine(DataRoot, "logs"));
 
         var listener = new TcpListener(IPAddress.Loopback, 0);

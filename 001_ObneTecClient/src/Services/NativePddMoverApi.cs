@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -1026,7 +1027,7 @@ public sealed class NativePddMoverApi
             ok => ok ? "铺货店登录成功" : "铺货店未登录（超时或未完成扫码）");
 
     // -------------------- 店铺登录校验与注册 --------------------
-    public async Task<bool?> VerifyLoginAsync(string profile, Action<string>? log, CancellationToken ct)
+    public async Task<bool?> VerifyLoginAsync(string profile, Action<string>? log = null, CancellationToken ct = default)
     {
         var r = await RunStepAsync("verify_login.py", new[] { profile }, log, ct,
             _ => "检查店铺登录状态").ConfigureAwait(false);
@@ -1213,6 +1214,14 @@ public sealed class NativePddMoverApi
         // actually moved.
         return RunStepAsync("migrate_full.py", new[] { Math.Max(0, limit).ToString() }, log, ct,
             ok => ok ? $"搬运完成 {limit} 个（{(PublishMode == "draft" ? "草稿" : "上架")}）" : "搬运未全部完成");
+    }
+
+    /// <summary>Moves these collected goods; the saved ones are those the runtime's log reports saved.</summary>
+    public async Task<(PddStepResult Result, IReadOnlyList<string> Saved)> MigrateAsync(IReadOnlyList<string> gids, Action<string>? log, CancellationToken ct)
+    {
+        var since = DateTime.UtcNow.AddSeconds(-2);
+        var result = await MigrateAsync(gids.Count, log, ct).ConfigureAwait(false);
+        return (result, ReadMigrateSaved(since).Where(gids.Contains).Distinct().ToList());
     }
 
     // -------------------- 运费模板 --------------------

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -1000,6 +1001,27 @@ public partial class PddMoverView : UserControl
     {
         try { File.Delete(Path.Combine(_api.ToolRoot, "data", "target_store_info.json")); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+    }
+
+    /// <summary>
+    /// 扫码前清掉该登录档的本机登录态：结束占着它的浏览器，剥掉凭证文件，删掉铺货店信息与运费缓存。
+    /// 凭证还删不掉（文件被占用）时返回 false，不出二维码。
+    /// </summary>
+    private async Task<bool> ClearLoginStateAsync(string profile)
+    {
+        var dir = Path.Combine(_api.ToolRoot, "data", "profiles", profile);
+        await Task.Run(() =>
+        {
+            NativePddMoverApi.KillProcessesUsingProfile(dir);
+            StripCredentialFiles(dir);
+        });
+        TryDeleteTargetStoreInfo();
+        DropFreightCache();
+        RefreshTargetState();
+        if (!File.Exists(Path.Combine(dir, ".pdd_auth_state.json")) && !File.Exists(Path.Combine(dir, "LOGGED_IN.flag"))) return true;
+        SetStatus("✗ 旧的登录信息清不掉（文件被占用）", "关掉正在运行的浏览器窗口后再点一次");
+        Log("旧的铺货店登录信息清不掉（文件被占用），未出二维码。");
+        return false;
     }
 
     /// <summary>铺货店「重新扫码」：准备好运行体后清掉本机登录态，再出二维码。</summary>

@@ -1,0 +1,97 @@
+using ObneTec.Client;
+using ObneTec.Client.Services;
+using Xunit;
+
+namespace ObneTecClient.Tests;
+
+/// <summary>
+/// The shop mover through NativePddMoverApi: the runtime comes from the stand-in's update server (stubs/PddRuntime),
+/// the per-item billing from the account stand-in.
+/// </summary>
+public class PddMoverTests
+{
+    private static int _next;
+    private readonly NativePddMoverApi _api = new();
+
+    // A signed-in account with the stand-in's 100-point sign-up bonus, as App holds it after login.
+    private static async Task SignInAsync()
+    {
+        var phone = "137" + (Environment.ProcessId % 10_000).ToString("D4") + Interlocked.Increment(ref _next).ToString("D4");
+        using var doc = await SignInTests.RegisterAsync(phone, "secret1");
+        App.CurrentUser = new UserContext { Username = phone, SessionToken = doc.RootElement.GetProperty("session_token").GetString()!, Points = -1 };
+    }
+
+    private async Task<string> ReadySourceAsync()
+    {
+        Assert.True(await _api.EnsureReadyAsync(null, CancellationToken.None), NativePddMover.LastRunnerStatus);
+        var login = await _api.LoginSourceAsync(null, CancellationToken.None);
+        Assert.True(login.Ok, string.Join("\n", login.Lines));
+        return _api.LoadCurrentStore();
+    }
+
+    [Fact]
+    public async Task ListsTheSourceShopPageByPage()
+    {
+        Assert.Equal("示例家居旗舰店", await ReadySourceAsync());
+        var first = await _api.FetchSourcePagesAsync(1, 0, null, CancellationToken.None);
+        Assert.Equal(5, first.Items.Count);
+        Assert.False(first.End);
+        var rest = await _api.FetchSourcePagesAsync(1, 1, null, CancellationToken.None);
+        Assert.Equal(new[] { "100000000006", "100000000007" }, rest.Items.Select(i => i.Gid));
+        Assert.True(rest.End);
+    }
+
+    [Fact]
+    public async Task CollectingIsChargedAndAFailedItemIsRefunded()
+    {
+        await SignInAsync();
+        await ReadySourceAsync();
+        var pre = await NativePddMoverApi.BillAsync("100000000001", "precheck", CancellationToken.None);
+        Assert.True(pre.Ok, pre.Message);
+        var bill = await NativePddMoverApi.BillAsync("100000000001", "charge", CancellationToken.None);
+        Assert.Equal(20, bill.Charged);
+        Assert.True((await _api.ScrapeAsync("100000000001", null, CancellationToken.None)).Ok);
+        Assert.Equal(80, App.CurrentUser!.Points);
+
+        // This item's page is gone: the collect fails and its charge comes back, once.
+        Assert.Equal(20, (await NativePddMoverApi.BillAsync("100000000004", "charge", CancellationToken.None)).Charged);
+        Assert.False((await _api.ScrapeAsync("100000000004", null, CancellationToken.None)).Ok);
+        var refund = await NativePddMoverApi.RefundAsync("100000000004");
+        Assert.Equal(20, refund.Charged);
+        Assert.Equal(80, App.CurrentUser!.Points);
+        Assert.False((await NativePddMoverApi.RefundAsync("100000000004")).Ok);
+    }
+
+    [Fact]
+    public async Task TheBatchStopsWhenPointsRunOut()
+    {
+        await SignInAsync();
+        var charged = 0;
+        var last = "";
+        foreach (var gid in Enumerable.Range(1, 7).Select(i => "1000000000" + i.ToString("D2")))
+        {
+            var bill = await NativePddMoverApi.BillAsync(gid, "charge", CancellationToken.None);
+            if (!bill.Ok) { last = bill.Code; break; }
+            charged++;
+        }
+        Assert.Equal(5, charged);
+        Assert.Equal("insufficient_points", last);
+        Assert.Equal(0, App.CurrentUser!.Points);
+    }
+
+    [Fact]
+    public async Task TargetLoginStateIsReadFromTheProfileFiles()
+    {
+        Assert.True(await _api.EnsureReadyAsync(null, CancellationToken.None));
+        var login = await _api.LoginTargetAsync(null, CancellationToken.None);
+        Assert.True(login.Ok, string.Join("\n", login.Lines));
+        var (logged, loginAt, expiresAt) = _api.TargetLoginState();
+        Assert.True(logged);
+        Assert.NotNull(loginAt);
+        Assert.InRange((expiresAt!.Value - DateTime.Now).TotalHours, 71, 73);
+        Assert.Equal(("示例铺货店", "pdd_seller_01"), _api.ReadTargetStoreInfo());
+        Assert.True(await _api.VerifyLoginAsync("1001"));
+        _api.ClearTargetLoginFlag();
+        Assert.False(_api.TargetLoginState().Logged);
+    }
+}
