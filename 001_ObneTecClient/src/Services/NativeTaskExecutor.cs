@@ -398,7 +398,7 @@ public sealed class NativeTaskExecutor
         DateTimeOffset completed = DateTimeOffset.UtcNow;
         try
         {
-            _usage.RecordCompletedTask(DashboardPreferences.CurrentIdentity(), usageKind, result.FinalFiles, completed);
+            _usage.RecordCompletedTask(DashboardPreferences.CurrentIdentity() ?? "", usageKind, result.FinalFiles, completed);
             (long images, long texts) = NativeUsageStore.CountForReport(usageKind, result.FinalFiles);
             string session = App.CurrentUser?.SessionToken ?? "";
             if (images > 0)
