@@ -427,11 +427,12 @@ public sealed class NativeTaskExecutor
         => new(r.Text, r.Files, r.ReviewFiles, r.OutputDirectory, r.Failures.Count > 0 || r.ReviewFiles.Count > 0, r.Cancelled, r.Failures.Any(f => f.RequestState == BusinessRequestState.OutcomeUnknown))
         {
             Semantics = NativeTaskSemantics.Image,
-            FinalFiles = r.Files
+            FinalFiles = r.Files,
+            FailureItemCount = r.Failures.Count
         };
 
     private static NativeTaskResult FromWatermark(NativeWatermarkRemovalResult r, string outDir)
-        => new(r.Text, r.Files, Array.Empty<string>(), r.OutputDirectory, r.HasFailures) { Semantics = NativeTaskSemantics.Image, FinalFiles = r.Files };
+        => new(r.Text, r.Files, Array.Empty<string>(), r.OutputDirectory, r.HasFailures) { Semantics = NativeTaskSemantics.Image, FinalFiles = r.Files, FailureItemCount = r.Failures.Count };
 
     /// <summary>
     /// Skipped items are counted neither as uncertain nor in the summary; the summary lists at most

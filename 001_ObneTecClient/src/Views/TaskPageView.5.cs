@@ -11,6 +11,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using ObneTec.Client.Services;
+using ObneTec.Client.Tools;
 
 namespace ObneTec.Client.Views;
 
