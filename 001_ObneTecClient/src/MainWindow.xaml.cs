@@ -106,6 +106,21 @@ public partial class MainWindow : Window
 
     private void BtnRecharge_Click(object sender, RoutedEventArgs e) => OpenRechargeDialog();
 
+    private void BtnAccount_Click(object sender, RoutedEventArgs e) => OpenForUser(user => new AccountWindow(user));
+    private void BtnWelfare_Click(object sender, RoutedEventArgs e) => OpenForUser(user => new WelfareWindow(user));
+    private void BtnNews_Click(object sender, RoutedEventArgs e) => OpenForUser(user => new NewsWindow(user));
+    private void BtnFeedback_Click(object sender, RoutedEventArgs e) => OpenForUser(user => new FeedbackWindow(user));
+
+    /// <summary>Opens a signed-in user's window; the top bar is refreshed when it closes (rename, points).</summary>
+    private void OpenForUser(Func<UserContext, Window> create)
+    {
+        if (App.CurrentUser is not { } user) return;
+        var window = create(user);
+        window.Owner = this;
+        window.Closed += (_, _) => ShowPoints();
+        window.Show();
+    }
+
     /// <summary>The signed-in recharge: the server's point tiers, then the pay window.</summary>
     public async void OpenRechargeDialog()
     {
