@@ -5,5 +5,9 @@ public static partial class AccountServer
 {
     public static void Map(RouteGroupBuilder group, Store store)
     {
+        MapPoints(group, store);
+        MapWelfare(group, store);
+        MapNews(group, store);
+        MapFeedback(group, store);
     }
 }

@@ -11,6 +11,7 @@ var store = new Store();
 
 app.MapGet("/health", () => "ok");
 AccountServer.Map(app.MapGroup("/account").AddEndpointFilter(Signing.Filter), store);
+AccountServer.MapMedia(app.MapGroup("/media"), store);
 AiServer.Map(app.MapGroup("/ai").AddEndpointFilter(Signing.Filter), store);
 ShareProxy.Map(app.MapGroup("/share"), store);
 UpdateServer.Map(app.MapGroup("/update"));
