@@ -15,13 +15,11 @@ public static partial class AccountServer
     private static string[] Images(JsonElement body) => body.TryGetProperty("images", out var a) && a.ValueKind == JsonValueKind.Array
         ? a.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.String).Select(e => e.GetString()!).ToArray() : [];
 
-    private static string Text(JsonElement body, string name) => body.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()!.Trim() : "";
-
     private static void MapFeedback(RouteGroupBuilder group, Store store)
     {
         group.MapPost("/feedback_upload", async (HttpContext http) =>
         {
-            if (store.BySession(http.Request.Query["session_token"]) is null) return SignedOut();
+            if (store.BySession(http.Request.Query["session_token"]) is null) return Unauthorized();
             var boundary = HeaderUtilities.RemoveQuotes(MediaTypeHeaderValue.Parse(http.Request.ContentType).Boundary).Value;
             var reader = new MultipartReader(boundary ?? "", new MemoryStream((byte[])http.Items["body"]!));
             while (await reader.ReadNextSectionAsync() is { } section)
@@ -29,19 +27,19 @@ public static partial class AccountServer
                 if (!ContentDispositionHeaderValue.TryParse(section.ContentDisposition, out var disposition) || disposition.Name.Value?.Trim('"') != "image") continue;
                 using var bytes = new MemoryStream();
                 await section.Body.CopyToAsync(bytes);
-                if (bytes.Length == 0) return Refuse("图片为空");
+                if (bytes.Length == 0) return Fail("图片为空");
                 var name = $"fb-{Guid.NewGuid():N}{Path.GetExtension(disposition.FileName.Value?.Trim('"'))}";
                 lock (store.Gate) store.Uploads[name] = (bytes.ToArray(), section.ContentType ?? "application/octet-stream");
                 return Results.Json(new { ok = true, url = MediaUrl(http, name) });
             }
-            return Refuse("缺少图片");
+            return Fail("缺少图片");
         });
 
         group.MapPost("/feedback_submit", (HttpContext http) =>
         {
-            if (Caller(http, store, out var body) is not { } user) return SignedOut();
-            var (title, content) = (Text(body, "title"), Text(body, "content"));
-            if (title.Length == 0 || content.Length == 0) return Refuse("标题和内容不能为空");
+            if (Caller(http, store, out var body) is not { } user) return Unauthorized();
+            var (title, content) = (Str(body, "title").Trim(), Str(body, "content").Trim());
+            if (title.Length == 0 || content.Length == 0) return Fail("标题和内容不能为空");
             lock (store.Gate)
             {
                 var session = new FeedbackSession(store.Feedback.Count + 1, user, title);
@@ -54,7 +52,7 @@ public static partial class AccountServer
 
         group.MapPost("/feedback_sessions", (HttpContext http) =>
         {
-            if (Caller(http, store, out _) is not { } user) return SignedOut();
+            if (Caller(http, store, out _) is not { } user) return Unauthorized();
             lock (store.Gate)
                 return Results.Json(new
                 {
@@ -69,10 +67,10 @@ public static partial class AccountServer
 
         group.MapPost("/feedback_session", (HttpContext http) =>
         {
-            if (Caller(http, store, out var body) is not { } user) return SignedOut();
+            if (Caller(http, store, out var body) is not { } user) return Unauthorized();
             lock (store.Gate)
             {
-                if (Own(store, user, Id(body)) is not { } s) return Refuse("会话不存在", "not_found");
+                if (Own(store, user, Id(body)) is not { } s) return Fail("会话不存在", "not_found");
                 var messages = s.Messages.Select(m => new { from = m.From, content = m.Content, images = m.Images, created_at = m.At.ToString(Stamp) }).ToList();
                 foreach (var m in s.Messages) m.Read = true;
                 return Results.Json(new { ok = true, row = new { id = s.Id, title = s.Title, status = s.Resolved ? "resolved" : "open", messages } });
@@ -81,13 +79,13 @@ public static partial class AccountServer
 
         group.MapPost("/feedback_append", (HttpContext http) =>
         {
-            if (Caller(http, store, out var body) is not { } user) return SignedOut();
-            var content = Text(body, "content");
-            if (content.Length == 0) return Refuse("内容不能为空");
+            if (Caller(http, store, out var body) is not { } user) return Unauthorized();
+            var content = Str(body, "content").Trim();
+            if (content.Length == 0) return Fail("内容不能为空");
             lock (store.Gate)
             {
-                if (Own(store, user, Id(body)) is not { } s) return Refuse("会话不存在", "not_found");
-                if (s.Resolved) return Refuse("该反馈已解决，如有新问题请新建反馈", "resolved");
+                if (Own(store, user, Id(body)) is not { } s) return Fail("会话不存在", "not_found");
+                if (s.Resolved) return Fail("该反馈已解决，如有新问题请新建反馈", "resolved");
                 s.Messages.Add(new FeedbackMessage("user", content, Images(body), DateTime.Now) { Read = true });
                 return Results.Json(new { ok = true });
             }
@@ -95,10 +93,10 @@ public static partial class AccountServer
 
         group.MapPost("/feedback_resolve", (HttpContext http) =>
         {
-            if (Caller(http, store, out var body) is not { } user) return SignedOut();
+            if (Caller(http, store, out var body) is not { } user) return Unauthorized();
             lock (store.Gate)
             {
-                if (Own(store, user, Id(body)) is not { } s) return Refuse("会话不存在", "not_found");
+                if (Own(store, user, Id(body)) is not { } s) return Fail("会话不存在", "not_found");
                 s.Resolved = true;
                 return Results.Json(new { ok = true });
             }
@@ -106,10 +104,10 @@ public static partial class AccountServer
 
         group.MapPost("/feedback_session_delete", (HttpContext http) =>
         {
-            if (Caller(http, store, out var body) is not { } user) return SignedOut();
+            if (Caller(http, store, out var body) is not { } user) return Unauthorized();
             lock (store.Gate)
             {
-                if (Own(store, user, Id(body)) is not { } s) return Refuse("会话不存在", "not_found");
+                if (Own(store, user, Id(body)) is not { } s) return Fail("会话不存在", "not_found");
                 s.Deleted = true;
                 return Results.Json(new { ok = true });
             }
@@ -117,7 +115,7 @@ public static partial class AccountServer
 
         group.MapPost("/feedback_unread", (HttpContext http) =>
         {
-            if (Caller(http, store, out _) is not { } user) return SignedOut();
+            if (Caller(http, store, out _) is not { } user) return Unauthorized();
             lock (store.Gate)
                 return Results.Json(new { ok = true, count = store.Feedback.Where(s => s.Owner == user && !s.Deleted).Sum(s => s.Messages.Count(m => !m.Read)) });
         });

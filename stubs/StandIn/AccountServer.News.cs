@@ -29,7 +29,7 @@ public static partial class AccountServer
     {
         group.MapPost("/site_news", (HttpContext http) =>
         {
-            if (Caller(http, store, out _) is null) return SignedOut();
+            if (Caller(http, store, out _) is null) return Unauthorized();
             return Results.Json(new
             {
                 ok = true,
@@ -40,9 +40,9 @@ public static partial class AccountServer
 
         group.MapPost("/site_news_detail", (HttpContext http) =>
         {
-            if (Caller(http, store, out var body) is null) return SignedOut();
+            if (Caller(http, store, out var body) is null) return Unauthorized();
             var id = body.TryGetProperty("id", out var i) && i.ValueKind == JsonValueKind.Number && i.TryGetInt32(out var n) ? n : 0;
-            if (Articles.FirstOrDefault(a => a.Id == id) is not { } article) return Refuse("文章不存在或未发布", "not_found");
+            if (Articles.FirstOrDefault(a => a.Id == id) is not { } article) return Fail("文章不存在或未发布", "not_found");
             return Results.Json(new
             {
                 ok = true,

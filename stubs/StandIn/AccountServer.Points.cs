@@ -11,18 +11,14 @@ public static partial class AccountServer
     private static User? Caller(HttpContext http, Store store, out JsonElement body)
     {
         body = Signing.Json(http);
-        return store.BySession(body.TryGetProperty("session_token", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString() : null);
+        return store.BySession(Str(body, "session_token"));
     }
-
-    private static IResult SignedOut() => Results.Json(new { ok = false, code = "unauthorized", error = "登录已失效，请重新登录" });
-
-    private static IResult Refuse(string error, string code = "") => Results.Json(new { ok = false, code, error });
 
     private static void MapPoints(RouteGroupBuilder group, Store store)
     {
         group.MapPost("/points_log", (HttpContext http) =>
         {
-            if (Caller(http, store, out var body) is not { } user) return SignedOut();
+            if (Caller(http, store, out var body) is not { } user) return Unauthorized();
             const int size = 10;
             List<PointsEntry> log;
             lock (store.Gate) log = user.Log.AsEnumerable().Reverse().ToList();

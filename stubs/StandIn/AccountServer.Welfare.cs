@@ -47,7 +47,7 @@ public static partial class AccountServer
     {
         group.MapPost("/welfare", (HttpContext http) =>
         {
-            if (Caller(http, store, out _) is not { } user) return SignedOut();
+            if (Caller(http, store, out _) is not { } user) return Unauthorized();
             lock (store.Gate)
             {
                 var (streak, start) = Streak(user);
@@ -76,10 +76,10 @@ public static partial class AccountServer
 
         group.MapPost("/checkin", (HttpContext http) =>
         {
-            if (Caller(http, store, out _) is not { } user) return SignedOut();
+            if (Caller(http, store, out _) is not { } user) return Unauthorized();
             lock (store.Gate)
             {
-                if (!user.CheckinDays.Add(Today)) return Refuse("今天已经签到过了", "already_checked");
+                if (!user.CheckinDays.Add(Today)) return Fail("今天已经签到过了", "already_checked");
                 store.Credit(user, CheckinPoints, "checkin");
                 var rewards = PayMilestones(store, user);
                 return Results.Json(new { ok = true, points = user.Points, streak = Streak(user).Streak, rewards });
@@ -88,14 +88,14 @@ public static partial class AccountServer
 
         group.MapPost("/checkin_makeup", (HttpContext http) =>
         {
-            if (Caller(http, store, out var body) is not { } user) return SignedOut();
+            if (Caller(http, store, out var body) is not { } user) return Unauthorized();
             var text = body.TryGetProperty("date", out var d) && d.ValueKind == JsonValueKind.String ? d.GetString() : null;
-            if (!DateOnly.TryParseExact(text, "yyyy-MM-dd", out var date)) return Refuse("日期格式不正确");
+            if (!DateOnly.TryParseExact(text, "yyyy-MM-dd", out var date)) return Fail("日期格式不正确");
             lock (store.Gate)
             {
-                if (date >= Today || date.Year != Today.Year || date.Month != Today.Month) return Refuse("只能补签本月已过去的日期");
-                if (user.CheckinDays.Contains(date)) return Refuse("这一天已经签到过了");
-                if (MakeupCards(user) <= 0) return Refuse("本月补签卡已用完", "no_makeup_card");
+                if (date >= Today || date.Year != Today.Year || date.Month != Today.Month) return Fail("只能补签本月已过去的日期");
+                if (user.CheckinDays.Contains(date)) return Fail("这一天已经签到过了");
+                if (MakeupCards(user) <= 0) return Fail("本月补签卡已用完", "no_makeup_card");
                 user.CheckinDays.Add(date);
                 user.MakeupUsed.Add(date);
                 var rewards = PayMilestones(store, user);
@@ -105,12 +105,12 @@ public static partial class AccountServer
 
         group.MapPost("/wheel_draw", (HttpContext http) =>
         {
-            if (Caller(http, store, out _) is not { } user) return SignedOut();
+            if (Caller(http, store, out _) is not { } user) return Unauthorized();
             lock (store.Gate)
             {
                 if (user.WheelDraws.Count(d => DateOnly.FromDateTime(d.At) == Today) >= WheelDailyLimit)
-                    return Refuse($"今日 {WheelDailyLimit} 次抽奖已用完，明天再来", "wheel_daily_limit");
-                if (!store.TryCharge(user, WheelCost, "wheel_cost")) return Refuse("积分不足，无法抽奖", "insufficient_points");
+                    return Fail($"今日 {WheelDailyLimit} 次抽奖已用完，明天再来", "wheel_daily_limit");
+                if (!store.TryCharge(user, WheelCost, "wheel_cost")) return Fail("积分不足，无法抽奖", "insufficient_points");
                 var prize = Prizes[Random.Shared.Next(Prizes.Length)];
                 if (prize.Points > 0) store.Credit(user, prize.Points, "wheel_prize");
                 user.WheelDraws.Add(new WheelDraw(DateTime.Now, prize.Name, prize.Points));
