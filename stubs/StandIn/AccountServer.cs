@@ -7,6 +7,7 @@ public static partial class AccountServer
     {
         MapAuth(group, store);
         MapBilling(group, store);
+        MapPdd(group, store);
         MapProfile(group, store);
         MapPoints(group, store);
         MapWelfare(group, store);
