@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using ObneTec.Client.ViewModels;
 using HandyControl.Controls;
 using WpfInputs = System.Windows.Input;
 

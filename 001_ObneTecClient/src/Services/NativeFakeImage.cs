@@ -72,6 +72,20 @@ public sealed class NativeFakeImage
         return Task.Run(() => ExecuteCoreAsync(snapshot, api, outDir, log, progress, ct));
     }
 
+    /// <summary>
+    /// NativeTaskExecutor's call form. The run keeps its own rounds and download timeout, so the
+    /// attempt count, timeout and step flag are not used; progress is handed on in 0..100, as the
+    /// executor expects, and each delivered file is announced once the run ends.
+    /// </summary>
+    public async Task<NativeFakeImageResult> GenerateAsync(IReadOnlyDictionary<string, string> fields, string outDir, BusinessApi api,
+        int attempts, int timeoutSeconds, bool steps, Action<string>? log, Action<double>? progress, CancellationToken ct,
+        Action<string, string>? backfill = null, Action<string>? onFile = null)
+    {
+        var result = await ExecuteAsync(fields, api, outDir, text => log?.Invoke(text), value => progress?.Invoke(value * 100), ct).ConfigureAwait(false);
+        foreach (var file in result.Files) onFile?.Invoke(file);
+        return result;
+    }
+
     private static async Task<NativeFakeImageResult> ExecuteCoreAsync(
         IReadOnlyDictionary<string, string> fields, BusinessApi api, string outDir,
         Action<string> log, Action<double> progress, CancellationToken ct)

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using ObneTec.Client.Models;
 
@@ -161,10 +162,10 @@ public static class NativeMainImageEndToEnd
         return new NativeMainImageDesignResult(
             files,
             "端到端模板库（提示词：" + Path.GetFileName(promptPath) + "）",
-            credentialsInvalidationOutcomeUnknown: false,
-            outputDirectory: outDir,
-            note: "端到端一次成图完成",
-            failureMessages: failures)
+            Cancelled: false,
+            OutputDirectory: outDir,
+            Text: "端到端一次成图完成",
+            FailureMessages: failures)
         {
             UnknownMessages = unknowns
         };
