@@ -141,7 +141,10 @@ public sealed class NativePictureDesign
         int timeoutSeconds, List<string> review, Action<string>? onFile, CancellationToken ct)
     {
         if (images.Count == 0) throw new BusinessApiException("云端未返回图片；不自动重提。", "empty_image_response", BusinessRequestState.OutcomeUnknown);
-        var batch = await BusinessImages.DownloadAsync(images, directory, TimeSpan.FromSeconds(timeoutSeconds), ct).ConfigureAwait(false);
+        // Each call downloads into its own folder: parallel items finishing in the same second would
+        // otherwise pick the same download name.
+        var batch = await BusinessImages.DownloadAsync(images, Path.Combine(Path.GetTempPath(), "obnetec_images_" + Guid.NewGuid().ToString("N")),
+            TimeSpan.FromSeconds(timeoutSeconds), ct).ConfigureAwait(false);
         ct.ThrowIfCancellationRequested();
         if (!batch.Items.Any(item => item.Succeeded))
             throw new IOException("已出图，下载或验证失败（" + batch.Items.FirstOrDefault()?.ErrorCode + "）；不重新出图。");
