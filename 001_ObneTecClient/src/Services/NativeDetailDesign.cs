@@ -3,14 +3,12 @@ using System.IO;
 namespace ObneTec.Client.Services;
 
 /// <summary>
-/// 详情页设计：每张参考详情页先识图读出文案与元素，再按本单产品、品牌、容量与包装配色重画同样版式的一张，
-/// 云端直出，本地不做像素加工。主模板来自云端 detail_design，空白即拦截。随机发货时第三张图是包装B。
+/// 详情页设计：每张参考详情页一次出图——由出图模型读出参考页的文案与元素，按本单产品、品牌、容量与包装配色
+/// 重画同样版式的一张，云端直出，本地不做像素加工（每张只计一次出图）。主模板来自云端 detail_design，空白即拦截。
+/// 随机发货时第三张图是包装B。
 /// </summary>
 public sealed class NativeDetailDesign
 {
-    private const string ReadQuestion = "这是一张电商详情页参考图。逐条列出页面上的全部文案（标题、卖点、参数、步骤、角标，原文照抄）和画面元素" +
-        "（产品摆放、场景、人物、图标、装饰、配色），最后一行写这一页的卖点角度。只写看得到的，不要推测。";
-
     /// <summary>
     /// NativeTaskExecutor's call form: <paramref name="downloadTimeoutSeconds"/> bounds each
     /// download, the backfill slot is not used by this kind, and progress is reported in 0..100.
@@ -43,18 +41,15 @@ public sealed class NativeDetailDesign
             (brand.Length > 0 ? $"品牌：参考页上的旧品牌一律换成「{brand}」。" : "品牌：参考页上的旧品牌名与 logo 一律去掉，不写任何品牌。") +
             (capacity.Length > 0 ? $"容量：统一写作「容量 {capacity}」。" : "容量：按产品包装上印的净含量，统一用「容量」表述，读不到就不写。") +
             "整页配色取本单产品包装的主色，不沿用参考页的配色。" +
-            "\n第一张：参考详情页（版式、文案结构与卖点角度）。第二张：产品图（唯一的产品事实来源）。" +
+            "\n第一张：参考详情页——逐条读出它的文案（标题、卖点、参数、步骤、角标）与画面元素，按本单产品改写后照同样版式与卖点角度重画。" +
+            "第二张：产品图（唯一的产品事实来源）。" +
             (random ? "第三张：产品图B；页面按「两种包装随机发货」展示，左为第二张、右为第三张，不得互换。" : "");
         string[] images = random ? [product, productB] : [product];
         Log($"开始详情页设计：参考 {references.Length} 张，保存到 {outDir}");
         var review = new List<string>();
         var outcomes = await NativePictureDesign.RunBatchAsync(references.Length, NativePictureDesign.Concurrency(fields), async index =>
         {
-            var reference = references[index];
-            var read = await api.ChatAsync([await BusinessChatMessage.VisionAsync(ReadQuestion, [reference], ct).ConfigureAwait(false)],
-                "multimodal", cancellationToken: ct).ConfigureAwait(false);
-            var prompt = template + "\n\n【参考页读出的文案与元素（按本单产品改写后重画）】\n" + read.Content.Trim() + facts;
-            var generated = await api.GenerateImagesAsync(prompt, [reference, .. images], "1024x1536", "replace", config.ProxyTimeoutSeconds, null, null, ct).ConfigureAwait(false);
+            var generated = await api.GenerateImagesAsync(template + facts, [references[index], .. images], "1024x1536", "replace", config.ProxyTimeoutSeconds, null, null, ct).ConfigureAwait(false);
             return await NativePictureDesign.SaveAsync(generated.Images.Take(1).ToArray(), outDir, $"详情页_{index + 1:00}",
                 downloadTimeoutSeconds, review, onFile, ct).ConfigureAwait(false);
         }, Log, value => progress?.Invoke(value), ct).ConfigureAwait(false);
