@@ -95,6 +95,7 @@ public partial class MainWindow : Window
     /// <summary>The view for a page; a page whose view is not in this build says so.</summary>
     private FrameworkElement CreateView(PageDef def) => def.Kind switch
     {
+        "ai_chat" => new Views.AssistantView(),
         _ => new TextBlock
         {
             Text = def.Title + "：此页面暂未接入",

@@ -1,9 +1,133 @@
+using System.Buffers.Binary;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
 namespace StandIn;
 
-/// <summary>The AI service's endpoints (client_config, llm_proxy), under /ai.</summary>
+/// <summary>
+/// Stand-in for the AI service, under /ai. client_config answers from ai_config.json beside the stand-in (the prompt
+/// keys and option lists the client reads). llm_proxy answers at once (no task polling): chat text is computed from
+/// the request's messages, images are derived from the request's reference images (the prompt written into the
+/// image file). Each call is charged from the account store's balance; a short balance is refused.
+/// </summary>
 public static class AiServer
 {
+    // The client's own defaults for what a call costs (PointCosts).
+    private const long ImageCost = 100, ChatCost = 50, AnalysisCost = 100;
+
     public static void Map(RouteGroupBuilder group, Store store)
     {
+        group.MapPost("/client_config", () =>
+        {
+            var path = Path.Combine(AppContext.BaseDirectory, "ai_config.json");
+            var config = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(path))!;
+            config["ok"] = JsonSerializer.SerializeToElement(true);
+            return Results.Json(config);
+        });
+
+        group.MapPost("/llm_proxy", (HttpContext http) =>
+        {
+            var body = Signing.Json(http);
+            var user = store.BySession(Str(body, "session_token"));
+            if (user is null) return Results.Json(new { ok = false, code = "unauthorized", error = "登录已失效，请重新登录" }, statusCode: 401);
+            var kind = Str(body, "kind");
+            var func = Str(body, "func");
+            if (kind is "text" or "multimodal" or "多模态")
+            {
+                if (!body.TryGetProperty("messages", out var messages) || messages.ValueKind != JsonValueKind.Array || messages.GetArrayLength() == 0)
+                    return Results.Json(new { ok = false, code = "invalid_messages", error = "消息为空" }, statusCode: 400);
+                var cost = func == "product_analysis" ? AnalysisCost : ChatCost;
+                if (!store.TryCharge(user, cost, "AI " + func)) return Short(user, cost);
+                return Results.Json(new { ok = true, content = Reply(messages, kind, func), model_used = "standin-chat", model_id = 1, points = user.Points });
+            }
+            if (kind == "image")
+            {
+                var prompt = Str(body, "prompt");
+                var references = body.TryGetProperty("image_paths", out var paths) && paths.ValueKind == JsonValueKind.Array
+                    ? paths.EnumerateArray().Select(p => p.GetString() ?? "").Where(p => p.StartsWith("data:", StringComparison.Ordinal)).ToList()
+                    : new List<string>();
+                var images = references.Count == 0 ? new List<byte[]> { SolidPng(prompt) } : references.Take(1).Select(r => Derive(Convert.FromBase64String(r[(r.IndexOf(',') + 1)..]), prompt)).ToList();
+                if (!store.TryCharge(user, ImageCost * images.Count, "AI 出图")) return Short(user, ImageCost * images.Count);
+                return Results.Json(new { ok = true, urls = images.Select(i => (i[0] == 0xFF ? "data:image/jpeg;base64," : "data:image/png;base64,") + Convert.ToBase64String(i)).ToArray(), model_used = "standin-image", model_id = 2, points = user.Points });
+            }
+            return Results.Json(new { ok = false, code = "invalid_kind", error = "不支持的任务类型：" + kind }, statusCode: 400);
+        });
+    }
+
+    private static IResult Short(User user, long cost) =>
+        Results.Json(new { ok = false, code = "insufficient_points", error = $"积分余额不足：本次需要 {cost} 积分，当前 {user.Points} 积分。", points = user.Points }, statusCode: 402);
+
+    private static string Str(JsonElement e, string name) =>
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+
+    /// <summary>The reply: what was asked (message and image count), then the last user turn's text.</summary>
+    private static string Reply(JsonElement messages, string kind, string func)
+    {
+        var images = 0;
+        var lastUser = "";
+        foreach (var m in messages.EnumerateArray())
+        {
+            var text = new StringBuilder();
+            if (m.TryGetProperty("content", out var c) && c.ValueKind == JsonValueKind.String) text.Append(c.GetString());
+            else if (c.ValueKind == JsonValueKind.Array)
+                foreach (var part in c.EnumerateArray())
+                    if (Str(part, "type") == "image_url") images++;
+                    else text.Append(Str(part, "text"));
+            if (Str(m, "role") == "user") lastUser = text.ToString();
+        }
+        return $"【{func}·{kind}】收到 {messages.GetArrayLength()} 条消息" + (images > 0 ? $"、{images} 张图片" : "") + "。\n" + lastUser.Trim();
+    }
+
+    /// <summary>The reference image with the prompt written into it (a PNG text chunk, or a JPEG comment).</summary>
+    private static byte[] Derive(byte[] image, string prompt)
+    {
+        var note = Encoding.UTF8.GetBytes("prompt\0" + prompt);
+        if (image.Length > 33 && image[0] == 0x89 && image[1] == 'P')
+            return [.. image[..33], .. Chunk("tEXt", note), .. image[33..]];
+        if (image.Length > 2 && image[0] == 0xFF && image[1] == 0xD8)
+        {
+            var length = (ushort)Math.Min(note.Length + 2, ushort.MaxValue);
+            return [0xFF, 0xD8, 0xFF, 0xFE, (byte)(length >> 8), (byte)length, .. note[..(length - 2)], .. image[2..]];
+        }
+        return SolidPng(prompt);
+    }
+
+    /// <summary>A 64×64 PNG in a colour taken from the prompt, for a request without a reference image.</summary>
+    private static byte[] SolidPng(string prompt)
+    {
+        var rgb = SHA256.HashData(Encoding.UTF8.GetBytes(prompt));
+        var raw = new byte[64 * (1 + 64 * 3)];
+        for (var y = 0; y < 64; y++)
+            for (var x = 0; x < 64; x++)
+                Array.Copy(rgb, 0, raw, y * (1 + 64 * 3) + 1 + x * 3, 3);
+        using var packed = new MemoryStream();
+        using (var z = new System.IO.Compression.ZLibStream(packed, System.IO.Compression.CompressionLevel.Optimal)) z.Write(raw);
+        var header = new byte[13];
+        BinaryPrimitives.WriteInt32BigEndian(header, 64);
+        BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), 64);
+        header[8] = 8; header[9] = 2;
+        return [0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A, .. Chunk("IHDR", header), .. Chunk("IDAT", packed.ToArray()), .. Chunk("IEND", [])];
+    }
+
+    private static byte[] Chunk(string type, byte[] data)
+    {
+        var chunk = new byte[12 + data.Length];
+        BinaryPrimitives.WriteInt32BigEndian(chunk, data.Length);
+        Encoding.ASCII.GetBytes(type).CopyTo(chunk, 4);
+        data.CopyTo(chunk, 8);
+        BinaryPrimitives.WriteUInt32BigEndian(chunk.AsSpan(8 + data.Length), Crc32(chunk.AsSpan(4, 4 + data.Length)));
+        return chunk;
+    }
+
+    private static uint Crc32(ReadOnlySpan<byte> data)
+    {
+        var crc = 0xFFFFFFFFu;
+        foreach (var b in data)
+        {
+            crc ^= b;
+            for (var k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320u & (uint)-(int)(crc & 1));
+        }
+        return ~crc;
     }
 }

@@ -41,6 +41,8 @@ public sealed partial class BusinessApi
             {throw new BusinessApiException($"读取结果超时。{ProxyHint}","request_timeout",lost);}
             catch(Exception ex) when(ex is HttpRequestException or IOException)
             {throw new BusinessApiException($"读取结果中断。{ProxyHint}","transport_error",lost);}
+            catch(InvalidDataException)
+            {throw new BusinessApiException("响应内容超出上限。","invalid_response",lost,(int)response.StatusCode);}
             if(!LooksLikeJson(bytes,out var head))
                 throw new BusinessApiException(head.Length>0?$"服务器回了非 JSON：{head}":$"服务器返回空内容（HTTP {(int)response.StatusCode}）。","invalid_response",response.IsSuccessStatusCode?lost:BusinessRequestState.Rejected,(int)response.StatusCode);
             if(!RequestSigner.VerifyResponse(response,bytes))
@@ -49,9 +51,12 @@ public sealed partial class BusinessApi
             {
                 using var doc=JsonDocument.Parse(bytes);
                 var root=doc.RootElement.Clone();
-                // An error status with a JSON body goes on to EnsureOk, which reads its code.
-                if(!response.IsSuccessStatusCode&&root.ValueKind!=JsonValueKind.Object)
-                    throw new BusinessApiException($"请求未被接受（HTTP {(int)response.StatusCode}）。","http_error",BusinessRequestState.Rejected,(int)response.StatusCode);
+                // An object, whatever the status, goes on to EnsureOk, which reads its code; EnsureOk
+                // can't read anything else.
+                if(root.ValueKind!=JsonValueKind.Object)
+                    throw response.IsSuccessStatusCode
+                        ?new BusinessApiException("响应格式异常（不是 JSON 对象）。","invalid_response",lost,(int)response.StatusCode)
+                        :new BusinessApiException($"请求未被接受（HTTP {(int)response.StatusCode}）。","http_error",BusinessRequestState.Rejected,(int)response.StatusCode);
                 return root;
             }
             catch(JsonException)

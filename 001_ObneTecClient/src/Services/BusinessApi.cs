@@ -20,8 +20,10 @@ namespace ObneTec.Client.Services;
 public sealed partial class BusinessApi : IDisposable
 {
     public sealed record BusinessChatModelInfo(string Name, string Model, string Kind);
-    private static readonly Uri Primary=new("https://www.service.example/api/");
-    private static readonly Uri Relay=new("https://api.service.example/hkapi/");
+    // OBNETEC_BUSINESS_BASE points both channels at another AI service (the stand-in, say).
+    private static readonly string? BaseOverride=Environment.GetEnvironmentVariable("OBNETEC_BUSINESS_BASE") is {Length:>0} b?b:null;
+    private static readonly Uri Primary=new(BaseOverride??"https://www.service.example/api/");
+    private static readonly Uri Relay=new(BaseOverride??"https://api.service.example/hkapi/");
     private static readonly Uri DirectBase=new("https://api.service.example/hkapi/");
     // 直连通道校验证书时使用的域名。
     private const string DirectHost="api.service.example";

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Runtime.CompilerServices;
 
 namespace ObneTec.Client.Services;
 
@@ -26,8 +27,19 @@ public sealed class NativeProductAnalysis
         };
         // Returns the reply text as-is, with no check that it follows the three-part layout the
         // prompt asks for.
-        var result = await api.ChatAsync(messages, responseFormat: "text", context: "product_analysis", progress: progress, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var result = await api.ChatAsync(messages, kind: "text", function: "product_analysis", progress: progress, cancellationToken: cancellationToken).ConfigureAwait(false);
         return result.Content;
+    }
+
+    /// <summary>
+    /// The task executor's form: the product and options come from the page's fields (the analysis
+    /// page's one field holds the product), and the report arrives as one chunk.
+    /// </summary>
+    public async IAsyncEnumerable<string> AnalyzeAsync(IReadOnlyDictionary<string, string> fields, BusinessApi api, Action<string>? log, [EnumeratorCancellation] CancellationToken ct = default)
+    {
+        string Field(string fallback, params string[] keys) => keys.Select(k => fields.TryGetValue(k, out var v) ? v.Trim() : "").FirstOrDefault(v => v.Length > 0) ?? fallback;
+        yield return await AnalyzeAsync(Field("", "产品名", "产品名称", "搜索关键词（留空=全部）"), Field(Categories[0], "类目"), Field(Channels[0], "渠道"),
+            Field(Depths[0], "深度", "分析深度"), api, log is null ? null : new Progress<string>(log), ct).ConfigureAwait(false);
     }
 
     /// <summary>

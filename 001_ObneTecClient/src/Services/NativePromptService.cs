@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using ObneTec.Client.Models;
 
@@ -570,11 +571,10 @@ F 细节提醒：装修中这个细节你一定要注意
             });
         var result = await api.ChatAsync(
             messages,
-            outputKind: "text",
-            operation: "promptgen",
-            onProgress: onProgress,
-            cancellationToken: ct,
-            reportProgress: true).ConfigureAwait(false);
+            kind: "text",
+            function: "promptgen",
+            progress: onProgress,
+            cancellationToken: ct).ConfigureAwait(false);
         // 空字符串也得死在这里：成品为空不能当成正常结果交付。
         if (string.IsNullOrWhiteSpace(result.Content))
         {

@@ -195,7 +195,7 @@ public sealed class NativeTaskExecutor
             BusinessChatMessage.Text("system", system),
             BusinessChatMessage.Text("user", "请优化以下原始提示词：\n\n```text\n" + raw + "\n```")
         };
-        BusinessChatResult result = await api.ChatAsync(messages, "text", "optimizer", progress: log == null ? null : new Progress<string>(log), ct: ct).ConfigureAwait(false);
+        BusinessChatResult result = await api.ChatAsync(messages, "text", "optimizer", progress: log == null ? null : new Progress<string>(log), cancellationToken: ct).ConfigureAwait(false);
         progress?.Invoke(1);
         return new NativeTaskResult(result.Content.Trim(), Array.Empty<string>(), Array.Empty<string>(), outDir, false, false) { Semantics = NativeTaskSemantics.Text };
     }
