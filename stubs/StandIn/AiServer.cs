@@ -15,6 +15,7 @@ public static class AiServer
 {
     // The client's own defaults for what a call costs (PointCosts).
     private const long ImageCost = 100, ChatCost = 50, AnalysisCost = 100;
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, int> Calls = new();
 
     public static void Map(RouteGroupBuilder group, Store store)
     {
@@ -30,9 +31,11 @@ public static class AiServer
         {
             var body = Signing.Json(http);
             var user = store.BySession(Str(body, "session_token"));
-            if (user is null) return Results.Json(new { ok = false, code = "unauthorized", error = "登录已失效，请重新登录" }, statusCode: 401);
             var kind = Str(body, "kind");
             var func = Str(body, "func");
+            // One console line per call, so a resend can be seen.
+            Console.WriteLine($"llm_proxy user={user?.Username ?? "-"} call={Calls.AddOrUpdate(user?.Username ?? "-", 1, (_, n) => n + 1)} kind={kind} func={func}");
+            if (user is null) return Results.Json(new { ok = false, code = "unauthorized", error = "登录已失效，请重新登录" }, statusCode: 401);
             if (kind is "text" or "multimodal" or "多模态")
             {
                 if (!body.TryGetProperty("messages", out var messages) || messages.ValueKind != JsonValueKind.Array || messages.GetArrayLength() == 0)

@@ -1,0 +1,61 @@
+using ObneTec.Client.Services;
+using Xunit;
+
+namespace ObneTecClient.Tests;
+
+/// <summary>The AI service's rules that every cloud job rests on, through BusinessApi against the /ai stand-in.</summary>
+public class AiServiceTests
+{
+    private static int _next;
+
+    /// <summary>A new account (100 points from registering) and its session.</summary>
+    internal static async Task<(string Phone, string Token)> SignedInAsync()
+    {
+        var phone = "137" + (Environment.ProcessId % 10_000).ToString("D4") + Interlocked.Increment(ref _next).ToString("D4");
+        using var doc = await SignInTests.RegisterAsync(phone, "secret1");
+        return (phone, doc.RootElement.GetProperty("session_token").GetString()!);
+    }
+
+    private static BusinessChatMessage[] Ask(string text) => [BusinessChatMessage.Text("user", text)];
+
+    [Fact]
+    public async Task AShortBalanceIsRefusedAndNotSentAgain()
+    {
+        var (phone, token) = await SignedInAsync();
+        using var api = new BusinessApi(() => token);
+        await api.ChatAsync(Ask("第一句"));
+        await api.ChatAsync(Ask("第二句"));
+        var refused = await Assert.ThrowsAsync<BusinessApiException>(() => api.ChatAsync(Ask("第三句")));
+        Assert.Equal("insufficient_points", refused.Code);
+        Assert.Equal(BusinessRequestState.Rejected, refused.RequestState);
+        Assert.Contains(" call=3 ", StandInHost.WaitForLine("llm_proxy user=" + phone + " "));
+    }
+
+    [Fact]
+    public async Task ALostSessionIsRecoveredOnceAndTheCallGoesThrough()
+    {
+        var (phone, token) = await SignedInAsync();
+        // Signing in again ends the first session, as a sign-in on another device does.
+        using (var again = await OnlineApi.LoginAsync(phone, "secret1"))
+            Assert.True(again!.RootElement.GetProperty("ok").GetBoolean());
+        var recoveries = 0;
+        BusinessApi.SessionRecovery = async ct =>
+        {
+            recoveries++;
+            using var login = await OnlineApi.LoginAsync(phone, "secret1", ct);
+            token = login!.RootElement.GetProperty("session_token").GetString()!;
+            return true;
+        };
+        try
+        {
+            using var api = new BusinessApi(() => token);
+            var reply = await api.ChatAsync(Ask("会话过期后再问一次"));
+            Assert.Contains("会话过期后再问一次", reply.Content);
+            Assert.Equal(1, recoveries);
+        }
+        finally
+        {
+            BusinessApi.SessionRecovery = null;
+        }
+    }
+}
