@@ -11,7 +11,7 @@ public class AiServiceTests
     /// <summary>A new account (100 points from registering) and its session.</summary>
     internal static async Task<(string Phone, string Token)> SignedInAsync()
     {
-        var phone = "137" + (Environment.ProcessId % 10_000).ToString("D4") + Interlocked.Increment(ref _next).ToString("D4");
+        var phone = "135" + (Environment.ProcessId % 10_000).ToString("D4") + Interlocked.Increment(ref _next).ToString("D4");
         using var doc = await SignInTests.RegisterAsync(phone, "secret1");
         return (phone, doc.RootElement.GetProperty("session_token").GetString()!);
     }
