@@ -1,3 +1,4 @@
+using ObneTec.Client;
 using ObneTec.Client.Services;
 using Xunit;
 
@@ -38,24 +39,28 @@ public class AiServiceTests
         // Signing in again ends the first session, as a sign-in on another device does.
         using (var again = await OnlineApi.LoginAsync(phone, "secret1"))
             Assert.True(again!.RootElement.GetProperty("ok").GetBoolean());
+        // As the client runs it: the signed-in user's token, renewed by a silent sign-in.
+        App.CurrentUser = new UserContext { Username = phone, SessionToken = token };
         var recoveries = 0;
         BusinessApi.SessionRecovery = async ct =>
         {
             recoveries++;
             using var login = await OnlineApi.LoginAsync(phone, "secret1", ct);
-            token = login!.RootElement.GetProperty("session_token").GetString()!;
+            App.CurrentUser.SessionToken = login!.RootElement.GetProperty("session_token").GetString()!;
             return true;
         };
         try
         {
-            using var api = new BusinessApi(() => token);
+            using var api = new BusinessApi(() => App.CurrentUser?.SessionToken ?? "");
             var reply = await api.ChatAsync(Ask("会话过期后再问一次"));
             Assert.Contains("会话过期后再问一次", reply.Content);
             Assert.Equal(1, recoveries);
+            Assert.Equal(50, App.CurrentUser.Points);
         }
         finally
         {
             BusinessApi.SessionRecovery = null;
+            App.CurrentUser = null;
         }
     }
 }
