@@ -226,3 +226,9 @@ public sealed class NativeUsageStore
         public List<string> FinalImageKeys{get;set;}=[];
     }
 }
+
+/// <summary>本机账本里一周（北京时间周一起）的成功任务：合计与逐条记录（新的在前）。</summary>
+public sealed record UsageSnapshot(DateTimeOffset WeekStart, DateTimeOffset WeekEnd, DateTimeOffset RecordedSince,
+    long ImageCount, long TextCount, long SuccessfulTasks, IReadOnlyList<UsageEntry> SuccessfulRows);
+
+public sealed record UsageEntry(string Kind, DateTimeOffset CompletedAtUtc, long ImageCount, long TextCount);
