@@ -5,5 +5,6 @@ public static partial class AccountServer
 {
     public static void Map(RouteGroupBuilder group, Store store)
     {
+        MapUsage(group, store);
     }
 }

@@ -974,8 +974,8 @@ public partial class DashboardView : UserControl
         e.Handled = true;
         // _weatherNow stays null until the first weather display, so an early click gets a toast
         // instead of the window.
-        if (_weatherNow is null) { new ObneTec.Client.Views.BottomToastWindow("天气还没加载完成，稍后再点一次。", 4).Show(); return; }
-        new ObneTec.Client.Views.WeatherHourlyWindow(_weatherNow.CityName, _weatherNow.CityCode, day.Date)
+        if (_weatherNow is null) { new BottomToastWindow("天气还没加载完成，稍后再点一次。", 4).Show(); return; }
+        new WeatherHourlyWindow(_weatherNow.CityName, _weatherNow.CityCode, day.Date)
         { Owner = System.Windows.Window.GetWindow(this) }.Show();
     }
 }
