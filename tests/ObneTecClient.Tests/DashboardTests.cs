@@ -62,6 +62,19 @@ public class DashboardTests
     }
 
     [Fact]
+    public void Usage_TheLocalLedgerFallback_PassesTheDashboardsWeekCheck()
+    {
+        // Monday 00:30 in Beijing is still Sunday in UTC: the ledger must count it in the Beijing week, which is
+        // the week the dashboard checks every snapshot against.
+        var store = new NativeUsageStore(Path.Combine(StandInHost.DataRoot, "usage"));
+        var monday = DashboardCalendar.WeekStart(DashboardCalendar.BeijingNow).AddDays(-7);
+        store.RecordCompletedTask("ledger-user", "fakeimg", [Path.Combine(StandInHost.DataRoot, "a.png"), Path.Combine(StandInHost.DataRoot, "b.png")], monday.AddMinutes(30));
+        var week = store.GetCurrentWeek("ledger-user", monday.AddHours(1));
+        Assert.Equal(DashboardCalendar.WeekStart(monday.AddHours(1)), week.WeekStart);
+        Assert.Equal((2L, 1L), (week.ImageCount, week.SuccessfulTasks));
+    }
+
+    [Fact]
     public void Calendar_BirthdayOnFebruary29_CountsDownToFebruary28InACommonYear()
     {
         var today = new DateTime(2026, 2, 1);
