@@ -5,6 +5,14 @@ public static partial class AccountServer
 {
     public static void Map(RouteGroupBuilder group, Store store)
     {
+        MapAuth(group, store);
+        MapBilling(group, store);
+        MapPdd(group, store);
+        MapProfile(group, store);
+        MapPoints(group, store);
+        MapWelfare(group, store);
+        MapNews(group, store);
+        MapFeedback(group, store);
         MapUsage(group, store);
     }
 }
