@@ -95,6 +95,8 @@ public partial class MainWindow : Window
     /// <summary>The view for a page; a page whose view is not in this build says so.</summary>
     private FrameworkElement CreateView(PageDef def) => def.Kind switch
     {
+        // The dashboard takes a reconnect callback but never calls it.
+        "_home" => new Views.DashboardView(_kernel, () => { }),
         _ => new TextBlock
         {
             Text = def.Title + "：此页面暂未接入",

@@ -62,6 +62,20 @@ public class DashboardTests
     }
 
     [Fact]
+    public async Task Usage_TheServersWeekCountsTheReportedCalls()
+    {
+        var (_, token) = await AccountCentreTests.SignUpAsync();
+        (await OnlineApi.ReportUsageAsync(token, "gpt_image", 2, 0, DateTimeOffset.UtcNow))!.Dispose();
+        using var stat = await OnlineApi.GetMyUsageStatAsync(token);
+        // The dashboard shows the server's numbers only for the current Beijing week, else it reads the local ledger.
+        Assert.Equal(DashboardCalendar.WeekStart(DashboardCalendar.BeijingNow).ToString("yyyy-MM-dd"), stat!.RootElement.GetProperty("week_start").GetString());
+        Assert.Equal(2, stat.RootElement.GetProperty("image_count").GetInt64());
+        var calls = await CallStatService.LoadAsync(token, default);
+        Assert.Equal((7, 1L), (calls!.WeekDays.Count, calls.ImageSuccessToday));
+        Assert.Null(await CallStatService.LoadAsync("no-such-session", default));
+    }
+
+    [Fact]
     public void Usage_TheLocalLedgerFallback_PassesTheDashboardsWeekCheck()
     {
         // Monday 00:30 in Beijing is still Sunday in UTC: the ledger must count it in the Beijing week, which is
