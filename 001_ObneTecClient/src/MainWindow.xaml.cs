@@ -95,6 +95,9 @@ public partial class MainWindow : Window
     /// <summary>The view for a page; a page whose view is not in this build says so.</summary>
     private FrameworkElement CreateView(PageDef def) => def.Kind switch
     {
+        // The dashboard takes a reconnect callback but never calls it.
+        "_home" => new Views.DashboardView(_kernel, () => { }),
+        "_analysis" => new Views.AnalysisView(_kernel),
         "ai_chat" => new Views.AssistantView(),
         _ => new TextBlock
         {

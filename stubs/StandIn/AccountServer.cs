@@ -13,5 +13,6 @@ public static partial class AccountServer
         MapWelfare(group, store);
         MapNews(group, store);
         MapFeedback(group, store);
+        MapUsage(group, store);
     }
 }
