@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Text;
 using ObneTec.Client.Services;
 using Xunit;
 
@@ -50,6 +51,62 @@ public class AiImageTaskTests
             new NativePictureDesign().ReplaceProductAsync(fields, dir, api, 1, 120, null, null, CancellationToken.None));
         Assert.Equal("scene_not_found", refused.Code);
         Assert.Equal(BusinessRequestState.NotSent, refused.RequestState);
+    }
+
+    /// <summary>The stand-in writes the prompt it was given into the image it returns.</summary>
+    private static string PromptIn(string file) => Encoding.UTF8.GetString(File.ReadAllBytes(file));
+
+    [Fact]
+    public async Task DetailDesignRedrawsEachReferencePageForTheBrand()
+    {
+        var (_, token) = await AiServiceTests.SignedInAsync();
+        using var api = new BusinessApi(() => token);
+        var dir = NewDir();
+        var fields = new Dictionary<string, string>
+        {
+            ["产品名称"] = "羽绒服清洁剂", ["品牌名"] = "洁净家", ["新产品图路径"] = Image(dir, "瓶.png"), ["详情页参考图"] = Image(dir, "参考.png"),
+        };
+        var result = await new NativeDetailDesign().DesignAsync(fields, Path.Combine(dir, "out"), api, 180, null, null, CancellationToken.None);
+        Assert.Equal(0, result.FailureCount);
+        var file = Assert.Single(result.Files);
+        Assert.Equal("详情页_01.png", Path.GetFileName(file));
+        Assert.Contains("换成「洁净家」", PromptIn(file));
+    }
+
+    [Fact]
+    public async Task MainImageFromAPromptFileIsOneImageOfThatPrompt()
+    {
+        var (_, token) = await AiServiceTests.SignedInAsync();
+        using var api = new BusinessApi(() => token);
+        var dir = NewDir();
+        var promptFile = Path.Combine(dir, "成品提示词.txt");
+        File.WriteAllText(promptFile, "洗衣房场景主图，主标「一泡就净」");
+        var fields = new Dictionary<string, string> { ["产品图路径"] = Image(dir, "瓶.png"), ["产品名称"] = "洗衣液", ["端到端提示词文件"] = promptFile };
+        var result = await new NativeMainImageDesign().DesignAsync(fields, api, Path.Combine(dir, "out"), null, null, CancellationToken.None);
+        var file = Assert.Single(result.Files);
+        Assert.StartsWith("主图_端到端_", Path.GetFileName(file));
+        Assert.Contains("主标「一泡就净」", PromptIn(file));
+        Assert.Empty(result.FailureMessages);
+    }
+
+    [Fact]
+    public async Task MainImageTakesATemplateFromAPlainTemplateFolder()
+    {
+        var (_, token) = await AiServiceTests.SignedInAsync();
+        // Research and one image cost 150 points: the day's check-in tops up the 100 of registering.
+        using (var checkin = await OnlineApi.CheckinAsync(token)) Assert.True(checkin!.RootElement.GetProperty("ok").GetBoolean());
+        using var api = new BusinessApi(() => token);
+        var dir = NewDir();
+        Image(dir, "模板库/03_主图模板库/清爽.png");
+        File.WriteAllText(Path.Combine(dir, "模板库/03_主图模板库/templates.json"), """{"templates":[{"name":"清爽","style":"清新","sample":"清爽.png"}]}""");
+        var fields = new Dictionary<string, string>
+        {
+            ["产品图路径"] = Image(dir, "瓶.png"), ["产品名称"] = "洗衣液", ["生成数量"] = "1", ["模板库目录"] = Path.Combine(dir, "模板库"),
+        };
+        var result = await new NativeMainImageDesign().DesignAsync(fields, api, Path.Combine(dir, "out"), null, null, CancellationToken.None);
+        var file = Assert.Single(result.Files);
+        Assert.Equal("主图_01.png", Path.GetFileName(file));
+        Assert.Contains("套用模板「清爽」", PromptIn(file));
     }
 
     [Fact]
