@@ -1,9 +1,10 @@
 namespace StandIn;
 
 /// <summary>The update server (manifest, files, model download), under /update.</summary>
-public static class UpdateServer
+public static partial class UpdateServer
 {
     public static void Map(RouteGroupBuilder group)
     {
+        MapModels(group);
     }
 }

@@ -24,6 +24,25 @@ namespace ObneTec.Client.Services
         private const float FullThreshold = 0.3f, CornerThreshold = 0.5f;
         private const int InpaintRadius = 5;
 
+        /// <summary>
+        /// The page's 检测模式 picks the route: AI模型修复 goes to the cloud, OCR自动 and 手动框选 stay on this machine.
+        /// The executor reads progress as 0..100, the routes report 0..1.
+        /// </summary>
+        public Task<NativeWatermarkRemovalResult> RemoveAsync(
+            IReadOnlyDictionary<string, string> fields,
+            string outDir,
+            BusinessApi api,
+            int timeoutSeconds,
+            Action<string>? log,
+            Action<double>? progress,
+            CancellationToken ct)
+        {
+            Action<double>? percent = progress is null ? null : p => progress(p * 100);
+            return Field(fields, "检测模式") == "AI模型修复"
+                ? RunAiAsync(api, fields, outDir, log, percent, ct)
+                : RunAsync(fields, outDir, log, percent, ct);
+        }
+
         public Task<NativeWatermarkRemovalResult> RunAsync(
             IReadOnlyDictionary<string, string> fields,
             string outDir,

@@ -953,7 +953,7 @@ public static class OnlineApi
     }
 
     /// <summary>更新文件托管地址与下载页</summary>
-    public const string UpdateBaseUrl = "https://updates.toolsvc.example/update";
+    public static readonly string UpdateBaseUrl = Environment.GetEnvironmentVariable("OBNETEC_UPDATE_BASE") ?? "https://updates.toolsvc.example/update";
     public const string DownloadPageUrl = "https://updates.toolsvc.example/update/index.html";
 
     /// <summary>版本信息 JSON：主入口 + 备份线</summary>

@@ -29,10 +29,24 @@ namespace ObneTec.Client.Services;
 public sealed class NativeShareResolver
 {
     private const int MaxJsonBytes = 2097152;
-    private static readonly Uri ProxyEndpoint = new("https://www.share-proxy.example/api/doubao_wm");
+    private static readonly Uri ProxyEndpoint = new(Environment.GetEnvironmentVariable("OBNETEC_SHARE_PROXY") ?? "https://www.share-proxy.example/api/doubao_wm");
     private static readonly TimeSpan RegexBudget = TimeSpan.FromSeconds(1);
     private static readonly Regex UrlPattern = new(@"https?://[A-Za-z0-9\-._~:/?#\[\]@!$&'()*+,;=%]+", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, RegexBudget);
     private static readonly Regex BarePattern = new(@"(?<![\w@./-])((?:[A-Za-z0-9](?:[A-Za-z0-9-]*[A-Za-z0-9])?\.)+(?:com|cn|net|org|io|me|co|tv|app|link|xyz|top|vip|online|site|shop|cc|info|biz)/[A-Za-z0-9\-._~:/?#\[\]@!$&'()*+,;=%]+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, RegexBudget);
+
+    /// <summary>
+    /// The executor's entry. The page's 分享链接 is the share when the executor found no share text; with no channel
+    /// chosen the proxy resolves it, as the points estimate assumes. The executor reads progress as 0..100.
+    /// </summary>
+    public Task<NativeShareResult> ResolveAndDownloadAsync(IReadOnlyDictionary<string, string> fields, string outDir, string shareText, int attempts, Action<string>? log, Action<double>? progress, CancellationToken ct)
+    {
+        var joined = fields.ToDictionary(p => p.Key, p => p.Value);
+        joined["share"] = shareText.Length > 0 ? shareText : Field(fields, "分享链接");
+        bool local = Field(fields, "解析通道") == "本机配置" || Field(fields, "解析配置路径").Length > 0;
+        joined.TryAdd("mode", local ? "local_config_download" : "proxy_download");
+        joined.TryAdd("config", Field(fields, "解析配置路径"));
+        return ExecuteAsync(joined, new BusinessApi(() => App.CurrentUser?.SessionToken ?? ""), outDir, log!, p => progress?.Invoke(p * 100), ct);
+    }
 
     public async Task<NativeShareResult> ExecuteAsync(
         IReadOnlyDictionary<string, string> fields,
