@@ -12,7 +12,7 @@ public static partial class UpdateServer
 {
     private const long RmbgBytes = 366_913_548L;
 
-    private static void MapModels(RouteGroupBuilder group)
+    static partial void MapModels(RouteGroupBuilder group)
     {
         group.MapGet("/models/RMBG-2.0.onnx", async (HttpContext http) =>
         {
