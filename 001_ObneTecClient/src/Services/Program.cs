@@ -86,13 +86,13 @@ public sealed class NativeShareResolver
             Log($"已获得 Windows 可清理的无水印直链图集 {media.Images.Count} 张，开始创建任务并下载...");
             var batch = await api.DownloadBusinessImagesAsync(media.Images, outDir, ct).ConfigureAwait(false);
             Report(1);
-            return new(batch.Path, $"去水印图集已下载到：{batch.Path}（{batch.DownloadedCount} 项成功，{batch.FailedCount} 项失败）");
+            return new([batch.Path], $"去水印图集已下载到：{batch.Path}（{batch.DownloadedCount} 项成功，{batch.FailedCount} 项失败）", batch.FailedCount);
         }
 
         Log("已获得 Windows 可清理的无水印直链，开始创建任务并下载...");
         var video = await api.DownloadNativeShareVideoAsync(media.Video, outDir, ct).ConfigureAwait(false);
         Report(1);
-        return new(video.Path, $"去水印视频已下载到：{video.Path}（{NativePreviewMedia.ToFileSize(video.Size)}）\n来源：{video.SourceHost}");
+        return new([video.Path], $"去水印视频已下载到：{video.Path}（{NativePreviewMedia.ToFileSize(video.Size)}）\n来源：{video.SourceHost}", 0);
     }
 
     public static string ExtractShareUrl(string text)
