@@ -570,7 +570,7 @@ public static class DetailSeam
         return rows;
     }
 
-    private static SeamJoin? TryJoin(
+    internal static SeamJoin? TryJoin(
         byte[] upper, int width, int upperHeight, byte[] lower, int lowerHeight)
     {
         // 条件 1：切缝两侧的行差不得明显大于图内相邻行差
@@ -933,3 +933,18 @@ public static class DetailSeam
         }
     }
 }
+
+/// <summary>One page of a seam pair: its index, whether it is the upper page, and the joint they share.</summary>
+public sealed record SeamHint(int Index, bool IsUpper, SeamJoin Join);
+
+/// <summary>The package's run across the cut, in pixels of a row <paramref name="Width"/> wide; Ratio is the cross-cut row difference over the in-image one.</summary>
+public sealed record SeamJoin(int Width, int Left, int Right, double Ratio)
+{
+    public double LeftPercent => Left * 100.0 / Width;
+    public double RightPercent => Right * 100.0 / Width;
+    public double SpanPercent => (Right - Left) * 100.0 / Width;
+}
+
+/// <summary>What a splice did: drifts before and after (percent of the width), and the text for the log.</summary>
+public sealed record SeamSpliceReport(
+    bool Changed, double DriftLeft, double DriftRight, double CheckDriftLeft, double CheckDriftRight, bool Severe, string Text);

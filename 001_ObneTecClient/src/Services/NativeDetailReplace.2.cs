@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using ObneTec.Client.Controls;
 
 namespace ObneTec.Client.Services;
 
@@ -467,6 +466,7 @@ public sealed partial class NativeDetailReplace
             { log($"产品参考图[{tag}]：量到的框过小（{cropW}x{cropH}），按原图发送。"); return product; }
             var crop = new CroppedBitmap(bitmap, new Int32Rect(left, top, cropW, cropH));
             crop.Freeze();
+            Directory.CreateDirectory(work);
             var path = Path.Combine(work, $"产品参考_{tag}_{Guid.NewGuid():N}.png");
             var encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(crop));

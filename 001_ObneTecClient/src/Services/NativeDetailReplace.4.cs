@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using ObneTec.Client.Services.Epl;
 
 namespace ObneTec.Client.Services;
 
 public sealed partial class NativeDetailReplace
 {
-    private sealed partial class RunContext {
+    private sealed partial class ReplaceBatch {
         internal bool IsRandomTemplate(Job j) {
             return String.Equals(Path.GetFullPath(j.Path), Path.GetFullPath(randomTemplate), StringComparison.OrdinalIgnoreCase);
         }
@@ -139,15 +138,17 @@ public sealed partial class NativeDetailReplace
             };
         }
         internal sealed class IdentifyClosure {
-            public RunContext owner;
+            public ReplaceBatch owner;
             public int index;
             internal async Task<IdentifyResult> IdentifyUnlessCachedAsync() {
                 IdentifyResult identifyResult;
                 // Identification is skipped, returning null, as soon as any input-*.png exists in
                 // the work directory.
-                if (!owner.gbd.work.GetFiles("input-*.png").Any<FileInfo>())
+                if (!new DirectoryInfo(owner.gbd.work).GetFiles("input-*.png").Any<FileInfo>())
                 {
-                    identifyResult = await IdentifyAsync(owner.gbd.api, owner.gbd.jobs[index].Path, owner.gbd.ct).ConfigureAwait(false);
+                    await owner.identifyGate.WaitAsync(owner.gbd.ct).ConfigureAwait(false);
+                    try { identifyResult = await IdentifyAsync(owner.gbd.jobs[index], owner.mode, owner.randomEnabled, owner.gbd.api, owner.gbd.ct, owner.gbd.gba).ConfigureAwait(false); }
+                    finally { owner.identifyGate.Release(); }
                 }
                 else
                 {

@@ -34,6 +34,11 @@ public sealed partial class NativeDetailReplace
                 if (Volatile.Read(ref pointsStopped) == 1)
                 {
                     results.Add(Failure(slot.current, new BusinessApiException("积分余额不足，本批次已自动停止；本项未提交、未扣费。", "insufficient_points", BusinessRequestState.Rejected, null, null)));
+                    lock (scope.gate)
+                    {
+                        scope.items.AddRange(results);
+                        done += group.Length;
+                    }
                     continue;
                 }
 
@@ -444,7 +449,7 @@ public sealed partial class NativeDetailReplace
                                     scope.ct,
                                     box == null || box.Length != 4 ? default((int, int, int, int)?) : (box[0], box[1], box[2], box[3]),
                                     random ? null : product,
-                                    TrackSwapRetry).ConfigureAwait(false);
+                                    CountSwapMiss).ConfigureAwait(false);
                             }
                         }
                     }

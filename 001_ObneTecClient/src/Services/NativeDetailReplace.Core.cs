@@ -17,6 +17,20 @@ namespace ObneTec.Client.Services
     public sealed partial class NativeDetailReplace
     {
         /// <summary>
+        /// The executor's entry for detail_replace. timeoutSeconds is the executor's default; the
+        /// batch takes its request timeouts from the service's configuration. progress runs 0–100.
+        /// </summary>
+        public Task<NativeDetailReplaceResult> ReplaceAsync(
+            IReadOnlyDictionary<string, string> fields,
+            string outDir,
+            BusinessApi api,
+            int timeoutSeconds,
+            Action<string>? log,
+            Action<double>? progress,
+            CancellationToken ct)
+            => ExecuteCoreAsync(fields, api, outDir, log ?? (_ => { }), progress ?? (_ => { }), ct);
+
+        /// <summary>
         /// Runs one detail-page batch end to end. Operational failures never escape: every job
         /// without an item gets a failure item, so the result always has at least one entry per
         /// job, and a single placeholder entry when no job was collected.
@@ -49,7 +63,7 @@ namespace ObneTec.Client.Services
                 }
 
                 ct.ThrowIfCancellationRequested();
-                Dictionary<int, SeamHint> seams = DetailSeam.Index(jobs.Select(job => job.Path).ToList(), log, ct);
+                IReadOnlyDictionary<int, SeamHint> seams = DetailSeam.Index(jobs.Select(job => job.Path).ToList(), log, ct);
                 string mode = Field(fields, "处理模式");
                 if (mode.Length == 0 || mode == "智能换瓶")
                 {
@@ -172,24 +186,19 @@ namespace ObneTec.Client.Services
 
                 // Configuration, geometry, tint and references are built lazily, once, under
                 // ExecutionAndPublication. Copy-only batches and batches that never need them do
-                // no work, and concurrent workers share one instance.
-                Lazy<Task<BusinessConfiguration>> config = new Lazy<Task<BusinessConfiguration>>(LoadConfigurationAsync, LazyThreadSafetyMode.ExecutionAndPublication);
-                Lazy<ProductGeometry> productGeometry = new Lazy<ProductGeometry>(MeasureProductGeometry, LazyThreadSafetyMode.ExecutionAndPublication);
-                Lazy<string> productTint = new Lazy<string>(ReadProductTint, LazyThreadSafetyMode.ExecutionAndPublication);
-                Lazy<Task<string>> productReference = new Lazy<Task<string>>(PrepareProductReferenceAsync, LazyThreadSafetyMode.ExecutionAndPublication);
-                Lazy<Task<string>> productBReference = new Lazy<Task<string>>(PrepareProductBReferenceAsync, LazyThreadSafetyMode.ExecutionAndPublication);
-                // Shared worker state. next starts at -1, so the first claim yields group 0. done
-                // and okImages are reset between rounds.
-                int next = -1;
-                int done = 0;
-                int okImages = 0;
-                var swapMisses = new Dictionary<int, int>();
-                var swapRetried = new System.Collections.Concurrent.ConcurrentDictionary<int, byte>();
-                var swapMissGate = new object();
-                int pointsStopped = 0;
-                long[] batchMs = new long[2]; // [随机发货判定毫秒, 包装判定与原瓶占位毫秒]
-                int measuredBoxes = 0; // 识别探针量到展示包装占位的页数
-                var countedPages = new HashSet<int>();
+                // no work, and concurrent workers share one instance. The workers share the rest of
+                // this batch's state through run.
+                var run = new ReplaceBatch
+                {
+                    scope = new Scope { fields = fields, api = api, ct = ct, gate = gate, jobs = jobs, items = items, directory = directory, work = work, Log = log, Report = progress },
+                    mode = mode, randomEnabled = randomEnabled, copyOnly = copyOnly, size = size, brand = brand,
+                    product = product, productB = productB, randomTemplate = randomTemplate, seams = seams,
+                };
+                run.config = new Lazy<Task<BusinessConfiguration>>(run.LoadConfigurationAsync, LazyThreadSafetyMode.ExecutionAndPublication);
+                run.productGeometry = new Lazy<ProductGeometry>(run.MeasureProduct, LazyThreadSafetyMode.ExecutionAndPublication);
+                run.productTint = new Lazy<string>(run.BuildTintLock, LazyThreadSafetyMode.ExecutionAndPublication);
+                run.productReference = new Lazy<Task<string>>(run.PrepareProductA, LazyThreadSafetyMode.ExecutionAndPublication);
+                run.productBReference = new Lazy<Task<string>>(run.PrepareProductB, LazyThreadSafetyMode.ExecutionAndPublication);
                 var batchWatch = System.Diagnostics.Stopwatch.StartNew();
                 // Maps an upper seam page to the page right after it. Only such neighbours can
                 // become a two-page group.
@@ -197,11 +206,10 @@ namespace ObneTec.Client.Services
                 // Pairs are formed only with original size and a product image. Copy-only batches
                 // and resized output always stay single.
                 bool isPair = !copyOnly && size == "原图尺寸" && product.Length > 0;
-                var pairMergeBanned = new HashSet<int>();
-                var groups = new List<int[]>();
+                var groups = run.groups;
                 for (int i = 0; i < jobs.Count; i++)
                 {
-                    if (isPair && spliceSeams.TryGetValue(i, out int partner) && partner == i + 1 && partner < jobs.Count && jobs[i].Error is null && jobs[partner].Error is null && !RandomByName(jobs[i].Path) && !RandomByName(jobs[partner].Path) && CanMerge(i, partner))
+                    if (isPair && spliceSeams.TryGetValue(i, out int partner) && partner == i + 1 && partner < jobs.Count && jobs[i].Error is null && jobs[partner].Error is null && !RandomByName(jobs[i].Path) && !RandomByName(jobs[partner].Path) && run.CanMergePair(i, partner))
                     {
                         groups.Add(new[] { i, partner });
                         // Skips the partner, so a page never belongs to two groups.
@@ -213,20 +221,18 @@ namespace ObneTec.Client.Services
                     }
                 }
 
-                Task<IdentifyResult>[] identifyTasks = Array.Empty<Task<IdentifyResult>>();
-                // Identification has its own 4-slot limit, separate from the 1–4 render
-                // concurrency.
-                var identifyGate = new SemaphoreSlim(4, 4);
+                // Identification has its own 4-slot limit (run.identifyGate), separate from the 1–4
+                // render concurrency.
                 if (!copyOnly && jobs.Count > 0)
                 {
                     // Paired pages are not identified up front. The task array is sized by job
                     // count and leaves null slots, so those pages can be identified later if they
                     // are split for retry.
                     var eligible = groups.Where(group => group.Length == 1).Select(group => group[0]).ToHashSet();
-                    identifyTasks = new Task<IdentifyResult>[jobs.Count];
+                    run.identifyTasks = new Task<IdentifyResult>[jobs.Count];
                     foreach (int eligibleIndex in eligible)
                     {
-                        identifyTasks[eligibleIndex] = IdentifyJobAsync(eligibleIndex);
+                        run.identifyTasks[eligibleIndex] = run.StartIdentify(eligibleIndex);
                     }
                 }
 
@@ -235,13 +241,13 @@ namespace ObneTec.Client.Services
                 for (int round = 1; ; round++)
                 {
                     // Never starts more workers than there are groups. Min(3, 2) starts 2.
-                    await Task.WhenAll(Enumerable.Range(0, Math.Min(concurrency, groups.Count)).Select(WorkerAsync)).ConfigureAwait(false);
-                    if (Volatile.Read(ref pointsStopped) == 1 || ct.IsCancellationRequested)
+                    await Task.WhenAll(Enumerable.Range(0, Math.Min(concurrency, run.groups.Count)).Select(run.RunForIndexAsync)).ConfigureAwait(false);
+                    if (Volatile.Read(ref run.pointsStopped) == 1 || ct.IsCancellationRequested)
                     {
                         break;
                     }
 
-                    var uncovered = groups.Where(IsUncovered).ToList();
+                    var uncovered = run.groups.Where(run.AnyRedoable).ToList();
                     if (uncovered.Count == 0 || round >= 3)
                     {
                         break;
@@ -249,7 +255,7 @@ namespace ObneTec.Client.Services
 
                     // Failed pairs are split before retrying. The seam splice below only joins
                     // groups that are still pairs.
-                    uncovered = uncovered.SelectMany(SplitForRetry).ToList();
+                    uncovered = uncovered.SelectMany(run.SplitBannedPair).ToList();
                     lock (gate)
                     {
                         foreach (var group in uncovered)
@@ -262,7 +268,7 @@ namespace ObneTec.Client.Services
                                 // on the next line.
                                 if (items.Any(item => item.InputIndex == jobIndex && item.ErrorCode == SwapMissedCode))
                                 {
-                                    swapRetried.TryAdd(jobIndex, 1);
+                                    run.swapRetried.TryAdd(jobIndex, 1);
                                 }
                                 // Only failed items of uncovered pages are dropped. Successful
                                 // items stay, so okImages is recounted from what is left.
@@ -270,14 +276,14 @@ namespace ObneTec.Client.Services
                             }
                         }
 
-                        okImages = items.Count(item => item.Succeeded && item.FilePath is not null);
-                        done = 0;
+                        run.okImages = items.Count(item => item.Succeeded && item.FilePath is not null);
+                        run.done = 0;
                     }
 
                     // The claim counter is reset outside the lock. The previous round's workers
                     // have all finished by now, because WhenAll has returned.
-                    next = -1;
-                    groups = uncovered;
+                    run.next = -1;
+                    run.groups = uncovered;
                     foreach (var group in uncovered)
                     {
                         if (group.Length == 1)
@@ -285,9 +291,9 @@ namespace ObneTec.Client.Services
                             int index = group[0];
                             // Starts identification only for pages that have none. The Length
                             // check leaves copy-only batches alone, where the array is empty.
-                            if (identifyTasks.Length > index && identifyTasks[index] is null)
+                            if (run.identifyTasks.Length > index && run.identifyTasks[index] is null)
                             {
-                                identifyTasks[index] = IdentifyJobAsync(index);
+                                run.identifyTasks[index] = run.StartIdentify(index);
                             }
                         }
                     }
@@ -302,17 +308,17 @@ namespace ObneTec.Client.Services
                     SpliceSeams(
                         seams,
                         items,
-                        groups.Where(group => group.Length == 2).SelectMany(group => group).ToHashSet(),
+                        run.groups.Where(group => group.Length == 2).SelectMany(group => group).ToHashSet(),
                         log,
                         ct);
                 }
 
                 batchWatch.Stop();
-                if (!copyOnly && countedPages.Count > 0)
+                if (!copyOnly && run.countedPages.Count > 0)
                 {
-                    log($"识别阶段实测：{countedPages.Count} 页里，随机发货判定共 {batchMs[0] / 1000.0:0.0} 秒、"
-                        + $"包装判定与原瓶占位共 {batchMs[1] / 1000.0:0.0} 秒"
-                        + $"（{measuredBoxes} 页量到占位、其余走泛化规则）；"
+                    log($"识别阶段实测：{run.countedPages.Count} 页里，随机发货判定共 {run.batchMs[0] / 1000.0:0.0} 秒、"
+                        + $"包装判定与原瓶占位共 {run.batchMs[1] / 1000.0:0.0} 秒"
+                        + $"（{run.measuredBoxes} 页量到占位、其余走泛化规则）；"
                         + $"本批总用时 {batchWatch.Elapsed.TotalSeconds:0} 秒，识别跑在独立 4 路槽位、不再占用出图并发。");
                 }
             }
@@ -329,7 +335,7 @@ namespace ObneTec.Client.Services
                 {
                     if (!items.Any(item => item.InputIndex == job.Index))
                     {
-                        items.Add(Failure(new NativeDetailReplaceItem(job.Index, job.Path, 0, "pending", null, null, null), exception));
+                        items.Add(Failure(new NativeDetailReplaceItem(job.Index, job.Path, 0, "pending", null, null, null, ""), exception));
                     }
                 }
 
