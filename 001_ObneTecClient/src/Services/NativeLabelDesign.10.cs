@@ -18,21 +18,11 @@ public sealed partial class NativeLabelDesign
 
     private sealed record DesignDirection(string Name, string Visual, string Layout, string Color, string Type);
 
-    private sealed partial record LogoRegion
-    {
-        /// <summary>
-        /// Only X is declared here; Y, W and H must come from another part of this partial record.
-        /// </summary>
-        public LogoRegion(double X, double Y, double W, double H)
-        {
-            this.X = X;
-            this.Y = Y;
-            this.W = W;
-            this.H = H;
-        }
+    /// <summary>A logo's place in an image, as fractions of its width and height.</summary>
+    private sealed record LogoRegion(double X, double Y, double W, double H);
 
-        public double X { get; init; }
-    }
+    /// <summary>Resampling taps of one output pixel: the first input index and the normalised weights.</summary>
+    private sealed record Weights(int Start, float[] Values);
 
     /// <summary>
     /// 把贴附区真值变成生图提示词里说服力足够的一段。

@@ -10,14 +10,18 @@ namespace ObneTec.Client.Services;
 
 public sealed partial class NativeLabelDesign
 {
-    private sealed record Inputs(string Mode, string OldPath, string NewBottle, string[] StyleReferences, string Brand, string Product, string Selling, string[] Capacities, int[] BottleCounts, string Version, int CandidateCount, string Style, int ReferencePercent, string Output, string Selected, string Action, bool MimicColor, string TextureReference, string SelectedCapacity, string Logo = "");
+    private sealed record Inputs(string Mode, string OldPath, string NewBottle, string[] StyleReferences, string Brand, string Product, string Selling, string[] Capacities, int[] BottleCounts, string Version, int CandidateCount, string Style, int ReferencePercent, string Output, string Selected, string Action, bool MimicColor, string TextureReference, string SelectedCapacity, string Logo = "")
+    {
+        /// <summary>The image the material is read from: the old bottle or label, else the new bottle.</summary>
+        internal string Image => OldPath.Length > 0 ? OldPath : NewBottle;
+    }
     private sealed record Material(string Product, string Text);
     private sealed record BottleTraits(bool Spray, bool Jug);
     /// <summary>
     /// One generation request. Ratio falls back to 1024x1024 and Count to a single image when a
     /// caller gives neither.
     /// </summary>
-    private sealed record Job(string Stage, string Item, string Prompt, string[] References, string Stem, string Capacity, string Ratio = "1024x1024", string? CanvasReference = null, int Count = 1, bool Transparent = false, string? Logo = null, string? LogoBoxFrom = null, string Product = "");
+    private sealed partial record Job(string Stage, string Item, string Prompt, string[] References, string Stem, string Capacity, string Ratio = "1024x1024", string? CanvasReference = null, int Count = 1, bool Transparent = false, string? Logo = null, string? LogoBoxFrom = null, string Product = "");
     private sealed class ModeLocks
     {
         /// <summary>

@@ -42,7 +42,7 @@ public sealed partial class NativeLabelDesign
             // Colour extraction uses the same image chosen for geometry: the new bottle when
             // given, otherwise OldPath.
             var colors = await ExtractColorsAsync(
-                    input.NewBottle.Length > 0 ? input.NewBottle : input.OldPath, ct, classifyFailure: true)
+                    input.NewBottle.Length > 0 ? input.NewBottle : input.OldPath, ct, label: true)
                 .ConfigureAwait(false);
             // The priority header is only prepended when extraction returned the anchor block.
             // Other results, such as failure text, pass through unchanged.
@@ -90,9 +90,9 @@ public sealed partial class NativeLabelDesign
             {
                 log("素材宽限已结束或未取得正文：先按已确认品名与图中内容保守出稿，迟到素材不改已提交提示词。");
             }
-            // 卖点池（见 BuildSellingPoolAsync）
+            // 卖点池（见 CollectSellingPoolAsync）
             var sellingClock = System.Diagnostics.Stopwatch.StartNew();
-            var sellingPool = await BuildSellingPoolAsync(
+            var sellingPool = await CollectSellingPoolAsync(
                 input, material, api, log, ct).ConfigureAwait(false);
             log("耗时 · 调研卖点：" + Elapsed(sellingClock) + " 秒");
             // 设计风格种子：每次点击重新随机
@@ -120,7 +120,7 @@ public sealed partial class NativeLabelDesign
                     jobs, api, input.Output, config, log, progress, ct, CandidateSlots, candidateConcurrent)
                 .ConfigureAwait(false))
             {
-                result.Add(outcome, retry: true, verify: true);
+                result.Add(outcome, deliverable: true, label: true);
             }
             log("耗时 · " + jobs.Length + " 套候选出图：" + Elapsed(imageClock) + " 秒");
             log("候选阶段已结束（本批合计 " + Elapsed(stageClock) + " 秒）；"
@@ -168,7 +168,7 @@ public sealed partial class NativeLabelDesign
                     transparentJobs, api, input.Output, config, log, progress, ct)
                 .ConfigureAwait(false))
             {
-                result.Add(outcome, retry: true, verify: true);
+                result.Add(outcome, deliverable: true, label: true);
             }
             return;
         }
@@ -254,7 +254,7 @@ public sealed partial class NativeLabelDesign
             foreach (var outcome in await RunBatchAsync(applyJobs, api, input.Output, config, log, progress, ct)
                 .ConfigureAwait(false))
             {
-                result.Add(outcome, retry: true, verify: false);
+                result.Add(outcome, deliverable: true, label: false);
             }
             return;
         }
@@ -292,7 +292,7 @@ public sealed partial class NativeLabelDesign
             baseJobs, api, input.Output, config, log, baseProgress, ct).ConfigureAwait(false);
         foreach (var outcome in baseRun)
         {
-            result.Add(outcome, retry: true, verify: false);
+            result.Add(outcome, deliverable: true, label: false);
         }
         // 每组的来源底图：只认无失败且文件真实存在的基准。
         var fileByCount = baseRun.Where(o => o.Failure is null && !string.IsNullOrEmpty(o.Path)
@@ -313,8 +313,8 @@ public sealed partial class NativeLabelDesign
                         "CapacityEdit", $"{cap} / {count}瓶",
                         CapacityEditPrompt(baseCap, cap, count, traits.Spray),
                         new[] { file }, $"成品_{SafeToken(cap)}_{count}瓶",
-                        cap, "1024x1024", Source: file, Count: count, Logo: null,
-                        Selected: null, Product: ""));
+                        cap, "1024x1024", CanvasReference: file, Count: count, Logo: null,
+                        LogoBoxFrom: null, Product: ""));
                 }
             }
         }
@@ -326,8 +326,8 @@ public sealed partial class NativeLabelDesign
                     "BottleExpand", $"{baseCap} / {count}瓶",
                     BottleCountExpandPrompt(baseCount, count, traits.Spray),
                     new[] { basePath }, $"成品_{SafeToken(baseCap)}_{count}瓶",
-                    baseCap, "1024x1024", Source: basePath, Count: count, Logo: null,
-                    Selected: null, Product: ""));
+                    baseCap, "1024x1024", CanvasReference: basePath, Count: count, Logo: null,
+                    LogoBoxFrom: null, Product: ""));
             }
         }
 
@@ -352,7 +352,7 @@ public sealed partial class NativeLabelDesign
             foreach (var outcome in await RunBatchAsync(
                 derived, api, input.Output, config, log, derivedProgress, ct).ConfigureAwait(false))
             {
-                result.Add(outcome, retry: true, verify: false);
+                result.Add(outcome, deliverable: true, label: false);
             }
         }
         if (fallback.Length > 0)
@@ -362,7 +362,7 @@ public sealed partial class NativeLabelDesign
             foreach (var outcome in await RunBatchAsync(
                 fallback, api, input.Output, config, log, fallbackProgress, ct).ConfigureAwait(false))
             {
-                result.Add(outcome, retry: true, verify: false);
+                result.Add(outcome, deliverable: true, label: false);
             }
         }
         // Forces the bar to full even when derived or fallback steps were skipped, since those
@@ -397,7 +397,7 @@ public sealed partial class NativeLabelDesign
         // 瓶子优化单张直出，不做视觉验收
         foreach (var outcome in await RunBatchAsync([job], api, input.Output, config, log, progress, ct).ConfigureAwait(false))
         {
-            result.Add(outcome, retry: true, verify: false);
+            result.Add(outcome, deliverable: true, label: false);
         }
     }
 
@@ -437,6 +437,49 @@ public sealed partial class NativeLabelDesign
         // 2.
         await Task.WhenAll(Enumerable.Range(0, Math.Min(concurrency, jobs.Count)).Select(Worker)).ConfigureAwait(false);
         return results.ToArray();
+
+        // Each worker claims the next job; once the points run out, later jobs stop unsubmitted.
+        async Task Worker(int _)
+        {
+            while (true)
+            {
+                var index = Interlocked.Increment(ref next);
+                if (index >= jobs.Count) return;
+                var job = jobs[index];
+                if (Volatile.Read(ref pointsStopped) == 1)
+                {
+                    results[index] = new Outcome(job, null!, new NativeLabelFailure(job.Stage, job.Item, "insufficient_points",
+                        "积分余额不足，本批已自动停止；本项未提交、未扣费。", BusinessRequestState.NotSent));
+                }
+                else
+                {
+                    var entered = false;
+                    try
+                    {
+                        await slots.WaitAsync(deadline.Token).ConfigureAwait(false);
+                        entered = true;
+                        results[index] = await RunJobAsync(job, api, output, config, log, deadline.Token).ConfigureAwait(false);
+                    }
+                    catch (BusinessApiException error) when (error.Code == "insufficient_points")
+                    {
+                        Volatile.Write(ref pointsStopped, 1);
+                        log("积分余额不足，本批剩余项自动停止（未提交、未扣费）。请充值后重跑未完成项。");
+                        results[index] = new Outcome(job, null!, Failure(job.Stage, job.Item, error));
+                    }
+                    catch (Exception error) when (Operational(error))
+                    {
+                        results[index] = new Outcome(job, null!, Failure(job.Stage, job.Item, error));
+                    }
+                    finally
+                    {
+                        if (entered) slots.Release();
+                    }
+                }
+                var finished = Interlocked.Increment(ref completed);
+                progress(finished / (double)jobs.Count);
+                log($"{job.Item}：{(results[index].Failure is null ? "已出图" : "未出图")}（{finished}/{jobs.Count}，用时 {Elapsed(clock)} 秒，本批上限 {seconds:0} 秒）");
+            }
+        }
     }
 
     private static async System.Threading.Tasks.Task<bool> TextureIdentityAsync(
