@@ -8,5 +8,11 @@ public static partial class AccountServer
         MapAuth(group, store);
         MapBilling(group, store);
         MapPdd(group, store);
+        MapProfile(group, store);
+        MapPoints(group, store);
+        MapWelfare(group, store);
+        MapNews(group, store);
+        MapFeedback(group, store);
+        MapUsage(group, store);
     }
 }
