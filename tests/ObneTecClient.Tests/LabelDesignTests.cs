@@ -1,10 +1,61 @@
+using System.Text;
 using ObneTec.Client.Services;
 using Xunit;
 
 namespace ObneTecClient.Tests;
 
+/// <summary>
+/// Label design through NativeLabelDesign against the /ai stand-in. Its images are saved through WPF, which does not
+/// run here, so a run is followed up to the generated image that is kept as evidence.
+/// </summary>
 public class LabelDesignTests
 {
+    // A 1×1 PNG, the selected candidate.
+    private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
+
+    private static async Task<(NativeLabelResult Result, string[] Generated)> FinalizeTransparentAsync(Dictionary<string, string> fields)
+    {
+        var (_, token) = await AiServiceTests.SignedInAsync();
+        using var api = new BusinessApi(() => token);
+        var root = Directory.CreateDirectory(Path.Combine(StandInHost.DataRoot, "label-" + Guid.NewGuid().ToString("N")[..8])).FullName;
+        var selected = Path.Combine(root, "设计稿_1_承袭原调.png");
+        File.WriteAllBytes(selected, Png);
+        fields["处理模式"] = "AI生成标签";
+        fields["动作"] = "透明标签";
+        var result = await new NativeLabelDesign().FinalizeAsync(fields, selected, api, root, null, null, CancellationToken.None);
+        var generated = Path.Combine(root, "原始出图");
+        return (result, Directory.Exists(generated) ? Directory.GetFiles(generated) : []);
+    }
+
+    [Fact]
+    public async Task TheSelectedCandidateGoesOutWithTheCapacity()
+    {
+        var (result, generated) = await FinalizeTransparentAsync(new() { ["产品名称"] = "羽绒服洗涤剂", ["规格多行"] = "500ml" });
+
+        Assert.Equal("Transparent", result.Stage);
+        var bytes = File.ReadAllBytes(Assert.Single(generated));
+        // The stand-in derives its image from the first reference and writes the prompt into it.
+        Assert.Equal(Png[..33], bytes[..33]);
+        Assert.Contains("容量「500ml」", Encoding.UTF8.GetString(bytes));
+        Assert.Contains(result.Items, item => item.Status == "raw_evidence" && item.FilePath == generated[0]);
+    }
+
+    [Fact]
+    public async Task RunningOutOfPointsStopsTheRestOfTheBatchUnsent()
+    {
+        // 100 points pay for one image; five capacities make five images.
+        var (result, generated) = await FinalizeTransparentAsync(new()
+        {
+            ["产品名称"] = "羽绒服洗涤剂", ["规格模式"] = "不同容量多规格", ["规格数量"] = "5", ["规格多行"] = "100ml,200ml,300ml,500ml,1000ml",
+        });
+
+        Assert.Single(generated);
+        var refused = result.Failures.Where(f => f.Code == "insufficient_points").ToList();
+        Assert.Equal(4, refused.Count);
+        Assert.True(refused.Count(f => f.RequestState == BusinessRequestState.NotSent) >= 2);
+        Assert.False(result.Succeeded);
+    }
+
     [Fact]
     public void SellingPointsKeepOnlyPrintableOnesOfTheProductsCategory()
     {
