@@ -144,7 +144,7 @@ public sealed partial class NativeDetailReplace
                 IdentifyResult identifyResult;
                 // Identification is skipped, returning null, as soon as any input-*.png exists in
                 // the work directory.
-                if (!new DirectoryInfo(owner.gbd.work).GetFiles("input-*.png").Any<FileInfo>())
+                if (!(Directory.Exists(owner.gbd.work) && new DirectoryInfo(owner.gbd.work).GetFiles("input-*.png").Any<FileInfo>()))
                 {
                     await owner.identifyGate.WaitAsync(owner.gbd.ct).ConfigureAwait(false);
                     try { identifyResult = await IdentifyAsync(owner.gbd.jobs[index], owner.mode, owner.randomEnabled, owner.gbd.api, owner.gbd.ct, owner.gbd.gba).ConfigureAwait(false); }
