@@ -92,20 +92,14 @@ public partial class MainWindow : Window
         PageHost.Content = view;
     }
 
-    /// <summary>The view for a page; a page whose view is not in this build says so.</summary>
+    /// <summary>The view for a page; the task kinds share the task page.</summary>
     private FrameworkElement CreateView(PageDef def) => def.Kind switch
     {
         // The dashboard takes a reconnect callback but never calls it.
         "_home" => new Views.DashboardView(_kernel, () => { }),
         "_analysis" => new Views.AnalysisView(_kernel),
         "ai_chat" => new Views.AssistantView(),
-        _ => new TextBlock
-        {
-            Text = def.Title + "：此页面暂未接入",
-            Margin = new Thickness(24),
-            FontSize = 16,
-            Foreground = (System.Windows.Media.Brush)FindResource("TechSubText"),
-        },
+        _ => new Views.TaskPageView(_kernel, def),
     };
 
     private void BtnRecharge_Click(object sender, RoutedEventArgs e) => OpenRechargeDialog();

@@ -21,7 +21,7 @@ public sealed class NativeBottlePaste
         + "【负面词】扭曲瓶身、修改标签、多个瓶子、白底残留、白块、旧瓶残影、文字模糊乱码、品红残留、新增杂物、改变画幅、明显 AI 涂抹。";
 
     /// <summary>
-    /// Every call fails the same way whatever arguments it gets; detail "local_paste_removed" lets
+    /// Every call fails the same way whatever arguments it gets; code "local_paste_removed" lets
     /// callers tell this refusal apart from a real paste error.
     /// </summary>
     public Task<NativeTaskResult> ExecuteAsync(
@@ -35,7 +35,7 @@ public sealed class NativeBottlePaste
         int concurrency = 3)
         => Task.FromResult(NativeTaskResult.Failure(
             "本地贴瓶已永久禁用：本地贴图一律不允许进入方案，换瓶只能走 AI 重绘。",
-            outDir, partial: false, warnings: false, detail: "local_paste_removed"));
+            outDir, code: "local_paste_removed"));
 
     /// <summary>
     /// A missing key or null value both give "", so callers only test for empty.
