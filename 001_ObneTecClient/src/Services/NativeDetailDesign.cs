@@ -49,6 +49,7 @@ public sealed class NativeDetailDesign
         var review = new List<string>();
         var outcomes = await NativePictureDesign.RunBatchAsync(references.Length, NativePictureDesign.Concurrency(fields), async index =>
         {
+            using var billing = BillingScope.Begin("detail_design");
             var generated = await api.GenerateImagesAsync(template + facts, [references[index], .. images], "1024x1536", "replace", config.ProxyTimeoutSeconds, null, null, ct).ConfigureAwait(false);
             return await NativePictureDesign.SaveAsync(generated.Images.Take(1).ToArray(), outDir, $"详情页_{index + 1:00}",
                 downloadTimeoutSeconds, review, onFile, ct).ConfigureAwait(false);

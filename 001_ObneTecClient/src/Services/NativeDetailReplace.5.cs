@@ -82,6 +82,7 @@ public sealed partial class NativeDetailReplace
 
                         BusinessImageResult? result = null;
                         int attempt = 0;
+                        using var billing = BillingScope.Begin("detail_replace");
                         while (true)
                         {
                             scope.ct.ThrowIfCancellationRequested();
@@ -406,6 +407,7 @@ public sealed partial class NativeDetailReplace
                             scope.Log($"第 {slot.job.Index + 1}/{scope.jobs.Count} 项：{(random ? keepRight ? "随机页只换左瓶（直出·不拼像素）" : "随机页A/B双替换" : "普通详情换瓶")}；原图 {original.Width}x{original.Height}，请求 {requestedSize}。");
                             BusinessImageResult? result = null;
                             int attempt = 0;
+                            using var billing = BillingScope.Begin("detail_replace");
                             while (true)
                             {
                                 scope.ct.ThrowIfCancellationRequested();

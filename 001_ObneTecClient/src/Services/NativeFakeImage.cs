@@ -220,6 +220,7 @@ public sealed class NativeFakeImage
                         for (var attempt = 0; attempt < 3; attempt++)
                         {
                             ct.ThrowIfCancellationRequested();
+                            using var billing = BillingScope.Begin("fakeimg");
                             generated = await api.GenerateImagesAsync(prompt, inputs, ratio, "replace", budget,
                                 TimeSpan.FromSeconds(Math.Max(budget + 120, 420)), new InlineProgress(note), ct).ConfigureAwait(false);
                             if (generated.Images.Count > 0) break;

@@ -69,6 +69,7 @@ public sealed class NativePictureDesign
             var prompt = template + "\n\n第一张：场景图（背景、文字、构图、光线与角度）。第二张：产品图（唯一的产品事实来源）。"
                 + (extra.Length == 0 ? "" : "\n\n用户追加要求（不得改动原场景文字）：\n" + extra)
                 + "\n\n" + locks + (verdict.Redraw ? "\n\n" + PasteFitStrategy.RedrawRule(verdict) : "");
+            using var billing = BillingScope.Begin("prod_replace");
             var generated = await api.GenerateImagesAsync(prompt, [scene, product], size, "replace", config.ProxyTimeoutSeconds, null, status, ct).ConfigureAwait(false);
             return await SaveAsync(generated.Images.Take(Math.Max(1, candidates)).ToArray(), outDir, Path.GetFileNameWithoutExtension(scene) + "_替换",
                 downloadTimeoutSeconds, review, onFile, ct).ConfigureAwait(false);

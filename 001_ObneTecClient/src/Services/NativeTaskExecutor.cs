@@ -79,11 +79,8 @@ public sealed class NativeTaskExecutor
         }
         DateTimeOffset started = DateTimeOffset.Now;
         NativeTaskResult result;
-        // A paid image request carries this run's task_ref, so a resent request is billed once.
-        using (BillingScope.Begin(kind))
-        {
-            result = await DispatchAsync(kind, fields, outDir, log, progress, ct, backfill, onFile).ConfigureAwait(false);
-        }
+        // Each paid image call opens its own BillingScope in the runner, so every candidate has its own task_ref.
+        result = await DispatchAsync(kind, fields, outDir, log, progress, ct, backfill, onFile).ConfigureAwait(false);
         RecordRun(kind, action, fields, result, started);
         return result;
     }

@@ -111,6 +111,7 @@ namespace ObneTec.Client.Services
                     Log(log, $"处理第 {index + 1}/{inputs.Count} 张：{Path.GetFileName(path)}");
                     var (width, height) = Dimensions(path, ct);
                     var ratio = NearestAiRatio(width, height);
+                    using var billing = BillingScope.Begin("wmrm");
                     var generation = await api.GenerateImagesAsync(
                         prompt, [path], ratio, "replace", 300, TimeSpan.FromSeconds(420), null, ct).ConfigureAwait(false);
                     // An empty reply counts as a failure for this image only; the batch moves on
