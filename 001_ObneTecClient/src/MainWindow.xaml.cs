@@ -99,6 +99,7 @@ public partial class MainWindow : Window
         "_home" => new Views.DashboardView(_kernel, () => { }),
         "_analysis" => new Views.AnalysisView(_kernel),
         "ai_chat" => new Views.AssistantView(),
+        "pdd_move" => new Views.PddMoverView(),
         _ => new Views.TaskPageView(_kernel, def),
     };
 
