@@ -81,7 +81,7 @@ public sealed class NativeTaskExecutor
         NativeTaskResult result;
         // Each paid image call opens its own BillingScope in the runner, so every candidate has its own task_ref.
         result = await DispatchAsync(kind, fields, outDir, log, progress, ct, backfill, onFile).ConfigureAwait(false);
-        RecordRun(kind, action, fields, result, started);
+        RecordRun(kind, Field(fields, "动作"), fields, result, started);
         return result;
     }
 

@@ -184,7 +184,7 @@ public partial class TaskPageView
         var save = fields.TryGetValue("保存位置", out var s) ? s.Trim().Trim('"') : "";
         try { _detailTaskDir = save.Length > 0 ? Path.GetFullPath(save) : NativeTaskExecutor.DefaultOutputDirectory(_def.Kind); }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or IOException) { _detailTaskDir = ""; }
-        var scenes = SplitPaths(fields.TryGetValue("场景图路径", out var list) ? list : "").Count(p => File.Exists(p.Trim('"')));
+        var scenes = SplitPaths(fields.TryGetValue("场景图路径", out var list) || fields.TryGetValue("详情页参考图", out list) ? list : "").Count(p => File.Exists(p.Trim('"')));
         if (scenes > 0) Log($"本次计划处理 {scenes} 张场景图，成品会陆续出现在右侧预览。");
     }
 
