@@ -6,8 +6,8 @@ using Xunit;
 namespace ObneTecClient.Tests;
 
 /// <summary>
-/// The AI image kinds (fakeimg, prod_replace, main_image, detail_design) through their runners, in the form
-/// NativeTaskExecutor calls them, as far as each runs without WPF.
+/// The AI image kinds (fakeimg, prod_replace, main_image, detail_design) through NativeTaskExecutor, as far as each
+/// runs without WPF.
 /// </summary>
 public class AiImageTaskTests
 {
@@ -32,12 +32,11 @@ public class AiImageTaskTests
     public async Task FakeImageRefusesAModeWithoutItsReferenceBeforeSending()
     {
         var dir = NewDir();
-        using var api = new BusinessApi(() => "");
-        var fields = new Dictionary<string, string> { ["模式"] = "hitcopy", ["产品图路径"] = Image(dir, "瓶.png"), ["参考图路径"] = "" };
-        var result = await new NativeFakeImage().GenerateAsync(fields, dir, api, 3, 120, false, null, null, CancellationToken.None);
-        var failure = Assert.Single(result.Failures);
-        Assert.Equal("missing_reference", failure.Code);
-        Assert.Equal(BusinessRequestState.NotSent, failure.RequestState);
+        var fields = new Dictionary<string, string> { ["模式"] = "hitcopy", ["产品图路径"] = Image(dir, "瓶.png"), ["参考图路径"] = "", ["保存位置"] = dir };
+        var result = await new NativeTaskExecutor().ExecuteAsync("fakeimg", fields, null, null, default);
+        Assert.Equal(1, result.FailureItemCount);
+        Assert.Contains("预检 [missing_reference]：此模式需要爆款原图作参考。", result.Text);
+        Assert.EndsWith("（NotSent）", result.Text);
         Assert.Empty(result.Files);
     }
 
@@ -45,10 +44,8 @@ public class AiImageTaskTests
     public async Task ProductReplaceRefusesAMissingSceneImageBeforeSending()
     {
         var dir = NewDir();
-        using var api = new BusinessApi(() => "");
-        var fields = new Dictionary<string, string> { ["产品图路径"] = Image(dir, "瓶.png"), ["场景图路径"] = Path.Combine(dir, "没有这张.png") };
-        var refused = await Assert.ThrowsAsync<BusinessApiException>(() =>
-            new NativePictureDesign().ReplaceProductAsync(fields, dir, api, 1, 120, null, null, CancellationToken.None));
+        var fields = new Dictionary<string, string> { ["产品图路径"] = Image(dir, "瓶.png"), ["场景图路径"] = Path.Combine(dir, "没有这张.png"), ["保存位置"] = dir };
+        var refused = await Assert.ThrowsAsync<BusinessApiException>(() => new NativeTaskExecutor().ExecuteAsync("prod_replace", fields, null, null, default));
         Assert.Equal("scene_not_found", refused.Code);
         Assert.Equal(BusinessRequestState.NotSent, refused.RequestState);
     }
@@ -59,15 +56,15 @@ public class AiImageTaskTests
     [Fact]
     public async Task DetailDesignRedrawsEachReferencePageForTheBrand()
     {
-        var (_, token) = await AiServiceTests.SignedInAsync();
-        using var api = new BusinessApi(() => token);
+        await SignInTests.SignInAsync();
         var dir = NewDir();
         var fields = new Dictionary<string, string>
         {
             ["产品名称"] = "羽绒服清洁剂", ["品牌名"] = "洁净家", ["新产品图路径"] = Image(dir, "瓶.png"), ["详情页参考图"] = Image(dir, "参考.png"),
+            ["保存位置"] = Path.Combine(dir, "out"),
         };
-        var result = await new NativeDetailDesign().DesignAsync(fields, Path.Combine(dir, "out"), api, 180, null, null, CancellationToken.None);
-        Assert.Equal(0, result.FailureCount);
+        var result = await new NativeTaskExecutor().ExecuteAsync("detail_design", fields, null, null, default);
+        Assert.False(result.Failed, result.Text);
         var file = Assert.Single(result.Files);
         Assert.Equal("详情页_01.png", Path.GetFileName(file));
         Assert.Contains("换成「洁净家」", PromptIn(file));
@@ -76,34 +73,36 @@ public class AiImageTaskTests
     [Fact]
     public async Task MainImageFromAPromptFileIsOneImageOfThatPrompt()
     {
-        var (_, token) = await AiServiceTests.SignedInAsync();
-        using var api = new BusinessApi(() => token);
+        await SignInTests.SignInAsync();
         var dir = NewDir();
         var promptFile = Path.Combine(dir, "成品提示词.txt");
         File.WriteAllText(promptFile, "洗衣房场景主图，主标「一泡就净」");
-        var fields = new Dictionary<string, string> { ["产品图路径"] = Image(dir, "瓶.png"), ["产品名称"] = "洗衣液", ["端到端提示词文件"] = promptFile };
-        var result = await new NativeMainImageDesign().DesignAsync(fields, api, Path.Combine(dir, "out"), null, null, CancellationToken.None);
+        var fields = new Dictionary<string, string>
+        {
+            ["产品图路径"] = Image(dir, "瓶.png"), ["产品名称"] = "洗衣液", ["端到端提示词文件"] = promptFile, ["保存位置"] = Path.Combine(dir, "out"),
+        };
+        var result = await new NativeTaskExecutor().ExecuteAsync("main_image", fields, null, null, default);
         var file = Assert.Single(result.Files);
         Assert.StartsWith("主图_端到端_", Path.GetFileName(file));
         Assert.Contains("主标「一泡就净」", PromptIn(file));
-        Assert.Empty(result.FailureMessages);
+        Assert.Equal(0, result.FailureItemCount);
     }
 
     [Fact]
     public async Task MainImageTakesATemplateFromAPlainTemplateFolder()
     {
-        var (_, token) = await AiServiceTests.SignedInAsync();
+        var (_, token) = await SignInTests.SignInAsync();
         // Research and one image cost 150 points: the day's check-in tops up the 100 of registering.
         using (var checkin = await OnlineApi.CheckinAsync(token)) Assert.True(checkin!.RootElement.GetProperty("ok").GetBoolean());
-        using var api = new BusinessApi(() => token);
         var dir = NewDir();
         Image(dir, "模板库/03_主图模板库/清爽.png");
         File.WriteAllText(Path.Combine(dir, "模板库/03_主图模板库/templates.json"), """{"templates":[{"name":"清爽","style":"清新","sample":"清爽.png"}]}""");
         var fields = new Dictionary<string, string>
         {
             ["产品图路径"] = Image(dir, "瓶.png"), ["产品名称"] = "洗衣液", ["生成数量"] = "1", ["模板库目录"] = Path.Combine(dir, "模板库"),
+            ["保存位置"] = Path.Combine(dir, "out"),
         };
-        var result = await new NativeMainImageDesign().DesignAsync(fields, api, Path.Combine(dir, "out"), null, null, CancellationToken.None);
+        var result = await new NativeTaskExecutor().ExecuteAsync("main_image", fields, null, null, default);
         var file = Assert.Single(result.Files);
         Assert.Equal("主图_01.png", Path.GetFileName(file));
         Assert.Contains("套用模板「清爽」", PromptIn(file));

@@ -7,22 +7,12 @@ namespace ObneTecClient.Tests;
 /// <summary>The AI service's rules that every cloud job rests on, through BusinessApi against the /ai stand-in.</summary>
 public class AiServiceTests
 {
-    private static int _next;
-
-    /// <summary>A new account (100 points from registering) and its session.</summary>
-    internal static async Task<(string Phone, string Token)> SignedInAsync()
-    {
-        var phone = "135" + (Environment.ProcessId % 10_000).ToString("D4") + Interlocked.Increment(ref _next).ToString("D4");
-        using var doc = await SignInTests.RegisterAsync(phone, "secret1");
-        return (phone, doc.RootElement.GetProperty("session_token").GetString()!);
-    }
-
     private static BusinessChatMessage[] Ask(string text) => [BusinessChatMessage.Text("user", text)];
 
     [Fact]
     public async Task AShortBalanceIsRefusedAndNotSentAgain()
     {
-        var (phone, token) = await SignedInAsync();
+        var (phone, token) = await SignInTests.SignUpAsync();
         using var api = new BusinessApi(() => token);
         await api.ChatAsync(Ask("第一句"));
         await api.ChatAsync(Ask("第二句"));
@@ -35,7 +25,7 @@ public class AiServiceTests
     [Fact]
     public async Task ALostSessionIsRecoveredOnceAndTheCallGoesThrough()
     {
-        var (phone, token) = await SignedInAsync();
+        var (phone, token) = await SignInTests.SignUpAsync();
         // Signing in again ends the first session, as a sign-in on another device does.
         using (var again = await OnlineApi.LoginAsync(phone, "secret1"))
             Assert.True(again!.RootElement.GetProperty("ok").GetBoolean());

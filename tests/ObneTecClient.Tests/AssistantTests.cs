@@ -12,7 +12,7 @@ public class AssistantTests
     [Fact]
     public async Task AnImageEditBecomesANewVersionAndRollbackReturnsToTheOriginal()
     {
-        var (_, token) = await AiServiceTests.SignedInAsync();
+        var (_, token) = await SignInTests.SignUpAsync();
         var root = Path.Combine(StandInHost.DataRoot, "assistant-" + Guid.NewGuid().ToString("N"));
         var source = Path.Combine(StandInHost.DataRoot, "assistant-source.png");
         File.WriteAllBytes(source, Png);

@@ -64,7 +64,7 @@ public class DashboardTests
     [Fact]
     public async Task Usage_TheServersWeekCountsTheReportedCalls()
     {
-        var (_, token) = await AccountCentreTests.SignUpAsync();
+        var (_, token) = await SignInTests.SignUpAsync();
         (await OnlineApi.ReportUsageAsync(token, "gpt_image", 2, 0, DateTimeOffset.UtcNow))!.Dispose();
         using var stat = await OnlineApi.GetMyUsageStatAsync(token);
         // The dashboard shows the server's numbers only for the current Beijing week, else it reads the local ledger.

@@ -6,7 +6,7 @@ namespace ObneTecClient.Tests;
 public class DetailReplaceTests
 {
     [Fact]
-    public async Task CopyAllCopiesEveryPageWithoutTheService()
+    public async Task CopyAllCopiesEveryPageWithoutTheServiceAndAnUnknownModeFailsEveryPage()
     {
         var root = Path.Combine(StandInHost.DataRoot, "detail-copy");
         var pages = Directory.CreateDirectory(Path.Combine(root, "pages")).FullName;
@@ -16,24 +16,17 @@ public class DetailReplaceTests
         var output = Path.Combine(root, "out");
         var fields = new Dictionary<string, string> { ["处理模式"] = "仅复制全部", ["详情页目录"] = pages, ["保存位置"] = output };
 
-        var result = await new NativeDetailReplace().ReplaceAsync(fields, output, new BusinessApi(() => ""), 120, null, null, CancellationToken.None);
+        var result = await new NativeTaskExecutor().ExecuteAsync("detail_replace", fields, null, null, default);
 
-        Assert.All(result.Items, item => Assert.Equal("copied", item.Status));
+        Assert.False(result.Failed, result.Text);
         Assert.Equal(new[] { "01.png", "02.jpg" }, result.Files.Select(Path.GetFileName));
         Assert.Equal(new byte[] { 4, 5 }, File.ReadAllBytes(Path.Combine(output, "02.jpg")));
-    }
 
-    [Fact]
-    public async Task AnUnknownModeFailsEveryPage()
-    {
-        var page = Path.Combine(StandInHost.DataRoot, "detail-mode.png");
-        File.WriteAllBytes(page, new byte[] { 1 });
-        var fields = new Dictionary<string, string> { ["处理模式"] = "智能配色", ["场景图路径"] = page };
-
-        var result = await new NativeDetailReplace().ReplaceAsync(fields, StandInHost.DataRoot, new BusinessApi(() => ""), 120, null, null, CancellationToken.None);
-
-        Assert.Equal("invalid_mode", Assert.Single(result.Items).ErrorCode);
-        Assert.Empty(result.Files);
+        fields["处理模式"] = "智能配色";
+        var refused = await new NativeTaskExecutor().ExecuteAsync("detail_replace", fields, null, null, default);
+        Assert.Equal(2, refused.FailureItemCount);
+        Assert.Contains("智能配色已取消", refused.FailureSummary);
+        Assert.Empty(refused.Files);
     }
 
     // A page 100 px wide and 4 rows high whose background alternates between two greys row by row,

@@ -5,7 +5,7 @@ using Xunit;
 namespace ObneTecClient.Tests;
 
 /// <summary>
-/// Label design through NativeLabelDesign against the /ai stand-in. Its images are saved through WPF, which does not
+/// Label design through NativeTaskExecutor against the /ai stand-in. Its images are saved through WPF, which does not
 /// run here, so a run is followed up to the generated image that is kept as evidence.
 /// </summary>
 public class LabelDesignTests
@@ -13,16 +13,17 @@ public class LabelDesignTests
     // A 1×1 PNG, the selected candidate.
     private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
 
-    private static async Task<(NativeLabelResult Result, string[] Generated)> FinalizeTransparentAsync(Dictionary<string, string> fields)
+    /// <summary>The page's 确认选稿并贴瓶 step for a transparent label, with the selected candidate.</summary>
+    private static async Task<(NativeTaskResult Result, string[] Generated)> FinalizeTransparentAsync(Dictionary<string, string> fields)
     {
-        var (_, token) = await AiServiceTests.SignedInAsync();
-        using var api = new BusinessApi(() => token);
+        await SignInTests.SignInAsync();
         var root = Directory.CreateDirectory(Path.Combine(StandInHost.DataRoot, "label-" + Guid.NewGuid().ToString("N")[..8])).FullName;
-        var selected = Path.Combine(root, "设计稿_1_承袭原调.png");
-        File.WriteAllBytes(selected, Png);
+        fields["已选标签路径"] = Path.Combine(root, "设计稿_1_承袭原调.png");
+        File.WriteAllBytes(fields["已选标签路径"], Png);
         fields["处理模式"] = "AI生成标签";
         fields["动作"] = "透明标签";
-        var result = await new NativeLabelDesign().FinalizeAsync(fields, selected, api, root, null, null, CancellationToken.None);
+        fields["保存位置"] = root;
+        var result = await new NativeTaskExecutor().ExecuteAsync("label_design", fields, null, null, default);
         var generated = Path.Combine(root, "原始出图");
         return (result, Directory.Exists(generated) ? Directory.GetFiles(generated) : []);
     }
@@ -32,12 +33,13 @@ public class LabelDesignTests
     {
         var (result, generated) = await FinalizeTransparentAsync(new() { ["产品名称"] = "羽绒服洗涤剂", ["规格多行"] = "500ml" });
 
-        Assert.Equal("Transparent", result.Stage);
+        Assert.StartsWith("Transparent：", result.Text);
+        // WPF can't save the label here, so the generated image is kept for review.
+        Assert.Equal(generated, result.ReviewFiles);
         var bytes = File.ReadAllBytes(Assert.Single(generated));
         // The stand-in derives its image from the first reference and writes the prompt into it.
         Assert.Equal(Png[..33], bytes[..33]);
         Assert.Contains("容量「500ml」", Encoding.UTF8.GetString(bytes));
-        Assert.Contains(result.Items, item => item.Status == "raw_evidence" && item.FilePath == generated[0]);
     }
 
     [Fact]
@@ -50,10 +52,10 @@ public class LabelDesignTests
         });
 
         Assert.Single(generated);
-        var refused = result.Failures.Where(f => f.Code == "insufficient_points").ToList();
-        Assert.Equal(4, refused.Count);
-        Assert.True(refused.Count(f => f.RequestState == BusinessRequestState.NotSent) >= 2);
-        Assert.False(result.Succeeded);
+        Assert.True(result.Failed);
+        Assert.Equal(4, result.Text.Split("[insufficient_points]").Length - 1);
+        // Items already in flight may be refused by the service; the rest are not sent.
+        Assert.True(result.Text.Split("积分余额不足，本批已自动停止；本项未提交、未扣费。").Length - 1 >= 2, result.Text);
     }
 
     [Fact]

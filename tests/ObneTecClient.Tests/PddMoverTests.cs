@@ -10,16 +10,7 @@ namespace ObneTecClient.Tests;
 /// </summary>
 public class PddMoverTests
 {
-    private static int _next;
     private readonly NativePddMoverApi _api = new();
-
-    // A signed-in account with the stand-in's 100-point sign-up bonus, as App holds it after login.
-    private static async Task SignInAsync()
-    {
-        var phone = "137" + (Environment.ProcessId % 10_000).ToString("D4") + Interlocked.Increment(ref _next).ToString("D4");
-        using var doc = await SignInTests.RegisterAsync(phone, "secret1");
-        App.CurrentUser = new UserContext { Username = phone, SessionToken = doc.RootElement.GetProperty("session_token").GetString()!, Points = -1 };
-    }
 
     private async Task<string> ReadySourceAsync()
     {
@@ -44,7 +35,7 @@ public class PddMoverTests
     [Fact]
     public async Task CollectingIsChargedAndAFailedItemIsRefunded()
     {
-        await SignInAsync();
+        await SignInTests.SignInAsync();
         await ReadySourceAsync();
         var pre = await NativePddMoverApi.BillAsync("100000000001", "precheck", CancellationToken.None);
         Assert.True(pre.Ok, pre.Message);
@@ -65,7 +56,7 @@ public class PddMoverTests
     [Fact]
     public async Task TheBatchStopsWhenPointsRunOut()
     {
-        await SignInAsync();
+        await SignInTests.SignInAsync();
         var charged = 0;
         var last = "";
         foreach (var gid in Enumerable.Range(1, 7).Select(i => "1000000000" + i.ToString("D2")))

@@ -9,7 +9,7 @@ public class ProductAnalysisTests
     [Fact]
     public async Task AnAnalysisIsSavedAndFoundByItsKeyword()
     {
-        var (_, token) = await AiServiceTests.SignedInAsync();
+        var (_, token) = await SignInTests.SignUpAsync();
         using var api = new BusinessApi(() => token);
         var report = await new NativeProductAnalysis().AnalyzeAsync("羽绒服清洁剂", "家清/清洁", "抖音", "深度", api);
         Assert.Contains("产品名：羽绒服清洁剂", report);

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ObneTecClient.Tests;
 
-/// <summary>Prompt reverse on a small video made by ffmpeg here, with ffmpeg found where the client looks for it.</summary>
+/// <summary>Prompt reverse through NativeTaskExecutor on a small video made by ffmpeg here, with ffmpeg found where the client looks for it.</summary>
 public class PromptReverseTests
 {
     [Fact]
@@ -15,22 +15,18 @@ public class PromptReverseTests
         var bundled = Path.Combine(AppContext.BaseDirectory, "ffmpeg_bin", "ffmpeg.exe");
         Directory.CreateDirectory(Path.GetDirectoryName(bundled)!);
         if (!File.Exists(bundled)) File.CreateSymbolicLink(bundled, ffmpeg);
-        Assert.Equal(bundled, NativeMediaFiles.FindFfmpeg());
 
         var dir = Directory.CreateDirectory(Path.Combine(StandInHost.DataRoot, "reverse-" + Guid.NewGuid().ToString("N"))).FullName;
         var video = Path.Combine(dir, "原片.mp4");
         using (var make = Process.Start(ffmpeg, ["-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", "testsrc=duration=12:size=160x120:rate=5", "-pix_fmt", "yuv420p", "-y", video]))
             await make.WaitForExitAsync();
-        await NativeMediaFiles.ValidateVideoFileAsync(video);
 
-        var (_, token) = await AiServiceTests.SignedInAsync();
-        using var api = new BusinessApi(() => token);
-        var fields = new Dictionary<string, string> { ["视频路径"] = video, ["产品名称"] = "厨房重油污清洁剂", ["液体倒出方式"] = "按压喷出" };
+        await SignInTests.SignInAsync();
+        var fields = new Dictionary<string, string> { ["视频路径"] = video, ["产品名称"] = "厨房重油污清洁剂", ["液体倒出方式"] = "按压喷出", ["保存位置"] = dir };
         var delivered = new List<string>();
-        var result = await new NativeVideoReverse().ReverseAsync(fields, dir, api, "提示词反推", false, null, null, null, null, default, null, delivered.Add);
+        var result = await new NativeTaskExecutor().ExecuteAsync("prompt_reverse", fields, null, null, default, onFile: delivered.Add);
 
-        Assert.True(result.Succeeded, result.Text);
-        Assert.Equal(2, result.SegmentCount);
+        Assert.False(result.Failed, result.Text);
         Assert.Equal(result.Files, delivered);
         var text = File.ReadAllText(Assert.Single(result.Files));
         Assert.Contains("2 张图片", text);

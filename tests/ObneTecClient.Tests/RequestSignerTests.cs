@@ -7,6 +7,10 @@ using Xunit;
 
 namespace ObneTecClient.Tests;
 
+/// <summary>
+/// The request signature itself is checked by the stand-in on every call of the other tests; this one covers the reply's
+/// signature, which the stand-in always gets right.
+/// </summary>
 public class RequestSignerTests
 {
     private static string Hmac(string message)
@@ -16,18 +20,6 @@ public class RequestSignerTests
     }
 
     private static string Sha(byte[] body) => Convert.ToHexString(SHA256.HashData(body)).ToLowerInvariant();
-
-    [Fact]
-    public void SignCoversMethodTimeNonceAndBody()
-    {
-        var body = Encoding.UTF8.GetBytes("{\"a\":1}");
-        using var req = new HttpRequestMessage(HttpMethod.Post, "https://x.example/api/login");
-        RequestSigner.Sign(req, body);
-        var ts = req.Headers.GetValues("X-Sig-Ts").Single();
-        var nonce = req.Headers.GetValues("X-Sig-Nonce").Single();
-        Assert.Equal(32, nonce.Length);
-        Assert.Equal(Hmac($"v1|POST|{ts}|{nonce}|{Sha(body)}"), req.Headers.GetValues("X-Sig").Single());
-    }
 
     [Fact]
     public void ResponseSignatureIsCheckedAgainstTheRequestNonceAndBody()

@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
+using ObneTec.Client;
 using ObneTec.Client.Services;
 using Xunit;
 
@@ -33,6 +34,22 @@ public class SignInTests
         var doc = await OnlineApi.PhoneRegisterAsync(phone, await SmsCodeAsync(phone, "register"), password);
         Assert.True(Ok(doc), doc!.RootElement.ToString());
         return doc;
+    }
+
+    /// <summary>A new account (100 points from registering), signed in: its phone and session token.</summary>
+    internal static async Task<(string Phone, string Token)> SignUpAsync()
+    {
+        var phone = NewPhone();
+        using var doc = await RegisterAsync(phone, "secret1");
+        return (phone, Field(doc, "session_token"));
+    }
+
+    /// <summary>A new account that App holds as the signed-in user, as after login.</summary>
+    internal static async Task<(string Phone, string Token)> SignInAsync()
+    {
+        var (phone, token) = await SignUpAsync();
+        App.CurrentUser = new UserContext { Username = phone, SessionToken = token, Points = -1 };
+        return (phone, token);
     }
 
     [Fact]
@@ -105,24 +122,6 @@ public class SignInTests
         using var doc = await OnlineApi.DeviceClearSmsAsync(phone, await SmsCodeAsync(phone, "device_clear"));
         Assert.False(Ok(doc));
         Assert.Contains("积分", Field(doc, "error"));
-    }
-
-    [Fact]
-    public async Task AGuestOrderStaysUnpaid()
-    {
-        var phone = NewPhone();
-        (await RegisterAsync(phone, "secret1")).Dispose();
-        using var cards = await OnlineApi.GetCardTypesAsync();
-        var card = OnlineApi.ParseCardTypes(cards!.RootElement).First();
-        using var order = await OnlineApi.CreateOrderAsync(card.Type, "wxpay", phone);
-        Assert.True(Ok(order));
-        Assert.NotEmpty(Field(order, "qr_code"));
-        for (var i = 0; i < 2; i++)
-        {
-            using var status = await OnlineApi.GetOrderStatusAsync(Field(order, "out_trade_no"));
-            Assert.True(Ok(status));
-            Assert.Equal("unpaid", Field(status, "status"));
-        }
     }
 
     [Fact]

@@ -38,6 +38,8 @@ public class TaskRunTests
         var dir = NewDir();
         var fields = new Dictionary<string, string> { ["图片路径"] = Path.Combine(dir, "没有这张.png"), ["检测模式"] = "AI模型修复", ["保存位置"] = dir };
         var result = await new NativeTaskExecutor().ExecuteAsync("wmrm", fields, null, null, default);
+        // The AI mode takes the cloud route, which fails on the missing image alone, before anything is uploaded.
+        Assert.Equal("完成：AI模型修复成功保存 0/1 张；另有 1 张未出图。", result.Text);
         Assert.Equal(1, result.FailureItemCount);
 
         var pending = NativeRetryStore.TryLoad("wmrm")!;
@@ -56,8 +58,7 @@ public class TaskRunTests
     [Fact]
     public async Task AFinishedRunIsInTheResultLogAndTheUsageLedger()
     {
-        var (phone, token) = await AiServiceTests.SignedInAsync();
-        App.CurrentUser = new UserContext { Username = phone, SessionToken = token, Points = -1 };
+        var (phone, token) = await SignInTests.SignInAsync();
         var reported = new TaskCompletionSource<(string Kind, long Texts)>();
         UsageReporter.SinkOverride = (session, kind, images, texts, _) =>
         {
@@ -67,8 +68,12 @@ public class TaskRunTests
         try
         {
             var fields = new Dictionary<string, string> { ["原始提示词"] = "写一段洗洁精的卖点", ["优化模式"] = "用户提示词", ["保存位置"] = NewDir() };
-            var result = await new NativeTaskExecutor().ExecuteAsync("prompt_opt", fields, null, null, default);
-            Assert.False(result.Failed);
+            var logs = new List<string>();
+            var result = await new NativeTaskExecutor().ExecuteAsync("prompt_opt", fields, logs.Add, null, default);
+            // The mode's template from client_config goes out as the system turn, the raw prompt as the user turn.
+            Assert.Contains("优化模式：用户提示词，模板：optimizer_user；正在进行一次 chat。", logs);
+            Assert.StartsWith("【optimizer·text】收到 2 条消息。", result.Text);
+            Assert.Contains("写一段洗洁精的卖点", result.Text);
 
             var logged = NativeResultLog.List().First(e => e.Kind == "prompt_opt");
             Assert.Equal(("提示词优化", NativeResultLog.CompletedOutcome), (logged.Title, logged.Outcome));

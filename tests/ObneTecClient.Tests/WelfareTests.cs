@@ -25,7 +25,7 @@ public class WelfareTests
     [Fact]
     public async Task ThePointsLogIsPagedTenAtATimeNewestFirst()
     {
-        var (_, token) = await SignUpAsync();
+        var (_, token) = await SignInTests.SignUpAsync();
         await CheckinAndSpinAsync(token);
         using var first = await OnlineApi.PointsLogAsync(token, 1);
         var total = int.Parse(Str(first, "total"));
@@ -42,7 +42,7 @@ public class WelfareTests
     [Fact]
     public async Task ASecondCheckinTheSameDayIsRefusedAndPaysNothing()
     {
-        var (_, token) = await SignUpAsync();
+        var (_, token) = await SignInTests.SignUpAsync();
         using var first = await OnlineApi.CheckinAsync(token);
         Assert.Equal(("True", "200", "1"), (Str(first, "ok"), Str(first, "points"), Str(first, "streak")));
         using var second = await OnlineApi.CheckinAsync(token);
@@ -56,7 +56,7 @@ public class WelfareTests
     [Fact]
     public async Task TheWheelStopsAtItsDailyLimit()
     {
-        var (_, token) = await SignUpAsync();
+        var (_, token) = await SignInTests.SignUpAsync();
         await CheckinAndSpinAsync(token);
         using var before = await OnlineApi.GetWelfareAsync(token);
         Assert.Equal("10", before!.RootElement.GetProperty("wheel").GetProperty("drawn_today").ToString());
