@@ -521,9 +521,9 @@ public partial class TaskPageView : UserControl
 
         // ⑨ 模式/动作分组（旧「处理模式 / 动作」标题保留在卡片外）
         if (blocks.TryGetValue("处理模式", out var modeBlocks))
-            foreach (var c in modeBlocks) FormPanel.Children.Add(c);
+            foreach (var c in modeBlocks) { DetachLabelPart(c as FrameworkElement); FormPanel.Children.Add(c); }
         if (blocks.TryGetValue("动作", out var actionBlocks))
-            foreach (var c in actionBlocks) FormPanel.Children.Add(c);
+            foreach (var c in actionBlocks) { DetachLabelPart(c as FrameworkElement); FormPanel.Children.Add(c); }
 
         var specHint = _editors.FirstOrDefault(e => e.Definition.Label == "规格多行")?.Hint;
         if (specHint != null) specHint.Text = "如 1500ML（含单位；不同容量按行分别填写）";
