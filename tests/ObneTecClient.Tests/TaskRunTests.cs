@@ -54,6 +54,39 @@ public class TaskRunTests
     }
 
     [Fact]
+    public async Task ARedoneRunIsNotOfferedForRedoAgain()
+    {
+        var (_, token) = await AiServiceTests.SignedInAsync();
+        App.CurrentUser = new UserContext { SessionToken = token, Points = -1 };
+        try
+        {
+            // 50 of the 100 points go on a chat, so the page's image (100) is refused and waits for redo.
+            using (var api = new BusinessApi(() => token)) await api.ChatAsync([BusinessChatMessage.Text("user", "先问一句")]);
+            var dir = Directory.CreateDirectory(NewDir()).FullName;
+            var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
+            File.WriteAllBytes(Path.Combine(dir, "瓶.png"), png);
+            File.WriteAllBytes(Path.Combine(dir, "参考.png"), png);
+            var fields = new Dictionary<string, string>
+            {
+                ["产品名称"] = "洗衣液", ["新产品图路径"] = Path.Combine(dir, "瓶.png"), ["详情页参考图"] = Path.Combine(dir, "参考.png"), ["保存位置"] = dir,
+            };
+            var executor = new NativeTaskExecutor();
+            Assert.Equal(1, (await executor.ExecuteAsync("detail_design", fields, null, null, default)).FailureItemCount);
+
+            // The page's redo after a top-up: the waiting input runs cleanly, then MarkRedone.
+            var pending = NativeRetryStore.TryLoad("detail_design")!;
+            using (var checkin = await OnlineApi.CheckinAsync(token)) Assert.True(checkin!.RootElement.GetProperty("ok").GetBoolean());
+            Assert.False((await executor.ExecuteAsync("detail_design", pending.Fields, null, null, default)).Failed);
+            NativeRetryStore.MarkRedone("detail_design", pending);
+            Assert.Null(NativeRetryStore.TryLoad("detail_design"));
+        }
+        finally
+        {
+            App.CurrentUser = null;
+        }
+    }
+
+    [Fact]
     public async Task AFinishedRunIsInTheResultLogAndTheUsageLedger()
     {
         var (phone, token) = await AiServiceTests.SignedInAsync();

@@ -373,6 +373,13 @@ public sealed class NativeTaskExecutor
             else if (!result.Failed)
             {
                 NativeRetryStore.Clear(kind);
+                // A clean run of the input waiting in the journal (its redo) settles that run too,
+                // or the journal would offer the same run for redo again.
+                string? settled = null;
+                while (NativeRunJournal.LatestRedoable(kind) is { } waiting && waiting.Id != settled && waiting.Input.All(p => fields.TryGetValue(p.Key, out string? v) && v == p.Value))
+                {
+                    NativeRunJournal.MarkResolved(kind, settled = waiting.Id);
+                }
             }
         }
         string title = OutputFolderNames.TryGetValue(kind, out string? name) ? name : kind;
