@@ -478,6 +478,8 @@ public sealed partial class NativeLabelDesign
                 var finished = Interlocked.Increment(ref completed);
                 progress(finished / (double)jobs.Count);
                 log($"{job.Item}：{(results[index].Failure is null ? "已出图" : "未出图")}（{finished}/{jobs.Count}，用时 {Elapsed(clock)} 秒，本批上限 {seconds:0} 秒）");
+                // The page shows each finished candidate at once and notes the capacity it was drawn for.
+                if (job.Stage == "Candidates" && results[index].Failure is null) log("候选完成：" + results[index].Path);
             }
         }
     }
