@@ -325,7 +325,11 @@ public partial class TaskPageView : UserControl
             // Sub-pages are created lazily and cached per mode, so switching tabs back and forth
             // keeps each sub-page's form state rather than rebuilding it.
             if (!pages.TryGetValue(mode, out var page))
+            {
                 pages[mode] = page = new TaskPageView(kernel, def, mode);
+                // detail_replace hides this menu; its in-form mode box switches pages through the host.
+                if (def.Kind == "detail_replace") page.ConfigureDetailModeSwitch(SelectSubMode, mode);
+            }
             host.Content = page;
             foreach (var (m, b) in buttons)
                 b.Style = TryFindResource(m == mode ? "TechChipTabActive" : "TechChipTab") as Style;
