@@ -49,15 +49,16 @@ public partial class TaskPageView
         if (images.Length > 0)
         {
             if (_uiKind == "label_design" && result.Semantics == NativeTaskSemantics.Candidates)
-                _candidatePaths.UnionWith(images);
+                _candidatePaths.UnionWith(images.Intersect(result.Files));
             RenderCandidates(_resultImages.Concat(images).Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
             if (_uiKind != "label_design") SetResultPreview(images[0]);
         }
         if (_uiKind == "label_design")
         {
-            // The first finished candidate is taken when nothing is chosen yet, as during the run.
-            if (result.Semantics == NativeTaskSemantics.Candidates && string.IsNullOrWhiteSpace(ValueOf("已选标签路径")) && images.Length > 0)
-                SelectLabelCandidate(images[0], true);
+            // The first finished candidate is taken when nothing is chosen yet, as during the run; a
+            // failed candidate's evidence (a review file) is never taken.
+            if (result.Semantics == NativeTaskSemantics.Candidates && string.IsNullOrWhiteSpace(ValueOf("已选标签路径")) && images.Intersect(result.Files).FirstOrDefault() is { } finished)
+                SelectLabelCandidate(finished, true);
             UpdateLabelStepTurn(result);
         }
         if (_uiKind == "main_image") EnsureMainImageLivePreview();
