@@ -58,7 +58,7 @@ public class TaskRunTests
     [Fact]
     public async Task ARedoneRunIsNotOfferedForRedoAgain()
     {
-        var (_, token) = await AiServiceTests.SignedInAsync();
+        var (_, token) = await SignInTests.SignUpAsync();
         App.CurrentUser = new UserContext { SessionToken = token, Points = -1 };
         try
         {
