@@ -56,6 +56,8 @@ public partial class AccountWindow : HandyControl.Controls.Window
         };
         BuildAvatarLibrary();
         BuildBirthdayCombos();
+        // Selecting the calendar above ran BirthCalendar_SelectionChanged; the user has edited nothing yet.
+        _birthdayDirty = false;
         RbM.Checked += Gender_Checked;
         RbF.Checked += Gender_Checked;
         RbU.Checked += Gender_Checked;
