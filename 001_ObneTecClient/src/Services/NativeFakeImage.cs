@@ -246,9 +246,11 @@ public sealed class NativeFakeImage
                     // saved, so the last round's failure item is what gets reported.
                     if (shotAttempt >= 2 || ct.IsCancellationRequested) break;
                     // A completed item from this round ends the retries. Otherwise this round's
-                    // items are dropped and the round is rerun.
+                    // items move to attempts, so a file they left is still reported, and the round
+                    // is rerun.
                     if (items.Skip(attemptBase).Any(it => it.Status == "completed")) break;
                     note($"第 {index + 1} 张：云端已出图但没有成功保存，自动重出 第 {shotAttempt + 2}/{3} 次（多一次的计费按重出计）。");
+                    attempts.AddRange(items.Skip(attemptBase));
                     items.RemoveRange(attemptBase, items.Count - attemptBase);
                 }
                 // Progress moves by whole images. Example: count 4 reports 0.25, 0.5, 0.75, 1.
