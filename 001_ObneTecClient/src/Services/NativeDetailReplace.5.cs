@@ -33,7 +33,9 @@ public sealed partial class NativeDetailReplace
                 var results = new List<NativeDetailReplaceItem>();
                 if (Volatile.Read(ref pointsStopped) == 1)
                 {
-                    results.Add(Failure(slot.current, new BusinessApiException("积分余额不足，本批次已自动停止；本项未提交、未扣费。", "insufficient_points", BusinessRequestState.Rejected, null, null)));
+                    // A pair's lower page gets its own item, so neither page goes missing from the result.
+                    results.AddRange(group.Select(position => Failure(slot.current with { InputIndex = scope.jobs[position].Index, Input = scope.jobs[position].Path },
+                        new BusinessApiException("积分余额不足，本批次已自动停止；本项未提交、未扣费。", "insufficient_points", BusinessRequestState.Rejected, null, null))));
                     lock (scope.gate)
                     {
                         scope.items.AddRange(results);
