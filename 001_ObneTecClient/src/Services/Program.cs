@@ -86,7 +86,7 @@ public sealed class NativeShareResolver
             Log($"已获得 Windows 可清理的无水印直链图集 {media.Images.Count} 张，开始创建任务并下载...");
             var batch = await api.DownloadBusinessImagesAsync(media.Images, outDir, ct).ConfigureAwait(false);
             Report(1);
-            return new([batch.Path], $"去水印图集已下载到：{batch.Path}（{batch.DownloadedCount} 项成功，{batch.FailedCount} 项失败）", batch.FailedCount);
+            return new(batch.Files, $"去水印图集已下载到：{batch.Path}（{batch.DownloadedCount} 项成功，{batch.FailedCount} 项失败）", batch.FailedCount);
         }
 
         Log("已获得 Windows 可清理的无水印直链，开始创建任务并下载...");
