@@ -432,7 +432,8 @@ namespace ObneTec.Client.Views
         /// <summary>脚本/API 上报准确百分比时，环随阶段推进而不过度夸大。</summary>
         private void ReportExecutorProgress(double value)
         {
-            _explicitProgress = Math.Clamp(value, 0, 100);
+            // NativeTaskExecutor reports 0..1; the ring reads percent.
+            _explicitProgress = Math.Clamp(value * 100, 0, 100);
             UpdateProgressDisplay(false);
         }
 
