@@ -9,7 +9,8 @@ namespace StandIn;
 /// Stand-in for the AI service, under /ai. client_config answers from ai_config.json beside the stand-in (the prompt
 /// keys and option lists the client reads). llm_proxy answers at once (no task polling): chat text is computed from
 /// the request's messages, images are derived from the request's reference images (the prompt written into the
-/// image file). Each call is charged from the account store's balance; a short balance is refused.
+/// image file). Each call is charged from the account store's balance; a short balance is refused. call_stat takes the
+/// free call reports.
 /// </summary>
 public static class AiServer
 {
@@ -55,6 +56,16 @@ public static class AiServer
                 return Results.Json(new { ok = true, urls = images.Select(i => (i[0] == 0xFF ? "data:image/jpeg;base64," : "data:image/png;base64,") + Convert.ToBase64String(i)).ToArray(), model_used = "standin-image", model_id = 2, points = user.Points });
             }
             return Results.Json(new { ok = false, code = "invalid_kind", error = "不支持的任务类型：" + kind }, statusCode: 400);
+        });
+
+        // The call statistics the label pages report (free): one console line per call.
+        group.MapPost("/call_stat", (HttpContext http) =>
+        {
+            var body = Signing.Json(http);
+            if (store.BySession(Str(body, "session_token")) is not { } user) return Results.Json(new { ok = false, code = "unauthorized", error = "登录已失效，请重新登录" }, statusCode: 401);
+            if (Str(body, "func_key").Length == 0) return Results.Json(new { ok = false, code = "invalid_function", error = "缺少 func_key" }, statusCode: 400);
+            Console.WriteLine($"call_stat user={user.Username} func={Str(body, "func_key")} name={Str(body, "func_name")} date={Str(body, "date")}");
+            return Results.Json(new { ok = true });
         });
     }
 
