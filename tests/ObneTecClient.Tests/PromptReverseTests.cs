@@ -21,8 +21,10 @@ public class PromptReverseTests
         using (var make = Process.Start(ffmpeg, ["-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", "testsrc=duration=12:size=160x120:rate=5", "-pix_fmt", "yuv420p", "-y", video]))
             await make.WaitForExitAsync();
 
+        // The product name reuses the newest same-named analysis, as prompt generation does.
+        new NativeResearchStore().SaveAnalysis("油烟机清洗剂", "家清/清洁", "抖音", "调研：泡沫挂壁十分钟");
         await SignInTests.SignInAsync();
-        var fields = new Dictionary<string, string> { ["视频路径"] = video, ["产品名称"] = "厨房重油污清洁剂", ["液体倒出方式"] = "按压喷出", ["保存位置"] = dir };
+        var fields = new Dictionary<string, string> { ["视频路径"] = video, ["产品名称"] = "油烟机清洗剂", ["液体倒出方式"] = "按压喷出", ["保存位置"] = dir };
         var delivered = new List<string>();
         var result = await new NativeTaskExecutor().ExecuteAsync("prompt_reverse", fields, null, null, default, onFile: delivered.Add);
 
@@ -32,5 +34,6 @@ public class PromptReverseTests
         Assert.Contains("2 张图片", text);
         Assert.Contains("第2段（10-12秒）", text);
         Assert.Contains("按压喷出（按压喷头喷出细雾", text);
+        Assert.Contains("调研：泡沫挂壁十分钟", text);
     }
 }

@@ -82,8 +82,11 @@ public sealed class NativeVideoReverse
 
             var config = await api.GetClientConfigAsync(false, ct).ConfigureAwait(false);
             var liquid = NativePromptRules.Field(fields, "液体倒出方式");
+            // The page's 产品名称 is "用于复用同名调研": the newest same-named analysis gives the selling points.
+            var research = new NativeResearchStore().GetLatestReport(product);
+            log?.Invoke(research.Length == 0 ? "未找到同名研究报告；按产品名称改写。" : "已读取同名最新研究报告。");
             var request = BuildRequest(product, liquid, NativePromptRules.ResolveOption(config, "liquid_options", liquid),
-                config.Prompt("pg_voiceover_rules"), config.Prompt("sw_ad_compliance"), duration, segments, frames.Select(f => f.Segment + 1).ToList());
+                config.Prompt("pg_voiceover_rules"), config.Prompt("sw_ad_compliance"), duration, segments, frames.Select(f => f.Segment + 1).ToList(), research);
             var messages = new[]
             {
                 BusinessChatMessage.Text("system", "你是短视频提示词反推助手：看懂原视频每一段的画面与口播节奏，按新产品改写成可直接交给视频模型的真人分段提示词。"),
@@ -139,13 +142,14 @@ public sealed class NativeVideoReverse
     }
 
     /// <summary>The request: the new product, the rules from the service, and one line per segment to fill in.</summary>
-    private static string BuildRequest(string product, string liquid, string liquidText, string voiceoverRules, string compliance, double duration, int segments, IReadOnlyList<int> framed)
+    private static string BuildRequest(string product, string liquid, string liquidText, string voiceoverRules, string compliance, double duration, int segments, IReadOnlyList<int> framed, string research)
     {
         var lines = new List<string>
         {
             $"原视频时长 {duration:0.#} 秒，按 {SegmentSeconds} 秒一段，共 {segments} 段；随消息附上第 {string.Join("、", framed)} 段的关键画面（按段序）。",
             $"新产品：{product}。把原片里的产品、卖点和口播全部换成这个产品，保留原片的镜头节奏、人物动作和口播结构。",
         };
+        if (research.Length > 0) lines.Add("同名产品调研（卖点与口播以此为准）：\n" + research.Trim());
         if (liquidText.Length > 0) lines.Add($"液体倒出方式：{liquid}（{liquidText}）");
         foreach (var rule in new[] { voiceoverRules, compliance }.Where(r => !string.IsNullOrWhiteSpace(r))) lines.Add(rule.Trim());
         lines.Add("逐段输出，每段一行，格式严格如下（不要输出其它内容）：");
