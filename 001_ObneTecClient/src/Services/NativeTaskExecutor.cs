@@ -473,7 +473,7 @@ public sealed class NativeTaskExecutor
         };
 
     private static NativeTaskResult FromShare(NativeShareResult r, string outDir)
-        => new(r.Text, r.Files, Array.Empty<string>(), outDir, r.FailureCount > 0) { Semantics = NativeTaskSemantics.Image, FinalFiles = r.Files.Where(IsImage).ToArray() };
+        => new(r.Text, r.Files, Array.Empty<string>(), outDir, r.FailureCount > 0) { Semantics = NativeTaskSemantics.Image, FinalFiles = r.Files.Where(IsImage).ToArray(), FailureItemCount = r.FailureCount };
 
     private static NativeTaskResult FromVideoReverse(NativeVideoReverseResult r, string outDir)
         => new(r.Text, r.Files, r.ReviewFiles, r.OutDirectory, !r.Succeeded, r.Cancelled, r.RequestState == BusinessRequestState.OutcomeUnknown, Array.Empty<string>(), r.ErrorCode, r.TaskId)
