@@ -284,7 +284,7 @@ public sealed class NativeTaskExecutor
         string summary = incomplete
             ? $"已输出 {files.Count}/{expected} 个透明 PNG；其余文件失败或未完成，请查看执行日志。输出目录：{output}"
             : $"已输出 {files.Count} 个透明 PNG。输出目录：{output}";
-        return new NativeTaskResult(summary, files, Array.Empty<string>(), output, incomplete, false) { Semantics = NativeTaskSemantics.Image, FinalFiles = files };
+        return new NativeTaskResult(summary, files, Array.Empty<string>(), output, incomplete, false) { Semantics = NativeTaskSemantics.Image, FinalFiles = files, FailureItemCount = expected - files.Count };
     }
 
     private async Task<NativeTaskResult> LabelAsync(IReadOnlyDictionary<string, string> fields, string outDir, Action<string>? log, Action<double>? progress, CancellationToken ct, Action<string, string>? backfill)
