@@ -284,7 +284,7 @@ public sealed class NativeTaskExecutor
         string summary = incomplete
             ? $"已输出 {files.Count}/{expected} 个透明 PNG；其余文件失败或未完成，请查看执行日志。输出目录：{output}"
             : $"已输出 {files.Count} 个透明 PNG。输出目录：{output}";
-        return new NativeTaskResult(summary, files, Array.Empty<string>(), output, incomplete, false) { Semantics = NativeTaskSemantics.Image, FinalFiles = files };
+        return new NativeTaskResult(summary, files, Array.Empty<string>(), output, incomplete, false) { Semantics = NativeTaskSemantics.Image, FinalFiles = files, FailureItemCount = expected - files.Count };
     }
 
     private async Task<NativeTaskResult> LabelAsync(IReadOnlyDictionary<string, string> fields, string outDir, Action<string>? log, Action<double>? progress, CancellationToken ct, Action<string, string>? backfill)
@@ -473,7 +473,7 @@ public sealed class NativeTaskExecutor
         };
 
     private static NativeTaskResult FromShare(NativeShareResult r, string outDir)
-        => new(r.Text, r.Files, Array.Empty<string>(), outDir, r.FailureCount > 0) { Semantics = NativeTaskSemantics.Image, FinalFiles = r.Files.Where(IsImage).ToArray() };
+        => new(r.Text, r.Files, Array.Empty<string>(), outDir, r.FailureCount > 0) { Semantics = NativeTaskSemantics.Image, FinalFiles = r.Files.Where(IsImage).ToArray(), FailureItemCount = r.FailureCount };
 
     private static NativeTaskResult FromVideoReverse(NativeVideoReverseResult r, string outDir)
         => new(r.Text, r.Files, r.ReviewFiles, r.OutDirectory, !r.Succeeded, r.Cancelled, r.RequestState == BusinessRequestState.OutcomeUnknown, Array.Empty<string>(), r.ErrorCode, r.TaskId)
