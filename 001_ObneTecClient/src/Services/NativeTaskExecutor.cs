@@ -105,8 +105,8 @@ public sealed class NativeTaskExecutor
                 return await WhiteBackgroundAsync(fields, outDir, log, progress, ct).ConfigureAwait(false);
             case "fakeimg":
                 // Most executors report progress in 0..100, while callers of this method expect
-                // 0..1, so each one is divided by 100; WhiteBackgroundWorker and the label and
-                // main-image executors receive the raw callback instead.
+                // 0..1, so each one is divided by 100; WhiteBackgroundWorker and the label
+                // executors report 0..1 and receive the raw callback instead.
                 var fake = await _fake.GenerateAsync(fields, outDir, Api(), 3, 120, fields.ContainsKey("采样步数"), log, p => progress?.Invoke(p / 100), ct, null, onFile).ConfigureAwait(false);
                 return FromFake(fake, outDir);
             case "wmrm":
@@ -161,7 +161,7 @@ public sealed class NativeTaskExecutor
                 return FromVideoReverse(reverseResult, reverseDir);
             }
             case "main_image":
-                NativeMainImageDesignResult mainImageResult = await _mainImage.DesignAsync(fields, Api(), outDir, log, progress, ct, null, onFile).ConfigureAwait(false);
+                NativeMainImageDesignResult mainImageResult = await _mainImage.DesignAsync(fields, Api(), outDir, log, p => progress?.Invoke(p / 100), ct, null, onFile).ConfigureAwait(false);
                 return FromMainImage(mainImageResult, outDir);
             case "pdd_move":
                 NativePddMoveResult moveResult = await _pddMove.ExecuteAsync(fields, outDir, log, progress, ct).ConfigureAwait(false);
