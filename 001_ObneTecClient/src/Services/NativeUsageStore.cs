@@ -114,7 +114,7 @@ public sealed class NativeUsageStore
             }finally{mutex.ReleaseMutex();}
         }
     }
-    private static bool IsTextKind(string kind)=>kind is "text" or "prompt_gen" or "prompt_opt" or "prompt_reverse" or "label_materials" or "label_research";
+    private static bool IsTextKind(string kind)=>kind is "text" or "analysis" or "prompt_gen" or "prompt_opt" or "prompt_reverse" or "label_materials" or "label_research";
     private static bool IsImageKind(string kind)=>kind is "image" or "fakeimg" or "whitebg" or "wmrm" or "prod_replace"
         or "label_design" or "detail_replace" or "detail_design" or "random_delivery" or "doubao_wm" or "label_candidates" or "img_design";
     /// <summary>
