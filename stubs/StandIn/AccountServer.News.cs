@@ -64,49 +64,9 @@ public static partial class AccountServer
         media.MapGet("/{name}", (string name) =>
         {
             if (name.StartsWith("news-") && name.EndsWith(".png") && int.TryParse(name[5..^4], out var id) && Articles.Any(a => a.Id == id))
-                return Results.Bytes(Png(320, 180, (byte)(40 + 60 * id), 150, 200), "image/png");
+                return Results.Bytes(Png.Solid(320, 180, (byte)(40 + 60 * id), 150, 200), "image/png");
             lock (store.Gate)
                 return store.Uploads.TryGetValue(name, out var file) ? Results.Bytes(file.Bytes, file.Type) : Results.NotFound();
         });
-    }
-
-    /// <summary>A plain one-colour PNG.</summary>
-    private static byte[] Png(int width, int height, byte r, byte g, byte b)
-    {
-        var raw = new byte[height * (1 + width * 3)];
-        for (var y = 0; y < height; y++)
-            for (var x = 0; x < width; x++)
-                (raw[y * (1 + width * 3) + 1 + x * 3], raw[y * (1 + width * 3) + 2 + x * 3], raw[y * (1 + width * 3) + 3 + x * 3]) = (r, g, b);
-        using var packed = new MemoryStream();
-        using (var z = new ZLibStream(packed, CompressionLevel.Optimal)) z.Write(raw);
-        using var png = new MemoryStream();
-        png.Write([0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10]);
-        var header = new byte[13];
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, width);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
-        header[8] = 8; header[9] = 2;
-        foreach (var (type, data) in new[] { ("IHDR", header), ("IDAT", packed.ToArray()), ("IEND", Array.Empty<byte>()) })
-        {
-            var chunk = new byte[8 + data.Length];
-            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(chunk, data.Length);
-            System.Text.Encoding.ASCII.GetBytes(type, chunk.AsSpan(4));
-            data.CopyTo(chunk, 8);
-            png.Write(chunk);
-            var crc = new byte[4];
-            System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(crc, Crc32(chunk.AsSpan(4)));
-            png.Write(crc);
-        }
-        return png.ToArray();
-    }
-
-    private static uint Crc32(ReadOnlySpan<byte> data)
-    {
-        var crc = 0xFFFFFFFFu;
-        foreach (var b in data)
-        {
-            crc ^= b;
-            for (var k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320u & (uint)-(int)(crc & 1));
-        }
-        return ~crc;
     }
 }

@@ -98,7 +98,7 @@ public static class AiServer
     {
         var note = Encoding.UTF8.GetBytes("prompt\0" + prompt);
         if (image.Length > 33 && image[0] == 0x89 && image[1] == 'P')
-            return [.. image[..33], .. Chunk("tEXt", note), .. image[33..]];
+            return [.. image[..33], .. Png.Chunk("tEXt", note), .. image[33..]];
         if (image.Length > 2 && image[0] == 0xFF && image[1] == 0xD8)
         {
             var length = (ushort)Math.Min(note.Length + 2, ushort.MaxValue);
@@ -111,37 +111,6 @@ public static class AiServer
     private static byte[] SolidPng(string prompt)
     {
         var rgb = SHA256.HashData(Encoding.UTF8.GetBytes(prompt));
-        var raw = new byte[64 * (1 + 64 * 3)];
-        for (var y = 0; y < 64; y++)
-            for (var x = 0; x < 64; x++)
-                Array.Copy(rgb, 0, raw, y * (1 + 64 * 3) + 1 + x * 3, 3);
-        using var packed = new MemoryStream();
-        using (var z = new System.IO.Compression.ZLibStream(packed, System.IO.Compression.CompressionLevel.Optimal)) z.Write(raw);
-        var header = new byte[13];
-        BinaryPrimitives.WriteInt32BigEndian(header, 64);
-        BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), 64);
-        header[8] = 8; header[9] = 2;
-        return [0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A, .. Chunk("IHDR", header), .. Chunk("IDAT", packed.ToArray()), .. Chunk("IEND", [])];
-    }
-
-    private static byte[] Chunk(string type, byte[] data)
-    {
-        var chunk = new byte[12 + data.Length];
-        BinaryPrimitives.WriteInt32BigEndian(chunk, data.Length);
-        Encoding.ASCII.GetBytes(type).CopyTo(chunk, 4);
-        data.CopyTo(chunk, 8);
-        BinaryPrimitives.WriteUInt32BigEndian(chunk.AsSpan(8 + data.Length), Crc32(chunk.AsSpan(4, 4 + data.Length)));
-        return chunk;
-    }
-
-    private static uint Crc32(ReadOnlySpan<byte> data)
-    {
-        var crc = 0xFFFFFFFFu;
-        foreach (var b in data)
-        {
-            crc ^= b;
-            for (var k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320u & (uint)-(int)(crc & 1));
-        }
-        return ~crc;
+        return Png.Solid(64, 64, rgb[0], rgb[1], rgb[2]);
     }
 }
