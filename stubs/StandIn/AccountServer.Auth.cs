@@ -14,7 +14,7 @@ public static partial class AccountServer
     private const long DeviceClearCost = 500;
 
     public static string Str(JsonElement body, string name) =>
-        body.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+        body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
     public static IResult Fail(string error, string code = "") => Results.Json(new { ok = false, code, error });
 

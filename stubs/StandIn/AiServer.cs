@@ -30,9 +30,9 @@ public static class AiServer
         group.MapPost("/llm_proxy", (HttpContext http) =>
         {
             var body = Signing.Json(http);
-            var user = store.BySession(Str(body, "session_token"));
-            var kind = Str(body, "kind");
-            var func = Str(body, "func");
+            var user = store.BySession(AccountServer.Str(body, "session_token"));
+            var kind = AccountServer.Str(body, "kind");
+            var func = AccountServer.Str(body, "func");
             // One console line per call, so a resend can be seen.
             Console.WriteLine($"llm_proxy user={user?.Username ?? "-"} call={Calls.AddOrUpdate(user?.Username ?? "-", 1, (_, n) => n + 1)} kind={kind} func={func}");
             if (user is null) return Results.Json(new { ok = false, code = "unauthorized", error = "登录已失效，请重新登录" }, statusCode: 401);
@@ -46,7 +46,7 @@ public static class AiServer
             }
             if (kind == "image")
             {
-                var prompt = Str(body, "prompt");
+                var prompt = AccountServer.Str(body, "prompt");
                 var references = body.TryGetProperty("image_paths", out var paths) && paths.ValueKind == JsonValueKind.Array
                     ? paths.EnumerateArray().Select(p => p.GetString() ?? "").Where(p => p.StartsWith("data:", StringComparison.Ordinal)).ToList()
                     : new List<string>();
@@ -61,18 +61,15 @@ public static class AiServer
         group.MapPost("/call_stat", (HttpContext http) =>
         {
             var body = Signing.Json(http);
-            if (store.BySession(Str(body, "session_token")) is not { } user) return Results.Json(new { ok = false, code = "unauthorized", error = "登录已失效，请重新登录" }, statusCode: 401);
-            if (Str(body, "func_key").Length == 0) return Results.Json(new { ok = false, code = "invalid_function", error = "缺少 func_key" }, statusCode: 400);
-            Console.WriteLine($"call_stat user={user.Username} func={Str(body, "func_key")} name={Str(body, "func_name")} date={Str(body, "date")}");
+            if (store.BySession(AccountServer.Str(body, "session_token")) is not { } user) return Results.Json(new { ok = false, code = "unauthorized", error = "登录已失效，请重新登录" }, statusCode: 401);
+            if (AccountServer.Str(body, "func_key").Length == 0) return Results.Json(new { ok = false, code = "invalid_function", error = "缺少 func_key" }, statusCode: 400);
+            Console.WriteLine($"call_stat user={user.Username} func={AccountServer.Str(body, "func_key")} name={AccountServer.Str(body, "func_name")} date={AccountServer.Str(body, "date")}");
             return Results.Json(new { ok = true });
         });
     }
 
     private static IResult Short(User user, long cost) =>
         Results.Json(new { ok = false, code = "insufficient_points", error = $"积分余额不足：本次需要 {cost} 积分，当前 {user.Points} 积分。", points = user.Points }, statusCode: 402);
-
-    private static string Str(JsonElement e, string name) =>
-        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
     /// <summary>The reply: what was asked (message and image count), then the last user turn's text.</summary>
     private static string Reply(JsonElement messages, string kind, string func)
@@ -85,9 +82,9 @@ public static class AiServer
             if (m.TryGetProperty("content", out var c) && c.ValueKind == JsonValueKind.String) text.Append(c.GetString());
             else if (c.ValueKind == JsonValueKind.Array)
                 foreach (var part in c.EnumerateArray())
-                    if (Str(part, "type") == "image_url") images++;
-                    else text.Append(Str(part, "text"));
-            if (Str(m, "role") == "user") lastUser = text.ToString();
+                    if (AccountServer.Str(part, "type") == "image_url") images++;
+                    else text.Append(AccountServer.Str(part, "text"));
+            if (AccountServer.Str(m, "role") == "user") lastUser = text.ToString();
         }
         return $"【{func}·{kind}】收到 {messages.GetArrayLength()} 条消息" + (images > 0 ? $"、{images} 张图片" : "") + "。\n" + lastUser.Trim();
     }
