@@ -1,4 +1,5 @@
-# Stand-in runtime script: migrate_full.py <n> moves up to n collected, not yet moved goods (collect_state.json)
+# Stand-in runtime script: migrate_full.py <n> moves up to n collected goods that are neither moved nor unpaid
+# (refunded and not charged again; collect_state.json)
 # to the target shop, listed (PDD_PUBLISH_MODE=on) or as drafts, with the freight template PDD_FREIGHT; the run's
 # results go to data/migrate_log.json.
 import os
@@ -9,7 +10,7 @@ if not (logged_in("1001") and os.path.exists(os.path.join(PROFILES, "1001", "LOG
     need_login("target", "铺货店未登录，请先扫码登录铺货店")
 limit = int(sys.argv[1])
 state = load(os.path.join(DATA, "collect_state.json"), {})
-pending = [gid for gid, s in state.items() if s.get("collected") and not s.get("migrated")]
+pending = [gid for gid, s in state.items() if s.get("collected") and not s.get("migrated") and not s.get("unpaid")]
 pending = pending[:limit] if limit > 0 else pending
 publish = os.environ.get("PDD_PUBLISH_MODE", "on") != "draft"
 freight = os.environ.get("PDD_FREIGHT", "") or "新疆西藏不配送默认模板"

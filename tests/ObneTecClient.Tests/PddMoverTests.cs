@@ -71,6 +71,27 @@ public class PddMoverTests
     }
 
     [Fact]
+    public async Task AMoveLeavesTheRefundedGoodsPendingAndMovesOnlyItsOwn()
+    {
+        await ReadySourceAsync();
+        Assert.True((await _api.LoginTargetAsync(null, CancellationToken.None)).Ok);
+        _api.ForgetCollected(_api.LoadCollected().Keys.ToList());
+        foreach (var gid in new[] { "100000000005", "100000000007" })
+        {
+            Assert.True((await _api.ScrapeAsync(gid, null, CancellationToken.None)).Ok);
+            _api.MarkCollected(gid);
+        }
+
+        // 05 fails to publish; the page refunds it and marks it unpaid.
+        var (_, saved) = await _api.MigrateAsync(new[] { "100000000005" }, null, CancellationToken.None);
+        Assert.Empty(saved);
+        _api.MarkUnpaid("100000000005");
+
+        (_, saved) = await _api.MigrateAsync(new[] { "100000000007" }, null, CancellationToken.None);
+        Assert.Equal(new[] { "100000000007" }, saved);
+    }
+
+    [Fact]
     public async Task TargetLoginStateIsReadFromTheProfileFiles()
     {
         Assert.True(await _api.EnsureReadyAsync(null, CancellationToken.None));

@@ -2018,6 +2018,7 @@ public partial class PddMoverView : UserControl
                     .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.Ordinal);
                 foreach (var gid in saved)
                 {
+                    _api.MarkMigrated(gid);
                     if (byGid.TryGetValue(gid, out var rows))
                         foreach (var row in rows) row.Migrated = true;
                 }
