@@ -193,6 +193,8 @@ public partial class TaskPageView
 
     private static string? ExtractSavedImagePath(string message)
     {
+        // A failed or skipped item's line names its input, not a written file.
+        if (message.StartsWith("[FAIL]", StringComparison.Ordinal) || message.StartsWith("[SKIP]", StringComparison.Ordinal)) return null;
         foreach (Match m in SavedImagePath.Matches(message))
             if (File.Exists(m.Value)) return m.Value;
         return null;
