@@ -29,6 +29,20 @@ public class DetailReplaceTests
         Assert.Empty(refused.Files);
     }
 
+    [Fact]
+    public async Task RandomDeliveryWithoutATemplateAddsTheBundledTemplatePage()
+    {
+        // A page that can't be read skips the random-layout probe, so the template page is added.
+        var missing = Path.Combine(StandInHost.DataRoot, "detail-random", "01.png");
+        var fields = new Dictionary<string, string> { ["场景图路径"] = missing, ["保存位置"] = Path.Combine(StandInHost.DataRoot, "detail-random", "out"), ["随机发货"] = "开" };
+        var log = new List<string>();
+
+        await new NativeTaskExecutor().ExecuteAsync("detail_replace", fields, log.Add, null, default);
+
+        Assert.Contains(log, l => l.Contains("使用随包内置的默认模板"));
+        Assert.Contains(log, l => l.Contains("追加 1 张内置模板图"));
+    }
+
     // A page 100 px wide and 4 rows high whose background alternates between two greys row by row,
     // with a dark package between the given columns.
     private static byte[] Rows(int left, int right, byte even = 255, byte odd = 205)
