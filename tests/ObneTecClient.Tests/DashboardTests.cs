@@ -97,4 +97,11 @@ public class DashboardTests
         Assert.Equal("还有 27 天", DashboardCalendar.Countdown(next, today));
         Assert.Equal(new DateTime(2027, 1, 31), DashboardCalendar.NextBirthday(1, 31, today));
     }
+
+    [Fact]
+    public void Calendar_LunarBirthdayInJanuary_IsTheRunningLunarYears()
+    {
+        // 腊月二十 of lunar year 2026 is 2027-01-27.
+        Assert.Equal(new DateTime(2027, 1, 27), DashboardCalendar.NextLunarBirthday(12, 20, new DateTime(2027, 1, 10)));
+    }
 }

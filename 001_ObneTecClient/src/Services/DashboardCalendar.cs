@@ -121,7 +121,7 @@ public static class DashboardCalendar
         return thisYear >= today.Date ? thisYear : Occurrence(today.Year + 1);
     }
 
-    /// <summary>下一次农历生日：从今年起逐年尝试同一农历月日，当月天数不足时取该月最后一天。</summary>
+    /// <summary>下一次农历生日：从上一农历年起逐年尝试同一农历月日，当月天数不足时取该月最后一天。</summary>
     public static DateTime NextLunarBirthday(int lunarMonth, int lunarDay, DateTime today)
     {
         if (lunarMonth is < 1 or > 12)
@@ -141,9 +141,10 @@ public static class DashboardCalendar
             return calendar.ToDateTime(lunarYear, underlyingMonth, validDay, 0, 0, 0, 0).Date;
         }
 
-        // The lunar date for today.Year can already be past, or fall early in the next Gregorian
-        // year. Trying three lunar years always finds a date on or after today.
-        for (var year = today.Year; year <= today.Year + 2; year++)
+        // In January and February the running lunar year is today.Year - 1, whose date can still
+        // be ahead; a lunar date can also be past, or fall early in the next Gregorian year.
+        // Trying four lunar years always finds a date on or after today.
+        for (var year = today.Year - 1; year <= today.Year + 2; year++)
         {
             var candidate = Occurrence(year);
             if (candidate >= today.Date) return candidate;

@@ -877,7 +877,8 @@ public partial class DashboardView : UserControl
         DateTimeOffset bjNow = DashboardCalendar.BeijingNow;
         DateTime today = bjNow.Date;
         _calendarDate = today;
-        var calendar = DashboardCalendar.GetYear(today.Year, today);
+        // Next year's entries too: late in December the next holiday is 元旦.
+        var calendar = DashboardCalendar.GetYear(today.Year, today).Concat(DashboardCalendar.GetYear(today.Year + 1, today));
         var candidates = new List<(string Name, DateTime Date)>();
         foreach (var item in calendar)
         {
