@@ -223,7 +223,14 @@ public static class FeedbackHtml
                     foreach (var item in list.ListItems)
                         foreach (var b in item.Blocks)
                             if (b is Paragraph q)
-                                WalkBlock(PrependBullet(q));
+                            {
+                                _sb.Append("<p>");
+                                WalkInline(new Run("• "), default);
+                                foreach (var il in q.Inlines) WalkInline(il, default);
+                                Sync(default);
+                                _sb.Append("</p>");
+                                _anyBlock = true;
+                            }
                             else
                                 WalkBlock(b);
                     break;
@@ -231,14 +238,6 @@ public static class FeedbackHtml
                     foreach (var b in sec.Blocks) WalkBlock(b);
                     break;
             }
-        }
-
-        private static Paragraph PrependBullet(Paragraph p)
-        {
-            var np = new Paragraph();
-            np.Inlines.Add(new Run("• "));
-            foreach (var il in p.Inlines) np.Inlines.Add(il);
-            return np;
         }
 
         private void WalkInline(Inline il, State desired)
