@@ -52,7 +52,7 @@ public partial class NoticeWindow : Window
         // Loaded 时实际尺寸已确定，再按锚点居中并激活。
         Loaded += (_, _) =>
         {
-            CenterOnAnchor();
+            if (WindowStartupLocation != WindowStartupLocation.CenterOwner) CenterOnAnchor();
             Activate();
         };
     }
@@ -84,8 +84,9 @@ public partial class NoticeWindow : Window
         }
 
         // 夹到可视区避免拉到超屏外
-        Left = Math.Max(work.Left, Math.Min(dipLeft, work.Right - w));
-        Top = Math.Max(work.Top, Math.Min(dipTop, work.Bottom - h));
+        var bounds = _anchor is Rect ? new Rect(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop, SystemParameters.VirtualScreenWidth, SystemParameters.VirtualScreenHeight) : work;
+        Left = Math.Max(bounds.Left, Math.Min(dipLeft, bounds.Right - w));
+        Top = Math.Max(bounds.Top, Math.Min(dipTop, bounds.Bottom - h));
     }
 
     public static void ShowBlocking(string title, string message, NoticeKind kind, int autoCloseSeconds = 0, string okText = "我知道了") => ShowBlocking(null, title, message, kind, autoCloseSeconds, okText);
