@@ -344,7 +344,7 @@ public sealed partial class BusinessApi : IDisposable
                     // this one waited at the gate. If the token changed, the request is simply
                     // resent with the new one.
                     var oldSession=payload["session_token"] as string??"";
-                    var currentSession=App.CurrentUser?.SessionToken??_session();
+                    var currentSession=_session();
                     if(currentSession.Length==0||string.Equals(currentSession,oldSession,StringComparison.Ordinal))
                     {
                         // `throw` rethrows the original unauthorized error, keeping its message
@@ -353,7 +353,7 @@ public sealed partial class BusinessApi : IDisposable
                     }
                     // The request body is serialized again on each loop pass, so the renewed token
                     // set here is what the next attempt sends.
-                    payload["session_token"]=App.CurrentUser?.SessionToken??_session();
+                    payload["session_token"]=_session();
                 }
                 finally{_recoveryGate.Release();}
             }
