@@ -734,7 +734,7 @@ public static class DetailSeam
         var fraction = x - left;
         // A coordinate left of the image takes the first pixel as it is. A coordinate past the
         // right edge clamps to the last pixel.
-        if (left < 0) { left = 0; fraction = 0; }
+        if (left < 0) { left = 0; right = 0; fraction = 0; }
         if (right >= width) right = width - 1;
         if (left >= width) left = width - 1;
         var offset = y * width * 4;
