@@ -62,12 +62,12 @@ public sealed class KernelClient : IDisposable
             UseProxy = false,          // 本地回环: 绕开系统代理
             Proxy = null
         };
-        // The 5 s client timeout caps every request; the longer per-call timeouts in _post and
-        // _get cannot extend past it, so a 30 s login still fails after 5 s.
+        // The 30 s client timeout caps every request; the per-call timeouts in _post and _get
+        // fit within it, and the health probe applies its own 5 s limit.
         _http = new HttpClient(handler)
         {
             BaseAddress = new Uri(endpoint.Base),
-            Timeout = TimeSpan.FromSeconds(5)   // 探测用, 默认短超时
+            Timeout = TimeSpan.FromSeconds(30)   // 总上限, 各调用自设更短超时
         };
         // Every request carries the token read from the endpoint file; an empty token is still
         // sent as an empty header.
@@ -79,7 +79,9 @@ public sealed class KernelClient : IDisposable
     {
         try
         {
-            using var resp = await _http.GetAsync("/api/health", ct);
+            using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            cts.CancelAfter(TimeSpan.FromSeconds(5));
+            using var resp = await _http.GetAsync("/api/health", cts.Token);
             return resp.IsSuccessStatusCode;
         }
         catch
@@ -309,7 +311,7 @@ public sealed class KernelClient : IDisposable
         try
         {
             // ResponseHeadersRead returns as soon as headers arrive so events can be read while
-            // the body is still streaming; it is still bound by the 5 s client timeout.
+            // the body is still streaming; it is still bound by the 30 s client timeout.
             using var resp = await _http.GetAsync($"/api/tasks/{tid}/events",
                 HttpCompletionOption.ResponseHeadersRead, ct);
             resp.EnsureSuccessStatusCode();
