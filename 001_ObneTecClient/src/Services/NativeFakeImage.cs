@@ -241,6 +241,7 @@ public sealed class NativeFakeImage
                         // exception types accepted by Operational are caught; anything else ends
                         // the run.
                         items.Add(new NativeFakeImageItem(index, 0, "failed", null, null, Failure(index, stage, ex)));
+                        break;
                     }
                     // The loop stops after the third round or on cancellation, even if nothing was
                     // saved, so the last round's failure item is what gets reported.
