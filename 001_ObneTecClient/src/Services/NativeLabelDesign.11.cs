@@ -198,7 +198,8 @@ public sealed partial class NativeLabelDesign
         {
             // 两个 using/finally 共同持有 CTS。取消和释放必须排到全部 worker
             // 都已退出之后；否则慢路径异常会让静止代码把仍在跑的批次释放走。
-            await Task.WhenAll(workers).ConfigureAwait(false);
+            try { await Task.WhenAll(workers).ConfigureAwait(false); }
+            catch { }
             deadline.Cancel();
             lock (callbackGate) callbacksClosed = true;
         }
