@@ -360,7 +360,7 @@ public sealed partial class NativeLabelDesign
             return (printableX, bodyX, vertical, widthPct);
         }
         catch (Exception exception) when (exception is IOException or NotSupportedException
-            or ArgumentException or OutOfMemoryException)
+            or ArgumentException or OutOfMemoryException or FormatException)
         {
             log($"标签几何：本地像素测量失败（{exception.GetType().Name}），沿用视觉测量值。");
             return null;
