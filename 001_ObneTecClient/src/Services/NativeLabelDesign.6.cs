@@ -159,9 +159,9 @@ public sealed partial class NativeLabelDesign {
         // Orientation 4 is a plain vertical flip with no rotation.
         if (orientation == 4) transforms.Children.Add(new ScaleTransform(1, -1));
         // EXIF orientation 3 rotates 180°, 6 rotates 90° and 8 rotates 270°; 5 and 7 are mirrored
-        // first and then rotated 90° or 270°. The group applies children in order, so the flip
+        // first and then rotated 270° or 90°. The group applies children in order, so the flip
         // happens before the rotation.
-        if (orientation is 3 or (>= 5 and <= 8)) transforms.Children.Add(new RotateTransform(orientation == 3 ? 180 : orientation is 5 or 6 ? 90 : 270));
+        if (orientation is 3 or (>= 5 and <= 8)) transforms.Children.Add(new RotateTransform(orientation == 3 ? 180 : orientation is 6 or 7 ? 90 : 270));
         if (transforms.Children.Count > 0) image = new TransformedBitmap(image, transforms);
         var converted = new FormatConvertedBitmap(image, System.Windows.Media.PixelFormats.Bgra32, null, 0);
         var raster = new byte[converted.PixelWidth * converted.PixelHeight * 4];
