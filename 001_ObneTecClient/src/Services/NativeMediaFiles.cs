@@ -148,6 +148,7 @@ public static class NativeMediaFiles
             catch (OperationCanceledException ex) { last = Error("视频下载已取消或超时。", ex.InnerException is TimeoutException ? "video_timeout" : "video_cancelled"); throw last; }
             catch (Exception ex) when (!delivered && (File.Exists(tmp) || Directory.Exists(tmp))) { last = Error(NativeDiagnostics.Redact(ex.Message), "video_write_failed"); throw last; }
             catch (Exception ex) when (!delivered) { last = Error(NativeDiagnostics.Redact(ex.Message), ex is TimeoutException || ex is TaskCanceledException ? "video_timeout" : "video_http_error"); throw last; }
+            finally { if (!delivered) { try { File.Delete(tmp); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { } } }
         }
         throw last ?? Error("视频下载失败。", "video_http_error");
     }
