@@ -31,4 +31,11 @@ public class PromptJobTests
         Assert.Contains("按压喷头喷出细雾", result.Text);
         Assert.Contains("已读取同名最新研究报告。", logs);
     }
+
+    [Fact]
+    public void ADryCleaningRoleTakesTheDryCleaningStoryCore()
+    {
+        var role = NativePromptRules.ResolveRole("干洗店");
+        Assert.Contains("故事核：干洗店", NativePromptRules.PickStorySeed("羊绒洗护液", role));
+    }
 }

@@ -386,8 +386,9 @@ public static class NativePromptRules
             {
                 // Scene match wins first, then product tag, then any core of that family. This
                 // only runs when the family has at least one core.
-                var byScene = role.SceneFamily is "store" or "studio" or "kitchen" or "costume"
-                    ? byRole.Where(c => c.Scene == role.SceneFamily).ToArray()
+                var coreScene = ContainsAny(role.Cast, "洗衣店前台") ? "laundry" : role.SceneFamily;
+                var byScene = coreScene is "store" or "studio" or "kitchen" or "costume" or "laundry"
+                    ? byRole.Where(c => c.Scene == coreScene).ToArray()
                     : Array.Empty<(string Scene, string Family, string Sketch)>();
                 var byTag = byRole.Where(c => c.Scene == tag).ToArray();
                 var pool = byScene.Length > 0 ? byScene
