@@ -109,6 +109,18 @@ public class AiImageTaskTests
     }
 
     [Fact]
+    public async Task TemplateLibraryReadsATemplatesJsonSavedWithAByteOrderMark()
+    {
+        // Windows editors often save UTF-8 with a byte order mark.
+        var root = NewDir();
+        Image(root, "03_主图模板库/清爽.png");
+        File.WriteAllText(Path.Combine(root, "03_主图模板库/templates.json"), """{"templates":[{"name":"清爽","style":"清新","sample":"清爽.png"}]}""", new UTF8Encoding(true));
+        var snapshot = await new NativeTemplateLibrary(NativeTemplateLibrary.OptionsFromFields(
+            new Dictionary<string, string> { ["模板库目录"] = root })).LoadAsync();
+        Assert.Equal("清爽", Assert.Single(snapshot.MainTemplates).Name);
+    }
+
+    [Fact]
     public async Task TemplateLibraryReportsAPackItHasNoKeyFor()
     {
         var root = NewDir();

@@ -378,7 +378,7 @@ public sealed class NativeTemplateLibrary
     private static IReadOnlyList<NativeTemplateReference> ReadPlainTemplates(string path, CancellationToken ct)
     {
         using var stream = File.OpenRead(path);
-        using var document = JsonDocument.Parse(ReadAll(stream, ManifestLimit, ct));
+        using var document = JsonDocument.Parse(Encoding.UTF8.GetString(ReadAll(stream, ManifestLimit, ct)).TrimStart('\uFEFF'));
         var values = new List<NativeTemplateReference>();
         foreach (var item in Elements(document.RootElement, "templates"))
         {
