@@ -315,7 +315,7 @@ public static class OnlineApi
                 var doc = JsonDocument.Parse(text);
                 return doc;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 // 调用方取消 → 立即向上传播，不再尝试其他通道
                 throw;
@@ -367,7 +367,7 @@ public static class OnlineApi
                     else reasons.Add("直连通道=响应签名校验失败");
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 throw;
             }
@@ -462,7 +462,7 @@ public static class OnlineApi
                 }
                 return JsonDocument.Parse(text);
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
                 ct.ThrowIfCancellationRequested();
@@ -506,7 +506,7 @@ public static class OnlineApi
                 return JsonDocument.Parse(text);
             }
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
             ct.ThrowIfCancellationRequested();
