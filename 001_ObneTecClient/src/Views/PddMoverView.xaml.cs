@@ -582,6 +582,9 @@ public partial class PddMoverView : UserControl
         try
         {
             var (files, bytes) = _api.WipeCollectedData();
+            _collected.Clear();
+            foreach (var it in _items.Concat(_searchExtra)) it.Collected = false;
+            RenderPage();
             var sizeText = bytes >= 1048576
                 ? $"{bytes / 1048576.0:F1} MB"
                 : $"{Math.Max(1, bytes / 1024)} KB";
