@@ -22,7 +22,7 @@ public sealed class HeightNeutralHost : Decorator
         Child.Measure(new Size(availableSize.Width, double.PositiveInfinity));
         // Do not expose the child's desired height to the outer Grid/Border.
         // ScrollViewer editors must be scrolled internally; the parent only controls width.
-        return new Size(availableSize.Width, 0);
+        return new Size(double.IsInfinity(availableSize.Width) ? Child.DesiredSize.Width : availableSize.Width, 0);
     }
 
     protected override Size ArrangeOverride(Size finalSize)
