@@ -51,6 +51,7 @@ namespace ObneTec.Client.Views
             // 本地余额不足时先以服务器为准再读一次（失败则退回本地缓存）。
             if (balance >= 0 && balance < estimated)
             {
+                _confirmingRun = true;
                 try
                 {
                     var user = App.CurrentUser;
@@ -68,6 +69,7 @@ namespace ObneTec.Client.Views
                     }
                 }
                 catch { /* 取余额失败时退回本地缓存继续检查 */ }
+                finally { _confirmingRun = false; }
             }
             if (balance >= 0 && balance < estimated)
             {
