@@ -64,6 +64,7 @@ public partial class TaskPageView : UserControl
 
     private string _unknownOutcomeAction = "";
     private DateTime _lastBrowseCloseUtc = DateTime.MinValue;
+    private readonly Dictionary<string, TaskPageView> _subPagesByMode = new();
 
     private TaskPageView(KernelClient kernel, PageDef def, string? fixedMode)
     {
@@ -317,7 +318,7 @@ public partial class TaskPageView : UserControl
         Grid.SetRow(host, 1);
         hostParent.Children.Add(host);
         SubMenuPanel.Visibility = Visibility.Visible;
-        var pages = new Dictionary<string, TaskPageView>();
+        var pages = _subPagesByMode;
         var buttons = new Dictionary<string, Button>();
 
         void SelectSubMode(string mode)
@@ -326,7 +327,7 @@ public partial class TaskPageView : UserControl
             // keeps each sub-page's form state rather than rebuilding it.
             if (!pages.TryGetValue(mode, out var page))
             {
-                pages[mode] = page = new TaskPageView(kernel, def, mode);
+                pages[mode] = page = new TaskPageView(_kernel, def, mode);
                 // detail_replace hides this menu; its in-form mode box switches pages through the host.
                 if (def.Kind == "detail_replace") page.ConfigureDetailModeSwitch(SelectSubMode, mode);
             }
@@ -471,6 +472,8 @@ public partial class TaskPageView : UserControl
     public void SetKernel(KernelClient kernel)
     {
         _kernel = kernel;
+        foreach (var subPage in _subPagesByMode.Values)
+            subPage.SetKernel(kernel);
         // The description is re-read here because it comes from _def or the kind, and it may
         // change when a new kernel is set.
         TxtDesc.Text = PageDescription;
