@@ -183,6 +183,7 @@ public partial class TaskPageView : UserControl
         BtnSaveImage.Content = "下载当前图";
         BtnClearGallery.Content = "清空结果";
         BtnPreviewOpenOut.Content = "打开输出文件夹";
+        BtnClearSelection.Content = _uiKind == "wmrm" ? "清空全部框" : "清框";
 
         // Column 0 holds the result text and column 1 the preview. Result-only tools give the
         // whole width to the preview. With both shown the split is 0.7 to 1.3, so the preview gets
@@ -281,6 +282,8 @@ public partial class TaskPageView : UserControl
         var galleryScroll = AncestorScrollViewer(CandidatePanel);
         if (galleryScroll == null)
             return;
+        if (layoutMode != GalleryLayout.Strip && galleryScroll.Content is StackPanel oldStrip)
+            oldStrip.Children.Remove(CandidatePanel);
 
         if (sidebar)
         {
