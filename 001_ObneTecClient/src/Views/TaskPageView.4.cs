@@ -29,6 +29,8 @@ public partial class TaskPageView : UserControl, IComponentConnector
 			// _editors always maps to a control currently in the form.
 			FormPanel.Children.Clear();
 			_editors.Clear();
+			_labelCapacityBoxes.Clear();
+			_labelCapacityRows.Clear();
 			FormPanel.Children.Add(new TextBlock
 			{
 				Text = "任务参数",
