@@ -385,7 +385,7 @@ public partial class TaskPageView : UserControl
         }
 
         // ② 字段容器分类映射
-        var blocks = _editors.ToDictionary(e => e.Definition.Label, e => new[] { e.Container }, StringComparer.Ordinal);
+        var blocks = _editors.ToDictionary(e => e.Definition.Label, e => new[] { e.Block }, StringComparer.Ordinal);
 
         // ③ 动作按钮行：取消固定宽、靠左
         if (_labelActionButtons.FirstOrDefault()?.Parent is WrapPanel actionsContainer)
