@@ -353,6 +353,8 @@ public partial class TaskPageView
         };
         SetLabelCaption(_refDegreeCaption, "参考原标签度：", false);
         Grid.SetColumn(_refDegreeCaption, 0);
+        if (_refDegreeCaption.Parent is Panel oldCaptionPanel)
+            oldCaptionPanel.Children.Remove(_refDegreeCaption);
         row.Children.Add(_refDegreeCaption);
 
         var card = new Border
