@@ -55,39 +55,39 @@ public partial class TaskPageView : UserControl, IComponentConnector
 			FieldDef[] fields = _def.Fields;
 			foreach (FieldDef field in fields)
 			{
-				TextBlock textBlock = new TextBlock
+				TextBlock label = new TextBlock
 				{
 					Text = field.Label + (field.Required ? " *" : ""),
 					Style = (Style)FindResource("TechFieldLabel"),
 					Margin = new Thickness(2.0, 2.0, 0.0, 1.0)
 				};
 				TextBox textBox = null;
-				FrameworkElement frameworkElement;
+				FrameworkElement control;
 				ComboBox comboBox = null;
 				WrapPanel chipPanel = null;
 				CheckBox checkBox = null;
 				WrapPanel thumbnailPanel = null;
 				UIElement container;
-				Border border = null;
+				Border dropZone = null;
 				Button uploadAddButton = null;
-				StackPanel stackPanel = null;
+				StackPanel uploadActions = null;
 				// A field counts as a toggle only when its options are exactly "关", "开" in that
 				// order. Any other two-option list becomes a combo box.
-				bool flag = field.Options.SequenceEqual(new string[2] { "关", "开" });
-				StackPanel stackPanel2;
-				TextBlock textBlock2;
-				TextBlock textBlock3;
-				if (flag)
+				bool isToggle = field.Options.SequenceEqual(new string[2] { "关", "开" });
+				StackPanel block;
+				TextBlock hint;
+				TextBlock optionsStatus;
+				if (isToggle)
 				{
 					// Two field/kind pairs get replacement checkbox captions. Every other toggle
 					// shows its label plus the required marker, because the separate label is
 					// collapsed below.
-					string text = ((!(_uiKind == "detail_replace") && !(_uiKind == "detail_design")) || !(field.Label == "随机发货")) ? ((_uiKind == "prompt_gen" && field.Label == "豆包分段") ? "生成豆包可直接粘贴的分段提示词" : (field.Label + (field.Required ? " *" : ""))) : "随机发货模式";
-					CheckBox checkBox3 = (checkBox = new CheckBox
+					string caption = ((!(_uiKind == "detail_replace") && !(_uiKind == "detail_design")) || !(field.Label == "随机发货")) ? ((_uiKind == "prompt_gen" && field.Label == "豆包分段") ? "生成豆包可直接粘贴的分段提示词" : (field.Label + (field.Required ? " *" : ""))) : "随机发货模式";
+					checkBox = new CheckBox
 					{
 						Content = new TextBlock
 						{
-							Text = text,
+							Text = caption,
 							TextWrapping = TextWrapping.Wrap,
 							MaxWidth = CapacityColumnWidth
 						},
@@ -96,29 +96,29 @@ public partial class TaskPageView : UserControl, IComponentConnector
 						Foreground = (Brush)FindResource("TechText"),
 						Margin = new Thickness(0.0, 1.0, 14.0, 5.0),
 						Tag = field
-					});
+					};
 					// Random delivery on the detail pages has its own handlers. All other toggles
 					// share BooleanField_Changed.
 					if ((_uiKind == "detail_replace" || _uiKind == "detail_design") && field.Label == "随机发货")
 					{
-						checkBox3.Checked += RandomDelivery_Checked;
-						checkBox3.Unchecked += RandomDelivery_Unchecked;
+						checkBox.Checked += RandomDelivery_Checked;
+						checkBox.Unchecked += RandomDelivery_Unchecked;
 					}
 					else
 					{
-						checkBox3.Checked += BooleanField_Changed;
-						checkBox3.Unchecked += BooleanField_Changed;
+						checkBox.Checked += BooleanField_Changed;
+						checkBox.Unchecked += BooleanField_Changed;
 					}
-					Border border2 = new Border
+					Border toggleContainer = new Border
 					{
-						Child = checkBox3,
+						Child = checkBox,
 						Padding = new Thickness(2.0, 2.0, 0.0, 0.0)
 					};
-					frameworkElement = checkBox3;
-					container = border2;
+					control = checkBox;
+					container = toggleContainer;
 					// The checkbox carries its own caption, so the stacked label is hidden. The
 					// label still goes into the FieldEditor so it is available later.
-					textBlock.Visibility = Visibility.Collapsed;
+					label.Visibility = Visibility.Collapsed;
 					if (wrapPanel == null)
 					{
 						wrapPanel = new WrapPanel
@@ -130,7 +130,7 @@ public partial class TaskPageView : UserControl, IComponentConnector
 						FormPanel.Children.Add(wrapPanel);
 						_boolOptionsPanel = wrapPanel;
 					}
-					wrapPanel.Children.Add(border2);
+					wrapPanel.Children.Add(toggleContainer);
 				}
 				else if (field.Options.Length != 0 || field.OptionsKey.Length > 0)
 				{
@@ -140,13 +140,13 @@ public partial class TaskPageView : UserControl, IComponentConnector
 					// Remote keys take their default from OnlineApi, template_styles uses a fixed
 					// automatic choice, and everything else uses the field default, with null
 					// treated as empty.
-					string text2 = (IsRemoteOptionsKey(field.OptionsKey) ? OnlineApi.OptionDefault(field.OptionsKey, "", null, BusinessChannel.Primary) : ((!(field.OptionsKey == "template_styles")) ? (field.Default ?? "") : "自动匹配（按产品名）"));
+					string initialItem = (IsRemoteOptionsKey(field.OptionsKey) ? OnlineApi.OptionDefault(field.OptionsKey, "", null, BusinessChannel.Primary) : ((!(field.OptionsKey == "template_styles")) ? (field.Default ?? "") : "自动匹配（按产品名）"));
 					// If the default is not among the options, the first option is selected
 					// instead. With an empty list the unmatched default is kept, and the combo
 					// then shows no selection.
-					if (items.Length != 0 && !items.Contains(text2))
+					if (items.Length != 0 && !items.Contains(initialItem))
 					{
-						text2 = items[0];
+						initialItem = items[0];
 					}
 					if (IsModeField(field))
 					{
@@ -158,10 +158,10 @@ public partial class TaskPageView : UserControl, IComponentConnector
 							MinHeight = 38.0,
 							VerticalContentAlignment = VerticalAlignment.Center,
 							ItemsSource = items,
-							SelectedItem = text2
+							SelectedItem = initialItem
 						};
 						comboBox.SelectionChanged += new SelectionChangedEventHandler(Field_SelectionChanged);
-						frameworkElement = comboBox;
+						control = comboBox;
 						container = comboBox;
 					}
 					else
@@ -188,9 +188,9 @@ public partial class TaskPageView : UserControl, IComponentConnector
 							comboBox.ToolTip = "风格共 31 项，按六大类排：\n① 绘画手法：漫画·美式复古／漫画·日系／漫画·夸张／手绘笔触／水彩／水墨／版画素描／写实／涂鸦\n② 色彩情绪：多巴胺／孟菲斯／大胆撞色几何\n③ 极简扁平：极简留白／扁平插画／线描单色\n④ 复古怀旧：复古怀旧／复古版画／轻国潮\n⑤ 潮流亚文化：赛博朋克／酸性设计／超现实奇幻／工业标签\n⑥ 其他：国潮插画／日式淡雅／弥散渐变\n另外保留原来的 6 项色彩方向：随机原创／原色升级／黑金高级／橙红热力／蓝绿清爽／莫兰迪灰";
 						}
 						comboBox.ItemsSource = items;
-						comboBox.SelectedItem = text2;
+						comboBox.SelectedItem = initialItem;
 						comboBox.SelectionChanged += new SelectionChangedEventHandler(Field_SelectionChanged);
-						frameworkElement = comboBox;
+						control = comboBox;
 						container = comboBox;
 					}
 				}
@@ -203,8 +203,8 @@ public partial class TaskPageView : UserControl, IComponentConnector
 						Margin = new Thickness(0.0, 1.0, 0.0, 3.0),
 						AcceptsReturn = field.Multiline,
 						TextWrapping = (field.Multiline ? TextWrapping.Wrap : TextWrapping.NoWrap),
-						Height = (field.Multiline ? ((double)Math.Max(40, 24 * Math.Max(1, field.Lines) + 14)) : double.NaN),
-						MinHeight = (double)(field.Multiline ? Math.Max(40, 24 * Math.Max(1, field.Lines) + 14) : 38),
+						Height = (field.Multiline ? Math.Max(40, 24 * Math.Max(1, field.Lines) + 14) : double.NaN),
+						MinHeight = field.Multiline ? Math.Max(40, 24 * Math.Max(1, field.Lines) + 14) : 38,
 						Padding = new Thickness(10.0, 5.0, 10.0, 5.0),
 						VerticalContentAlignment = (field.Multiline ? VerticalAlignment.Top : VerticalAlignment.Center),
 						VerticalScrollBarVisibility = (field.Multiline ? ScrollBarVisibility.Auto : ScrollBarVisibility.Hidden),
@@ -236,9 +236,9 @@ public partial class TaskPageView : UserControl, IComponentConnector
 					// changes.
 					if (_uiKind == "label_design" && field.Label == "规格多行")
 					{
-						StackPanel stackPanel3 = new StackPanel();
+						StackPanel capacityPanel = new StackPanel();
 						textBox.Visibility = Visibility.Collapsed;
-						stackPanel3.Children.Add(textBox);
+						capacityPanel.Children.Add(textBox);
 						_labelSingleCapacity = new TextBox
 						{
 							Style = (Style)FindResource("TechInput"),
@@ -251,47 +251,47 @@ public partial class TaskPageView : UserControl, IComponentConnector
 						{
 							SyncLabelCapacities();
 						};
-						stackPanel3.Children.Add(_labelSingleCapacity);
-						Grid grid2 = new Grid
+						capacityPanel.Children.Add(_labelSingleCapacity);
+						Grid capacityGrid = new Grid
 						{
 							Margin = new Thickness(0.0, 1.0, 0.0, 0.0)
 						};
-						grid2.ColumnDefinitions.Add(new ColumnDefinition
+						capacityGrid.ColumnDefinitions.Add(new ColumnDefinition
 						{
 							Width = new GridLength(1.0, GridUnitType.Star)
 						});
-						grid2.ColumnDefinitions.Add(new ColumnDefinition
+						capacityGrid.ColumnDefinitions.Add(new ColumnDefinition
 						{
 							Width = new GridLength(1.0, GridUnitType.Star)
 						});
 						// Five capacity boxes are laid out in two columns. Even indices open a new
 						// row, so the boxes fill rows 0–2 and the last row has only its left cell.
-						for (int j2 = 0; j2 < 5; j2++)
+						for (int index = 0; index < 5; index++)
 						{
-							if (j2 % 2 == 0)
+							if (index % 2 == 0)
 							{
-								grid2.RowDefinitions.Add(new RowDefinition());
+								capacityGrid.RowDefinitions.Add(new RowDefinition());
 							}
-							Grid grid3 = new Grid
+							Grid capacityRow = new Grid
 							{
-								Margin = new Thickness((j2 % 2 == 0) ? 0 : 8, 0.0, (j2 % 2 == 0) ? 8 : 0, 6.0)
+								Margin = new Thickness((index % 2 == 0) ? 0 : 8, 0.0, (index % 2 == 0) ? 8 : 0, 6.0)
 							};
-							grid3.ColumnDefinitions.Add(new ColumnDefinition
+							capacityRow.ColumnDefinitions.Add(new ColumnDefinition
 							{
 								Width = GridLength.Auto
 							});
-							grid3.ColumnDefinitions.Add(new ColumnDefinition
+							capacityRow.ColumnDefinitions.Add(new ColumnDefinition
 							{
 								Width = new GridLength(1.0, GridUnitType.Star)
 							});
-							TextBlock textBlock5 = new TextBlock
+							TextBlock capacityLabel = new TextBlock
 							{
-								Text = $"容量 {j2 + 1}",
+								Text = $"容量 {index + 1}",
 								Style = (Style)FindResource("TechFieldLabel"),
 								VerticalAlignment = VerticalAlignment.Center,
 								Margin = new Thickness(0.0, 0.0, 6.0, 0.0)
 							};
-							TextBox textBox2 = new TextBox
+							TextBox capacityBox = new TextBox
 							{
 								Style = (Style)FindResource("TechInput"),
 								MinHeight = 32.0,
@@ -299,34 +299,34 @@ public partial class TaskPageView : UserControl, IComponentConnector
 								Margin = new Thickness(0.0),
 								VerticalContentAlignment = VerticalAlignment.Center
 							};
-							textBox2.TextChanged += (object _, TextChangedEventArgs _) =>
+							capacityBox.TextChanged += (object _, TextChangedEventArgs _) =>
 							{
 								SyncLabelCapacities();
 							};
-							Grid.SetColumn(textBlock5, 0);
-							Grid.SetColumn(textBox2, 1);
-							grid3.Children.Add(textBlock5);
-							grid3.Children.Add(textBox2);
-							Grid.SetColumn(grid3, j2 % 2);
-							Grid.SetRow(grid3, j2 / 2);
+							Grid.SetColumn(capacityLabel, 0);
+							Grid.SetColumn(capacityBox, 1);
+							capacityRow.Children.Add(capacityLabel);
+							capacityRow.Children.Add(capacityBox);
+							Grid.SetColumn(capacityRow, index % 2);
+							Grid.SetRow(capacityRow, index / 2);
 							// Boxes and rows are appended, never replaced, so their index matches
 							// the capacity number (index 0 is "容量 1").
-							_labelCapacityBoxes.Add(textBox2);
-							_labelCapacityRows.Add(grid3);
-							grid2.Children.Add(grid3);
+							_labelCapacityBoxes.Add(capacityBox);
+							_labelCapacityRows.Add(capacityRow);
+							capacityGrid.Children.Add(capacityRow);
 						}
-						_labelCapacityGrid = grid2;
-						stackPanel3.Children.Add(grid2);
+						_labelCapacityGrid = capacityGrid;
+						capacityPanel.Children.Add(capacityGrid);
 						textBox.TextChanged += delegate
 						{
 							ReadLabelCapacities(textBox.Text);
 						};
-						frameworkElement = stackPanel3;
-						container = stackPanel3;
+						control = capacityPanel;
+						container = capacityPanel;
 					}
 					else if (field.IsFile || field.IsDir)
 					{
-						Border border3 = (border = new Border
+						dropZone = new Border
 						{
 							AllowDrop = true,
 							BorderBrush = (Brush)FindResource("TechLine"),
@@ -335,14 +335,14 @@ public partial class TaskPageView : UserControl, IComponentConnector
 							Padding = new Thickness(6.0),
 							Margin = new Thickness(0.0, 1.0, 0.0, 3.0),
 							Background = new SolidColorBrush(Color.FromArgb(24, 79, 195, 161))
-						});
-						StackPanel stackPanel4 = new StackPanel();
-						Grid grid4 = new Grid();
-						grid4.ColumnDefinitions.Add(new ColumnDefinition
+						};
+						StackPanel zoneContent = new StackPanel();
+						Grid pathRow = new Grid();
+						pathRow.ColumnDefinitions.Add(new ColumnDefinition
 						{
 							Width = new GridLength(1.0, GridUnitType.Star)
 						});
-						grid4.ColumnDefinitions.Add(new ColumnDefinition
+						pathRow.ColumnDefinitions.Add(new ColumnDefinition
 						{
 							Width = GridLength.Auto
 						});
@@ -350,7 +350,7 @@ public partial class TaskPageView : UserControl, IComponentConnector
 						// which matches where the folder button is added.
 						if (!field.IsFile && field.AllowFolder)
 						{
-							grid4.ColumnDefinitions.Add(new ColumnDefinition
+							pathRow.ColumnDefinitions.Add(new ColumnDefinition
 							{
 								Width = GridLength.Auto
 							});
@@ -358,27 +358,27 @@ public partial class TaskPageView : UserControl, IComponentConnector
 						textBox.Margin = new Thickness(0.0);
 						textBox.AllowDrop = true;
 						Grid.SetColumn(textBox, 0);
-						grid4.Children.Add(textBox);
+						pathRow.Children.Add(textBox);
 						if (!field.IsFile)
 						{
-							Button button = (uploadAddButton = new Button
+							uploadAddButton = new Button
 							{
 								Content = (field.IsDir ? "选择目录" : "添加文件"),
 								Style = (Style)FindResource("TechBtnGhost"),
 								Width = 82.0,
 								MinHeight = 38.0,
 								Margin = new Thickness(8.0, 0.0, 0.0, 0.0)
-							});
-							ConfigureUploadButton(button, field, textBox, false);
-							button.Click += delegate
+							};
+							ConfigureUploadButton(uploadAddButton, field, textBox, false);
+							uploadAddButton.Click += delegate
 							{
 								Browse(field, textBox);
 							};
-							Grid.SetColumn(button, 1);
-							grid4.Children.Add(button);
+							Grid.SetColumn(uploadAddButton, 1);
+							pathRow.Children.Add(uploadAddButton);
 							if (field.AllowFolder)
 							{
-								Button button2 = new Button
+								Button folderButton = new Button
 								{
 									Content = "目录",
 									Width = 50.0,
@@ -388,8 +388,8 @@ public partial class TaskPageView : UserControl, IComponentConnector
 									Style = (Style)FindResource("TechBtnGhost"),
 									ToolTip = ("添加文件夹并去重：" + field.Label)
 								};
-								System.Windows.Automation.AutomationProperties.SetName(button2, "添加文件夹 · " + field.Label);
-								button2.Click += delegate
+								System.Windows.Automation.AutomationProperties.SetName(folderButton, "添加文件夹 · " + field.Label);
+								folderButton.Click += delegate
 								{
 									// Folder picking is ignored while a task runs or while the
 									// path box is disabled.
@@ -402,8 +402,8 @@ public partial class TaskPageView : UserControl, IComponentConnector
 										}
 									}
 								};
-								Grid.SetColumn(button2, 2);
-								grid4.Children.Add(button2);
+								Grid.SetColumn(folderButton, 2);
+								pathRow.Children.Add(folderButton);
 							}
 						}
 						// Upload fields show a clear button and a thumbnail strip instead of the
@@ -411,12 +411,12 @@ public partial class TaskPageView : UserControl, IComponentConnector
 						// UploadZone_MouseLeftButtonUp.
 						if (field.IsFile)
 						{
-							StackPanel stackPanel5 = (stackPanel = new StackPanel
+							uploadActions = new StackPanel
 							{
 								Orientation = Orientation.Horizontal,
 								HorizontalAlignment = HorizontalAlignment.Right
-							});
-							Button button3 = new Button
+							};
+							Button clearButton = new Button
 							{
 								Content = "清空",
 								Style = (Style)FindResource("TechBtnGhost"),
@@ -425,25 +425,25 @@ public partial class TaskPageView : UserControl, IComponentConnector
 								Padding = new Thickness(6.0, 2.0, 6.0, 2.0),
 								Margin = new Thickness(4.0, 0.0, 0.0, 0.0)
 							};
-							ConfigureUploadClearButton(button3, field, textBox);
-							stackPanel5.Children.Add(button3);
-							stackPanel4.Children.Add(stackPanel5);
+							ConfigureUploadClearButton(clearButton, field, textBox);
+							uploadActions.Children.Add(clearButton);
+							zoneContent.Children.Add(uploadActions);
 							thumbnailPanel = new WrapPanel
 							{
 								Orientation = Orientation.Horizontal,
 								HorizontalAlignment = HorizontalAlignment.Center
 							};
-							ScrollViewer content = new ScrollViewer
+							ScrollViewer thumbnailScroller = new ScrollViewer
 							{
 								MinHeight = 64.0,
-								MaxHeight = (double)((_uiKind == "label_design") ? 78 : 104),
+								MaxHeight = (_uiKind == "label_design") ? 78 : 104,
 								HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
 								VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
 								Content = thumbnailPanel
 							};
-							stackPanel4.Children.Add(content);
-							border3.Cursor = System.Windows.Input.Cursors.Hand;
-							border3.MouseLeftButtonUp += UploadZone_MouseLeftButtonUp;
+							zoneContent.Children.Add(thumbnailScroller);
+							dropZone.Cursor = System.Windows.Input.Cursors.Hand;
+							dropZone.MouseLeftButtonUp += UploadZone_MouseLeftButtonUp;
 						}
 						else
 						{
@@ -451,29 +451,29 @@ public partial class TaskPageView : UserControl, IComponentConnector
 							// like a plain input row. It still accepts drops.
 							if (field.IsDir && field.Label == "保存位置")
 							{
-								border3.Background = Brushes.Transparent;
-								border3.BorderThickness = new Thickness(0.0);
-								border3.Padding = new Thickness(0.0);
-								border3.Margin = new Thickness(0.0, 1.0, 0.0, 3.0);
+								dropZone.Background = Brushes.Transparent;
+								dropZone.BorderThickness = new Thickness(0.0);
+								dropZone.Padding = new Thickness(0.0);
+								dropZone.Margin = new Thickness(0.0, 1.0, 0.0, 3.0);
 							}
-							stackPanel4.Children.Add(grid4);
+							zoneContent.Children.Add(pathRow);
 						}
-						border3.Child = stackPanel4;
+						dropZone.Child = zoneContent;
 						// Preview events are used so drops on the inner textbox are handled before
 						// the textbox's own drag handling.
-						border3.PreviewDragOver += FileBox_DragOver;
-						border3.PreviewDrop += FileBox_Drop;
-						frameworkElement = border3;
-						container = border3;
+						dropZone.PreviewDragOver += FileBox_DragOver;
+						dropZone.PreviewDrop += FileBox_Drop;
+						control = dropZone;
+						container = dropZone;
 					}
 					else
 					{
 						textBox.TextChanged += TextBox_TextChanged;
-						frameworkElement = textBox;
+						control = textBox;
 						container = textBox;
 					}
 				}
-				System.Windows.Automation.AutomationProperties.SetName(frameworkElement, field.Label);
+				System.Windows.Automation.AutomationProperties.SetName(control, field.Label);
 				if (textBox != null)
 				{
 					// The inner textbox gets the same accessible name as the outer wrapper, so
@@ -482,81 +482,78 @@ public partial class TaskPageView : UserControl, IComponentConnector
 				}
 				// Toggles get no block, since they already live in the shared panel. Their hint
 				// and options status go straight into FormPanel.
-				if (!flag)
+				if (!isToggle)
 				{
-					stackPanel2 = new StackPanel
+					block = new StackPanel
 					{
 						Tag = FormBlockTag
 					};
 				}
 				else
 				{
-					stackPanel2 = null;
+					block = null;
 				}
-				StackPanel stackPanel6 = stackPanel2;
-				if (stackPanel6 != null)
+				if (block != null)
 				{
-					stackPanel6.Children.Add(textBlock);
-					stackPanel6.Children.Add(frameworkElement);
+					block.Children.Add(label);
+					block.Children.Add(control);
 				}
 				// The save location never shows a placeholder hint.
-				string text3 = ((field.Label == "保存位置") ? "" : field.Placeholder);
-				if (text3.Length != 0)
+				string placeholder = ((field.Label == "保存位置") ? "" : field.Placeholder);
+				if (placeholder.Length != 0)
 				{
-					TextBlock textBlock6 = (textBlock2 = new TextBlock
+					hint = new TextBlock
 					{
-						Text = text3,
+						Text = placeholder,
 						FontSize = 11.0,
 						Foreground = (Brush)FindResource("TechSubText"),
 						TextWrapping = TextWrapping.Wrap,
 						Margin = new Thickness(2.0, 0.0, 0.0, 2.0)
-					});
+					};
 				}
 				else
 				{
-					textBlock2 = null;
+					hint = null;
 				}
-				TextBlock textBlock7 = textBlock2;
 				if (field.OptionsKey.Length != 0)
 				{
-					TextBlock textBlock8 = (textBlock3 = new TextBlock
+					optionsStatus = new TextBlock
 					{
 						Text = ((field.OptionsKey == "template_styles") ? "本地模板待加载；当前不可执行" : "选项待刷新"),
 						TextWrapping = TextWrapping.Wrap,
 						Foreground = (Brush)FindResource("TechSubText"),
 						FontSize = 11.0,
 						Margin = new Thickness(2.0, 0.0, 0.0, 2.0)
-					});
+					};
 				}
 				else
 				{
-					textBlock3 = null;
+					optionsStatus = null;
 				}
-				TextBlock optionsStatus = textBlock3;
 				_editors.Add(new FieldEditor
 				{
 					Definition = field,
-					Control = frameworkElement,
+					Control = control,
 					TextBox = textBox,
 					ComboBox = comboBox,
 					ChipPanel = chipPanel,
 					CheckBox = checkBox,
-					Label = textBlock,
+					Label = label,
 					Container = container,
-					Block = stackPanel6,
+					Block = block,
 					ThumbnailPanel = thumbnailPanel,
-					DropZone = border,
+					DropZone = dropZone,
 					UploadAddButton = uploadAddButton,
-					UploadActions = stackPanel,
-					Hint = textBlock7,
+					UploadActions = uploadActions,
+					Hint = hint,
 					OptionsStatus = optionsStatus,
 					HasValidSelection = (IsRemoteOptionsKey(field.OptionsKey) && OnlineApi.OptionStatus(field.OptionsKey, null, BusinessChannel.Primary) != "unavailable_special_only" && (comboBox?.SelectedItem is string || (chipPanel != null && GetChipSelection(chipPanel) != null)))
 				});
 				if (optionsStatus != null)
 				{
-					if (stackPanel6 != null)
+					if (block != null)
 					{
-						stackPanel6.Children.Add(optionsStatus);
+						block.Children.Add(optionsStatus);
 					}
 					else
 					{
@@ -582,10 +579,10 @@ public partial class TaskPageView : UserControl, IComponentConnector
 						}
 						else
 						{
-							string text4 = (ValueOf("老瓶或标签路径") ?? "").Split('\n')[0].Trim().Trim('"');
-							if (text4.Length > 0 && File.Exists(text4))
+							string bottlePath = (ValueOf("老瓶或标签路径") ?? "").Split('\n')[0].Trim().Trim('"');
+							if (bottlePath.Length > 0 && File.Exists(bottlePath))
 							{
-								AutoDetectProductName(text4);
+								AutoDetectProductName(bottlePath);
 							}
 						}
 					};
@@ -627,20 +624,20 @@ public partial class TaskPageView : UserControl, IComponentConnector
 					// text happened before this handler existed.
 					RefreshThumbnails(textBox, thumbnailPanel);
 				}
-				if (textBlock7 != null)
+				if (hint != null)
 				{
-					if (stackPanel6 != null)
+					if (block != null)
 					{
-						stackPanel6.Children.Add(textBlock7);
+						block.Children.Add(hint);
 					}
 					else
 					{
-						FormPanel.Children.Add(textBlock7);
+						FormPanel.Children.Add(hint);
 					}
 				}
-				if (stackPanel6 != null)
+				if (block != null)
 				{
-					FormPanel.Children.Add(stackPanel6);
+					FormPanel.Children.Add(block);
 				}
 			}
 			// Columns are applied after every block exists, because the layout rearranges the
