@@ -331,13 +331,13 @@ public partial class TaskPageView : System.Windows.Controls.UserControl
         public Border? DropZone { get; init; }
         public Button? UploadAddButton { get; init; }
         public StackPanel? UploadActions { get; set; }
-        /// <summary>战术2:折叠态行容器(上传按钮条目),null=无复选行。</summary>
+        /// <summary>折叠态行容器(上传按钮条目),null=无复选行。</summary>
         public FrameworkElement? CompactWrapper { get; set; }
         public TextBlock? Hint { get; init; }
         public TextBlock? OptionsStatus { get; init; }
         /// <summary>true=用户已触碰此字段(下拉选/输入/上传);false=仍是构建期默认值。决定折叠行是否待选空态。</summary>
         public bool UserModified { get; set; }
-        /// <summary>下版 §3.4 值可用性：切走模式后同题框先保留给用户复制；真提交前清理失效值。
+        /// <summary>值可用性：切走模式后同题框先保留给用户复制；真提交前清理失效值。
         /// 为 true 时下拉回退显示"当前值未知"(不读 SelectedIndex.Max(0),杜绝默认 0 首项被点亮)。</summary>
         public bool HasValidSelection { get; set; }
     }
