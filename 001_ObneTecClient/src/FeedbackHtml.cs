@@ -211,26 +211,13 @@ public static class FeedbackHtml
             switch (block)
             {
                 case Paragraph p:
-                    _sb.Append("<p>");
-                    foreach (var il in p.Inlines) WalkInline(il, default);
-                    // Closing all open tags before </p> keeps inline tags from crossing paragraph
-                    // boundaries.
-                    Sync(default);
-                    _sb.Append("</p>");
-                    _anyBlock = true;
+                    WalkParagraph(p, "");
                     break;
                 case List list:
                     foreach (var item in list.ListItems)
                         foreach (var b in item.Blocks)
                             if (b is Paragraph q)
-                            {
-                                _sb.Append("<p>");
-                                WalkInline(new Run("• "), default);
-                                foreach (var il in q.Inlines) WalkInline(il, default);
-                                Sync(default);
-                                _sb.Append("</p>");
-                                _anyBlock = true;
-                            }
+                                WalkParagraph(q, "• ");
                             else
                                 WalkBlock(b);
                     break;
@@ -238,6 +225,22 @@ public static class FeedbackHtml
                     foreach (var b in sec.Blocks) WalkBlock(b);
                     break;
             }
+        }
+
+        /// <summary>
+        /// A list item's paragraph gets its bullet as a leading run; the document's own inlines are
+        /// only read, never moved.
+        /// </summary>
+        private void WalkParagraph(Paragraph p, string bullet)
+        {
+            _sb.Append("<p>");
+            if (bullet.Length > 0) WalkInline(new Run(bullet), default);
+            foreach (var il in p.Inlines) WalkInline(il, default);
+            // Closing all open tags before </p> keeps inline tags from crossing paragraph
+            // boundaries.
+            Sync(default);
+            _sb.Append("</p>");
+            _anyBlock = true;
         }
 
         private void WalkInline(Inline il, State desired)
