@@ -135,7 +135,7 @@ public partial class TaskPageView : UserControl
         // Kinds that have a submenu build one child TaskPageView per sub-mode and stop here; each
         // child is built with a non-null fixedMode, so it skips this branch and builds its own
         // form instead of recursing.
-        if (fixedMode == null && BuildSubPages(kernel, def))
+        if (fixedMode == null && BuildSubPages(def))
             return;                      // Kind has a submenu - sub-pages handle their own form
         _fixedMode = fixedMode;
         BuildForm();
@@ -297,7 +297,7 @@ public partial class TaskPageView : UserControl
         };
     }
 
-    private bool BuildSubPages(KernelClient kernel, PageDef def)
+    private bool BuildSubPages(PageDef def)
     {
         // Tag-set pages reuse their submenu row: one sub-page per tag, swapped into a content host.
         var subsets = def.Kind switch
